@@ -1,0 +1,2031 @@
+using TORTEZA.FileSystemReader;
+using PrinoVex.TSKManager;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace PrinoVex.VHDStorage
+{
+    public partial class VHDReader : TORTEZA.Storage.IStorageReader, System.IDisposable
+    {
+        #region Constants
+
+        private const short HardDiskFooterStructureSize = 512;
+
+        private const short DynamicHeaderSize = 512;
+
+        private const short DefaultBlockSize = 4096;
+
+        /// <summary>
+        /// 34 Sectors to cover two parttions, GPT, MSR and Protective structure
+        /// </summary>
+        private const int GPTReadRequiredLength = 34 * 512;
+
+        #endregion
+
+        #region Private Members
+
+        private int _chunkRatio = -1;
+
+        private long _currentReadBytes;
+
+        private TORTEZA.FileSystemItems.StorageParams _objStorageParams;
+
+        private TORTEZA.FileSystemItems.PartitionInfo[] _patitionTable;
+
+        /// <summary>
+        /// Stoage to store temporary files during IO read and DB write
+        /// </summary>
+        private string _tempStoragePath;
+
+        private Dictionary<string, TORTEZA.FileSystemReader.IFileSystemReader> _fileSystemReaders;
+
+        private Stopwatch _stopWatch = new Stopwatch();
+
+        private static readonly log4net.ILog Logger = log4net.LogManager.GetLogger(typeof(VHDReader));
+
+        HashSet<long> _partitionOffsets;
+
+        HashSet<long> _partitionExtendedOffsets;
+
+        static int CurrentPercentage = 0;
+
+        private Core.HardDiskFooterStructure? _vhdFooter;
+
+        private Core.DynamicAndDifferencingDiskHeaderStructure? _dynamicOrDifferencingHeader;
+
+        private Core.VHDTypeEnum _vhdType;
+
+        private long _dataOffset = -1;
+
+        private long _tableOffset = -1;
+
+        private uint _maxTableEntries;
+
+        private uint _blockSize;
+
+        private uint[] _blockAllocationTable;
+
+        private string _readerId;
+
+        #endregion
+
+        #region Constructor
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public VHDReader(TORTEZA.FileSystemItems.StorageParams p_objStorageParams) : base()
+        {
+            log4net.Config.DOMConfigurator.Configure();
+
+            this._objStorageParams = p_objStorageParams;
+
+            if (!Open())
+                throw new NotImplementedException($"{FilePath} open error.");
+
+            ReaderID = System.Guid.NewGuid().ToString();
+
+            if (eUpdatePercent != null) eUpdatePercent(0);
+
+            //
+            //Read VHD footer
+            //
+            bool blnResult = ReadVHDFooter(out _vhdFooter, out _vhdType);
+
+            if (blnResult)
+            {
+                //
+                //Read additional header information if dynamic vhd
+                //
+                if (_vhdType == Core.VHDTypeEnum.Dynamic || _vhdType == Core.VHDTypeEnum.Differencing)
+                {
+                    blnResult = ReadHeader(out this._tableOffset, out this._maxTableEntries, out this._blockSize);
+
+                    if(blnResult && this._tableOffset >= 0 && this._tableOffset < this.SysReaderInstance.GetLength() && this._maxTableEntries >= 0)
+                    {
+                        blnResult = ReadBlockAllocationTable(this._tableOffset, this._maxTableEntries, out this._blockAllocationTable);
+                    }
+                }
+
+                //
+                //Read partition tables
+                //
+                ReadPartitions(out this._patitionTable);
+            }
+        }
+        #endregion
+
+        #region Properties
+
+        public PrinoVex.IO.SysReader SysReaderInstance { get; private set; }
+
+        public Core.VHDTypeEnum CurrentVHDType
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._vhdType;
+            }
+        }
+
+        public long CurrentReadBytes
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._currentReadBytes;
+            }
+        }
+
+        public long TableOffset
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._tableOffset;
+            }
+        }
+
+        public uint MaxTableEntries
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._maxTableEntries;
+            }
+        }
+
+        public uint BlockSize
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._blockSize;
+            }
+        }
+
+        public uint[] BlockAllocationTable
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._blockAllocationTable;
+            }
+        }
+
+        public Core.HardDiskFooterStructure? Footer
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return this._vhdFooter;
+            }
+        }
+
+        #endregion
+
+        #region Private Method
+
+        /// <summary>
+        /// Validate IFileSystemReader whether already exists and update it's count/progress
+        /// </summary>
+        /// <param name="readerId"></param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private IFileSystemReader GetFileSystemReaderFrom(string readerId)
+        {
+            IFileSystemReader fileSystemReader = null;
+
+            if (!string.IsNullOrEmpty(readerId))
+            {
+                //
+                //Read File/Folder details using CTK
+                //
+                if (_fileSystemReaders != null && _fileSystemReaders.Count > 0 && _fileSystemReaders.ContainsKey(readerId))
+                {
+                    fileSystemReader = _fileSystemReaders[readerId];
+                }
+            }
+
+            return fileSystemReader;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadPartitions(out TORTEZA.FileSystemItems.PartitionInfo[] partitionTable)
+        {
+            bool blnResult = false;
+
+            partitionTable = null;
+
+            blnResult = ReadPartitionTable(out partitionTable, out _fileSystemReaders);
+            
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadBlockAllocationTable(long tableOffset, uint maxTableEntries, out uint[] blockAllocationTable)
+        {
+            bool blnResult = false;
+
+            blockAllocationTable = null;
+
+            if(maxTableEntries > 0)
+            {
+                long lngSize = (long)maxTableEntries * 4;
+
+                //
+                //Table must fit in memory and within the image file
+                //
+                if (lngSize > int.MaxValue || tableOffset < 0 || lngSize > SysReaderInstance.GetLength() - tableOffset)
+                    return blnResult;
+
+                int intSize = (int)lngSize;
+
+                byte[] bufferBlockAllocationTable = new byte[intSize];
+
+                blnResult = SysReaderInstance.Read(out bufferBlockAllocationTable, tableOffset, intSize);
+
+                blockAllocationTable = new uint[maxTableEntries];
+
+                if (blnResult && bufferBlockAllocationTable != null && bufferBlockAllocationTable.Length >= intSize)
+                {
+                    byte[] bufferBlock = new byte[4];
+
+                    for(int i = 0, j = 0; i < maxTableEntries; i++, j = j + 4)
+                    {
+                        Array.Copy(bufferBlockAllocationTable, j, bufferBlock, 0, 4);
+                        Array.Reverse(bufferBlock);
+
+                        blockAllocationTable[i] = BitConverter.ToUInt32(bufferBlock, 0);
+                    }
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private long GetBlockNumber(long rawSectorNumber, long sectorsPerBlock)
+        {
+            return rawSectorNumber / sectorsPerBlock;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private long GetSectorInBlock(long rawSectorNumber, long sectorsPerBlock)
+        {
+            return rawSectorNumber % sectorsPerBlock;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadHeader(out long tableOffset, out uint maxTableEntries, out uint blockSize)
+        {
+            tableOffset = -1;
+            maxTableEntries = 0;
+            blockSize = 0;
+
+            bool blnResult = false;
+
+            long offset = 512;
+            byte[] expectedHeaderData = null;
+
+            blnResult = SysReaderInstance.Read(out expectedHeaderData, offset, 512);
+
+            if(blnResult && expectedHeaderData != null && expectedHeaderData.Length == 512)
+            {
+                bool blnIsValidFooter = this.IsValidHeader(expectedHeaderData);
+
+                if(!blnIsValidFooter)
+                {
+                    return blnResult;
+                }
+
+
+                byte[] _buffer = null;
+
+                int index = 0;
+
+                //Cookie
+                index = index + 8;
+
+                //TablePhysicalOffset
+                index = index + 8;
+                _buffer = new byte[8];
+                Array.Copy(expectedHeaderData, index, _buffer, 0, 8);
+                Array.Reverse(_buffer);
+                tableOffset = BitConverter.ToInt64(_buffer, 0);
+                index = index + 8;
+
+                //MaxTableEntries
+                index = index + 4;
+                _buffer = new byte[4];
+                Array.Copy(expectedHeaderData, index, _buffer, 0, 4);
+                Array.Reverse(_buffer);
+                maxTableEntries = BitConverter.ToUInt32(_buffer, 0);
+                index = index + 4;
+
+                //BlockSize
+                Array.Copy(expectedHeaderData, index, _buffer, 0, 4);
+                Array.Reverse(_buffer);
+                blockSize = BitConverter.ToUInt32(_buffer, 0);
+                index = index + 4;
+
+                blnResult = true;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsValidFooter(byte[] dataBuffer)
+        {
+            bool blnResults = false;
+
+            //8-byte signature identifier
+            if (dataBuffer != null && dataBuffer.Length >= 8 && dataBuffer[0] == (byte)'c' && dataBuffer[1] == (byte)'o' && dataBuffer[2] == (byte)'n' && dataBuffer[3] == (byte)'e' && dataBuffer[4] == (byte)'c' && dataBuffer[5] == (byte)'t' && dataBuffer[6] == (byte)'i' && dataBuffer[7] == (byte)'x')
+                blnResults = true;
+
+            return blnResults;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsValidHeader(byte[] dataBuffer)
+        {
+            bool blnResults = false;
+
+            //8-byte signature identifier
+            if (dataBuffer != null && dataBuffer.Length >= 8 && dataBuffer[0] == (byte)'c' && dataBuffer[1] == (byte)'x' && dataBuffer[2] == (byte)'s' && dataBuffer[3] == (byte)'p' && dataBuffer[4] == (byte)'a' && dataBuffer[5] == (byte)'r' && dataBuffer[6] == (byte)'s' && dataBuffer[7] == (byte)'e')
+                blnResults = true;
+
+            return blnResults;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadVHDFooter(out Core.HardDiskFooterStructure? vhdfooter, out Core.VHDTypeEnum vhdType)
+        {
+            bool blnResult = false;
+            byte[] expectedFooterData = null;
+            byte[] _buffer = null;
+            vhdfooter = null;
+            vhdType = Core.VHDTypeEnum.None;
+
+            blnResult = SysReaderInstance.Read(out expectedFooterData, SysReaderInstance.GetLength() - VHDReader.HardDiskFooterStructureSize, VHDReader.HardDiskFooterStructureSize);
+
+            if (blnResult && expectedFooterData != null && expectedFooterData.Length == VHDReader.HardDiskFooterStructureSize)
+            {
+                bool blnIsValidFooter = this.IsValidFooter(expectedFooterData);
+
+                if (!blnIsValidFooter)
+                {
+                    return blnResult;
+                }
+
+                int index = 0;
+
+                Core.HardDiskFooterStructure hardDiskFooter = new Core.HardDiskFooterStructure();
+
+                //Cookie
+                hardDiskFooter.Cookie = BitConverter.ToUInt64(expectedFooterData, index);
+                index = index + 8;
+
+                //Features
+                hardDiskFooter.Features = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //FileFormatVersion
+                hardDiskFooter.FileFormatVersion = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //DataOffset
+                _buffer = new byte[8];
+                Array.Copy(expectedFooterData, index, _buffer, 0, 8);
+                Array.Reverse(_buffer);
+                hardDiskFooter.DataOffset = BitConverter.ToInt64(_buffer, 0);
+                index = index + 8;
+
+                //TimeStamp
+                hardDiskFooter.TimeStamp = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //CreatorApplication
+                hardDiskFooter.CreatorApplication = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //CreatorVersion
+                hardDiskFooter.CreatorVersion = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //CreatorHostOS
+                hardDiskFooter.CreatorHostOS = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //OriginalSize
+                Array.Copy(expectedFooterData, index, _buffer, 0, 8);
+                Array.Reverse(_buffer);
+                hardDiskFooter.OriginalSize = BitConverter.ToUInt64(_buffer, 0);
+                index = index + 8;
+
+                //CurrentSize
+                Array.Copy(expectedFooterData, index, _buffer, 0, 8);
+                Array.Reverse(_buffer);
+                hardDiskFooter.CurrentSize = BitConverter.ToUInt64(_buffer, 0);
+                index = index + 8;
+
+                //DiskGeometry
+                hardDiskFooter.DiskGeometry = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //DiskType
+                _buffer = new byte[4];
+                Array.Copy(expectedFooterData, index, _buffer, 0, 4);
+                Array.Reverse(_buffer);
+                hardDiskFooter.DiskType = BitConverter.ToUInt32(_buffer, 0);
+                index = index + 4;
+
+                vhdType = (Core.VHDTypeEnum)hardDiskFooter.DiskType;
+
+                //Checksum
+                hardDiskFooter.Checksum = BitConverter.ToUInt32(expectedFooterData, index);
+                index = index + 4;
+
+                //UniqueId
+                hardDiskFooter.UniqueId = new byte[16];
+                Array.Copy(expectedFooterData, index, hardDiskFooter.UniqueId, 0, 16);
+                Array.Reverse(hardDiskFooter.UniqueId);
+                index = index + 16;
+
+                //SavedState
+                hardDiskFooter.SavedState = expectedFooterData[index];
+                index = index + 1;
+
+                vhdfooter = hardDiskFooter;
+
+                blnResult = true;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool CreateTemporaryStoragePath(string temporaryStoragePath)
+        {
+            bool blnResult = false;
+
+            if (!string.IsNullOrEmpty(temporaryStoragePath))
+            {
+                //
+                //Create directory to have temporary storage if not exists
+                //
+                if (!Directory.Exists(temporaryStoragePath))
+                {
+                    DirectoryInfo di = Directory.CreateDirectory(temporaryStoragePath);
+
+                    if (di != null && di.Exists)
+                        blnResult = true;
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string GetTemporaryStoragePath()
+        {
+            //Use _tmpStoragePath if not provided
+            //Default location will use \\Temp folder in subdirectory from Assembly location
+
+            if (string.IsNullOrEmpty(_tempStoragePath))
+            {
+                string executableFilePath = Assembly.GetExecutingAssembly().Location;
+
+                //Remove the last \\ExecutableName.exe string
+                executableFilePath.Remove(executableFilePath.LastIndexOf("\\"));
+
+                //Remove the last \\bin string
+                string rootFolderPath = executableFilePath.Remove(executableFilePath.LastIndexOf("\\"));
+
+                //Get the Temp full directory path
+                string temporaryStoragePath = rootFolderPath + "\\Temp";
+
+                return temporaryStoragePath;
+            }
+
+            //Else return user provided temporary storage path
+            return _tempStoragePath;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool Open()
+        {
+            bool blnResult = false;
+
+            if (FilePath == null || !File.Exists(FilePath))
+            {
+                return blnResult;
+            }
+
+            //
+            //Create disk reader instance
+            //
+            SysReaderInstance = new PrinoVex.IO.SysReader(FilePath);
+            blnResult = SysReaderInstance.Open();
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadPartitionTable(out TORTEZA.FileSystemItems.PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders)
+        {
+            bool blnResult = false;
+
+            byte[] bufferPartitionTable = null;
+
+            partitionTable = null;
+            fileSystemReaders = null;
+
+            blnResult = GetDataBufferFromDiskOffset(0, out bufferPartitionTable, VHDReader.GPTReadRequiredLength);
+
+            if (bufferPartitionTable != null && bufferPartitionTable.Length == VHDReader.GPTReadRequiredLength)
+            {
+                List<TORTEZA.FileSystemItems.PartitionInfo> listPartitionInfo = null;
+
+                blnResult = ReadPartitions(0, ref bufferPartitionTable, out listPartitionInfo, null, 0);
+
+                //
+                //Remove the Extended partitions if any
+                //Use like LINQ
+                //
+                listPartitionInfo = RemoveAllExtendedPartitionsIfAny(listPartitionInfo);
+
+                if (blnResult && listPartitionInfo != null && listPartitionInfo.Count > 0)
+                {
+                    partitionTable = listPartitionInfo.ToArray();
+
+                    //
+                    //Read partial volume information
+                    //
+                    blnResult = ReadPartialInformation(ref partitionTable, out fileSystemReaders);
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private List<TORTEZA.FileSystemItems.PartitionInfo> RemoveAllExtendedPartitionsIfAny(List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable)
+        {
+            if (partitionTable == null)
+                return null;
+
+            List<TORTEZA.FileSystemItems.PartitionInfo> listPartitions = null;
+
+            if (partitionTable.Count > 0)
+                listPartitions = new List<TORTEZA.FileSystemItems.PartitionInfo>();
+
+            for (int i = 0; i < partitionTable.Count; i++)
+            {
+                if (!IsPartitionTypeExtended(partitionTable[i].FileSystemType))
+                {
+                    listPartitions.Add(partitionTable[i]);
+                }
+            }
+
+            return listPartitions;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadPartitions(int index, ref byte[] dataBuffer, out List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable, TORTEZA.FileSystemItems.PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended)
+        {
+            if (_partitionOffsets == null)
+                _partitionOffsets = new HashSet<long>();
+            
+            bool blnResult = true;
+
+            index += 0x1C2;// 450 actual partition data starting offset
+
+            partitionTable = null;
+
+            if (this.IsBootSignatureFound(ref dataBuffer))
+            {
+                for (; index < dataBuffer.Length && (dataBuffer[index] != 0 && index < 512); index += 16)
+                {
+                    if (dataBuffer[index] != 0)
+                    {
+                        long diskOffset = 0;
+                        long diskOffsetInSectors = 0;
+                        long sizeInSectors = 0;
+
+                        int indexPartitionInfo = index;
+
+                        TORTEZA.FileSystemItems.PartitionInfo pi = new TORTEZA.FileSystemItems.PartitionInfo();
+
+                        pi.FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)((int)dataBuffer[indexPartitionInfo]);
+
+                        //Skip boot indicator and cloud indicator
+                        indexPartitionInfo += 4;
+
+                        //Disk offset in sectors
+                        diskOffsetInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
+                        indexPartitionInfo += 4;
+                        diskOffsetInSectors = diskOffsetInSectors + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+                        diskOffset = diskOffsetInSectors * 512;
+
+                        //Size in sectors
+                        sizeInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
+
+                        pi.TotalSpace = sizeInSectors * 512;
+
+                        indexPartitionInfo += 4;
+
+                        if (partitionTable == null)
+                            partitionTable = new List<TORTEZA.FileSystemItems.PartitionInfo>();
+
+                        //Validate disk offset by reading boot sector and checking signature
+                        //
+                        if (IsValidPartitionOffset(diskOffset, pi))
+                        {
+                            pi.Offset = diskOffset;
+                            pi.OffsetInSectors = diskOffsetInSectors;
+                        }
+                        //
+                        //Else use/find for nextPartitionDiskOffsetFromExtended
+                        //Usually nextPartitionDiskOffsetFromExtended has a valid value for Extended Partition
+                        //
+                        else if (nextPartitionDiskOffsetFromExtended > 0)
+                        {
+                            diskOffset = nextPartitionDiskOffsetFromExtended;
+
+                            if (IsValidPartitionOffset(diskOffset, pi))
+                            {
+                                pi.Offset = nextPartitionDiskOffsetFromExtended;
+                                pi.OffsetInSectors = nextPartitionDiskOffsetFromExtended / 512;
+                            }
+                        }
+
+                        if (dataBuffer[index] == 0xEE)//GPT
+                        {
+                            partitionTable = GetGPTEntries(dataBuffer);
+
+                            //
+                            //Could be MSR then return true
+                            //MSR Not supported in VHD/VHDx
+                            //
+                            if (partitionTable == null || partitionTable.Count <= 0)
+                                return false;
+                            else
+                                return true;
+                        }
+                        else if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C)
+                        {
+                            if(_partitionOffsets.Contains(pi.Offset))
+                            {
+                                //Incase no more partitions should be returned
+                                break;
+                            }
+
+                            _partitionOffsets.Add(pi.Offset);
+                            partitionTable.Add(pi);
+                        }
+
+                        blnResult = true;
+                    }
+                }
+            }
+
+            //
+            //Identify extended partition (Type = 5) and any next partition tables
+            //
+            blnResult = ReadExtendedPartitions(ref dataBuffer, ref partitionTable);
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadExtendedPartitions(ref byte[] buffer, ref List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable)
+        {
+            if (_partitionExtendedOffsets == null)
+                _partitionExtendedOffsets = new HashSet<long>();
+            
+            bool blnResult = true;
+
+            if (partitionTable == null || partitionTable.Count == 0)
+            {
+                return blnResult;
+            }
+
+            List<TORTEZA.FileSystemItems.PartitionInfo> listPartitions = null;
+
+            //
+            //Iterate each and read the Extended partition it's next partition tables
+            //
+            for (int i = 0; i < partitionTable.Count; i++)
+            {
+                //1. Look for Extended Partition
+                if (IsPartitionTypeExtended(partitionTable[i].FileSystemType) && !_partitionExtendedOffsets.Contains(partitionTable[i].Offset))
+                {
+                    _partitionExtendedOffsets.Add(partitionTable[i].Offset);
+                    //2. Read extended partition's next partition table that has a valid mbr boot signature
+                    buffer = null;
+                    blnResult = GetDataBufferFromDiskOffset(partitionTable[i].Offset, out buffer, 512);
+
+                    if (blnResult && IsBootSignatureFound(ref buffer))
+                    {
+                        //3. Read next partition tables and pass partition info of extended to validate offset/size
+                        blnResult = ReadPartitionsFromExtended(0, ref buffer, out listPartitions, partitionTable[i], partitionTable[i].Offset + partitionTable[i].TotalSpace);
+                    }
+                }
+            }
+
+            if (listPartitions != null && listPartitions.Count > 0)
+            {
+                while (listPartitions.Count > 0)
+                {
+                    TORTEZA.FileSystemItems.PartitionInfo pi = listPartitions[listPartitions.Count - 1];
+                    partitionTable.Add(pi);
+                    listPartitions.RemoveAt(listPartitions.Count - 1);
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadPartitionsFromExtended(int index, ref byte[] dataBuffer, out List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable, TORTEZA.FileSystemItems.PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended)
+        {
+            if (_partitionOffsets == null)
+                _partitionOffsets = new HashSet<long>();
+            
+            long extendedPartitionDiskOffset = partitionInfo.Offset;
+            long extendedPartitionTotalSpace = partitionInfo.TotalSpace;//includes initialize dps bytes for extended volume
+            
+            bool blnResult = true;
+
+            index += 0x1C2;// 450 actual partition data starting offset
+
+            partitionTable = null;
+
+            long last = 0;
+
+            if (this.IsBootSignatureFound(ref dataBuffer))
+            {
+                for (; index < dataBuffer.Length && (dataBuffer[index] != 0 && index < 512); index += 16)
+                {
+                    if (dataBuffer[index] != 0)
+                    {
+                        long diskOffset = 0;
+                        long diskOffsetInSectors = 0;
+                        long sizeInSectors = 0;
+
+                        int indexPartitionInfo = index;
+
+                        TORTEZA.FileSystemItems.PartitionInfo pi = new TORTEZA.FileSystemItems.PartitionInfo();
+
+                        pi.FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)((int)dataBuffer[indexPartitionInfo]);
+
+                        //Skip boot indicator and cloud indicator
+                        indexPartitionInfo += 4;
+
+                        //Disk offset in sectors
+                        diskOffsetInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
+                        indexPartitionInfo += 4;
+                        diskOffsetInSectors = diskOffsetInSectors + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
+                        diskOffset = diskOffsetInSectors * 512;
+
+                        //Size in sectors
+                        sizeInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
+
+                        pi.TotalSpace = sizeInSectors * 512;
+
+                        indexPartitionInfo += 4;
+
+                        if (partitionTable == null)
+                            partitionTable = new List<TORTEZA.FileSystemItems.PartitionInfo>();
+
+                        //Validate disk offset by reading boot sector and checking signature
+                        //
+                        if (IsValidPartitionOffset(diskOffset, pi))
+                        {
+                            pi.Offset = diskOffset;
+                            pi.OffsetInSectors = diskOffsetInSectors;
+                        }
+                        //
+                        //Else use/find for nextPartitionDiskOffsetFromExtended
+                        //Usually nextPartitionDiskOffsetFromExtended has a valid value for Extended Partition
+                        //
+                        else if (nextPartitionDiskOffsetFromExtended > 0)
+                        {
+                            diskOffset = nextPartitionDiskOffsetFromExtended;
+
+                            if (IsValidPartitionOffset(diskOffset, pi))
+                            {
+                                pi.Offset = nextPartitionDiskOffsetFromExtended;
+                                pi.OffsetInSectors = nextPartitionDiskOffsetFromExtended / 512;
+                            }
+                            else
+                            {
+                                diskOffset = last;
+
+                                //Using last element offset, because some volume might not have boot signature 
+                                //required to capture counts. IsValidPartitionOffset need mapping to capture file system types
+                                //for Microsoft Reserved Partition for knowing purposes
+                                if (last > 0 && IsValidPartitionOffset(diskOffset, pi))
+                                {
+                                    pi.Offset = diskOffset;
+                                    pi.OffsetInSectors = diskOffset / 512;
+                                }
+                            }
+                        }
+
+                        if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C)
+                        {
+                            if (_partitionOffsets.Contains(pi.Offset))
+                            {
+                                //Incase no more partitions should be returned
+                                break;
+                            }
+
+                            _partitionOffsets.Add(pi.Offset);
+                            partitionTable.Add(pi);
+                        }
+
+                        blnResult = true;
+
+                        last = pi.Offset + pi.TotalSpace;
+                    }
+                }
+            }
+
+            //
+            //Identify extended partition (Type = 5) and any next partition tables
+            //
+            blnResult = ReadExtendedPartitions(ref dataBuffer, ref partitionTable);
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private List<TORTEZA.FileSystemItems.PartitionInfo> GetGPTEntries(byte[] dataBuffer)
+        {
+            List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable = null;
+
+            if (dataBuffer != null && dataBuffer.Length >= VHDReader.GPTReadRequiredLength)
+            {
+                bool blnEntry = IsGPTHeaderFound(dataBuffer);
+
+                if (blnEntry)
+                {
+                    int index = 1024; //GUID partition table starts @ block 2
+                    int partitionEntriesCount = 128;
+
+                    for (int i = 0; index < dataBuffer.Length && i < partitionEntriesCount; index += 72, i++)
+                    {
+                        //Validate the partition entry
+                        blnEntry = this.IsValidGPTPartition(dataBuffer, index);
+
+                        if(!blnEntry)
+                        {
+                            //Incase no more partitions should be returned
+                            break;
+                        }
+
+                        //
+                        //Skip the partition type/full volume GUIDs
+                        //
+                        index = index + 32;
+
+                        TORTEZA.FileSystemItems.PartitionInfo partitionInfo = new TORTEZA.FileSystemItems.PartitionInfo();
+
+                        //Offset
+                        partitionInfo.OffsetInSectors = BitConverter.ToInt64(dataBuffer, index);
+                        index = index + 8;
+                        partitionInfo.Offset = (partitionInfo.OffsetInSectors * 512);
+
+                        partitionInfo.PartitionID = new TORTEZA.FileSystemItems.PartitionId();
+
+                        partitionInfo.PartitionID.PartitionIdOrOffset = partitionInfo.Offset;
+
+                        //Partition Size
+                        //TotalSpace/partitionInfo.Offset = End LBA - Start LBA
+                        //End LBA = Last LBA + 1
+                        //1 LBA = 1 block/sector
+                        //So last block/sector is already included, so there is no need to add + 1 for end LBA
+                        partitionInfo.TotalSpace = BitConverter.ToInt64(dataBuffer, index) * 512 - partitionInfo.Offset;
+
+                        //Readjust index to partition label
+                        index = index + 8;
+
+                        //Attributes
+                        index = index + 8;
+
+                        //Partition label
+                        byte[] _buffer = new byte[72];
+                        Array.Copy(dataBuffer, index, _buffer, 0, 72);
+                        partitionInfo.PartitionLabel = System.Text.Encoding.Unicode.GetString(_buffer);
+                        partitionInfo.PartitionLabel = partitionInfo.PartitionLabel.Replace("\0", string.Empty);
+
+                        if (partitionTable == null)
+                            partitionTable = new List<TORTEZA.FileSystemItems.PartitionInfo>();
+
+                        partitionTable.Add(partitionInfo);
+                    }
+                }
+            }
+
+            if(partitionTable != null && partitionTable.Count > 0)
+            {
+                List<TORTEZA.FileSystemItems.PartitionInfo> partitionInfoApplicableList = new List<TORTEZA.FileSystemItems.PartitionInfo>();
+
+                for (int i = 0; i < partitionTable.Count; i++)
+                {
+                    TORTEZA.FileSystemItems.PartitionInfo partitionInfo = partitionTable[i];
+
+                    ReadBootSector(ref partitionInfo);
+
+                    if (partitionInfo.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS || partitionInfo.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32)
+                    {
+                        partitionInfoApplicableList.Add(partitionInfo);
+                    }
+                }
+
+                partitionTable = partitionInfoApplicableList;
+            }
+
+            return partitionTable;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsValidPartitionOffset(long startOffset, TORTEZA.FileSystemItems.PartitionInfo currentPartitionInfo)
+        {
+            bool blnResult = false;
+
+            if (startOffset >= 0)
+            {
+                //Ignore boot sector for fixed or dynamic
+                //Start the raw sector number based on VHD type, Dynamic/Fixed
+                //Track the calculated sector number by counting the BAT
+
+                byte[] buffer = null;
+
+                blnResult = GetDataBufferFromDiskOffset(startOffset, out buffer, 512);
+
+                blnResult = this.IsBootSignatureFound(ref buffer);
+
+                currentPartitionInfo.BootSector = buffer;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadBootSector(ref TORTEZA.FileSystemItems.PartitionInfo partitionInfo)
+        {
+            bool blnResult = false;
+
+            //Ignore boot sector for fixed or dynamic
+            //Start the raw sector number based on VHD type, Dynamic/Fixed
+            //Track the calculated sector number by counting the BAT
+            long intDiskOffset = partitionInfo.Offset;
+
+            byte[] dataBuffer = null;
+
+            blnResult = GetDataBufferFromDiskOffset(intDiskOffset, out dataBuffer, 512);
+
+            if (blnResult && dataBuffer != null && dataBuffer.Length == 512)
+            {
+                partitionInfo.BytesPerSectors = BitConverter.ToUInt16(dataBuffer, 0xb);
+                partitionInfo.SectorsPerCluster = dataBuffer[0xD];
+
+                partitionInfo.BytesPerCluster = partitionInfo.BytesPerSectors * partitionInfo.SectorsPerCluster;
+
+                //
+                //Refine for NTFS/FAt12/16/32
+                //
+                TORTEZA.FileSystemItems.FileSystemType? fileSystemType = GetFileSystemType(dataBuffer);
+
+                if (fileSystemType != null)
+                {
+                    partitionInfo.FileSystemType = fileSystemType.Value;
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private TORTEZA.FileSystemItems.FileSystemType? GetFileSystemType(byte[] dataBuffer)
+        {
+            TORTEZA.FileSystemItems.FileSystemType? type = null;
+
+            //NTFS
+            //FAT32
+            //FAT16
+            if (IsNTFSSignatureFound(dataBuffer))
+            {
+                type = TORTEZA.FileSystemItems.FileSystemType.NTFS;
+            }
+            else if (IsFAT32SignatureFound(dataBuffer))
+            {
+                type = TORTEZA.FileSystemItems.FileSystemType.FAT32;
+            }
+            else if (IsFAT16SignatureFound(dataBuffer))
+            {
+                type = TORTEZA.FileSystemItems.FileSystemType.FAT16;
+            }
+
+            return type;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsNTFSSignatureFound(byte[] dataBuffer)
+        {
+            bool blnResult = false;
+
+            if (
+                (dataBuffer[3] == 0x4E && dataBuffer[4] == 0x54 && dataBuffer[5] == 0x46 && dataBuffer[6] == 0x53))
+                blnResult = true;
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsFAT32SignatureFound(byte[] dataBuffer)
+        {
+            bool blnResult = false;
+
+            if (
+                (dataBuffer[82] == 0x46 && dataBuffer[83] == 0x41 && dataBuffer[84] == 0x54 && dataBuffer[85] == 0x33 && dataBuffer[86] == 0x32))
+                blnResult = true;
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsFAT16SignatureFound(byte[] dataBuffer)
+        {
+            bool blnResult = false;
+
+            if (
+                (dataBuffer[54] == 0x46 && dataBuffer[55] == 0x41 && dataBuffer[56] == 0x54 && dataBuffer[57] == 0x31 && dataBuffer[58] == 0x36))
+                blnResult = true;
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsGPTHeaderFound(byte[] dataBuffer)
+        {
+            bool blnResult = false;
+
+            if (
+                (dataBuffer[512] == 0x45 && dataBuffer[513] == 0x46 && dataBuffer[514] == 0x49 && dataBuffer[515] == 0x20 && dataBuffer[516] == 0x50 && dataBuffer[517] == 0x41 && dataBuffer[518] == 0x52 && dataBuffer[519] == 0x54))
+                blnResult = true;
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsValidGPTPartition(byte[] dataBuffer, int startIndex)
+        {
+            bool blnResult = true;
+
+            if (dataBuffer[startIndex] == 0x00
+                &&
+                dataBuffer[startIndex + 1] == 0x00
+                &&
+                dataBuffer[startIndex + 2] == 0x00
+                &&
+                dataBuffer[startIndex + 3] == 0x00
+                &&
+                dataBuffer[startIndex + 4] == 0x00
+                &&
+                dataBuffer[startIndex + 5] == 0x00
+                &&
+                dataBuffer[startIndex + 6] == 0x00
+                &&
+                dataBuffer[startIndex + 7] == 0x00
+                &&
+                dataBuffer[startIndex + 8] == 0x00
+                &&
+                dataBuffer[startIndex + 9] == 0x00
+                &&
+                dataBuffer[startIndex + 10] == 0x00
+                &&
+                dataBuffer[startIndex + 11] == 0x00
+                &&
+                dataBuffer[startIndex + 12] == 0x00
+                &&
+                dataBuffer[startIndex + 13] == 0x00
+                &&
+                dataBuffer[startIndex + 14] == 0x00
+                &&
+                dataBuffer[startIndex + 15] == 0x00)
+            {
+                blnResult = false;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsPartitionTypeExtended(TORTEZA.FileSystemItems.FileSystemType type)
+        {
+            bool blnResult = false;
+
+            if (type == TORTEZA.FileSystemItems.FileSystemType.EXTEND_MODE || type == TORTEZA.FileSystemItems.FileSystemType.Extended)
+            {
+                blnResult = true;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private TORTEZA.FileSystemItems.PartitionInfo[] GetPartitionTable(ref byte[] dataBuffer, out Dictionary<string, IFileSystemReader> fileSystemReaders)
+        {
+            TORTEZA.FileSystemItems.PartitionInfo[] partitionTable = null;
+
+            fileSystemReaders = null;
+
+            bool blnResult = this.IsBootSignatureFound(ref dataBuffer);
+
+            //Application SHOULD not consider a Partition Table Entry valid if the Partition length field is zero. 
+            //Additionally, Master Boot Record signature (0x55AA) is still required in sectors containing a protective MBR
+
+            if (blnResult && !this.IsGPTFound(ref dataBuffer))
+            {
+                short partitionCount = this.GetPartitionCount(ref dataBuffer);
+
+                if (partitionCount > 0)
+                {
+                    partitionTable = new TORTEZA.FileSystemItems.PartitionInfo[partitionCount];
+
+                    short index = 0;
+
+                    int indexPartitionInfo = 0x1BE;// 446 actual partition data starting offset
+
+                    for (; index < partitionCount; index++)
+                    {
+                        partitionTable[index] = new TORTEZA.FileSystemItems.PartitionInfo();
+
+                        indexPartitionInfo = indexPartitionInfo + 1;//Skipping boot indicator
+
+                        //Skipping cloud indicator
+                        indexPartitionInfo = indexPartitionInfo + 3;
+
+                        //Partition FileSystemType
+                        partitionTable[index].FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)((int)dataBuffer[indexPartitionInfo]);
+
+                        indexPartitionInfo = indexPartitionInfo + 1;
+
+                        //Skipping cloud indicator
+                        indexPartitionInfo = indexPartitionInfo + 3;
+
+                        //Starting in sectors = offset/512
+                        partitionTable[index].OffsetInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
+                        indexPartitionInfo = indexPartitionInfo + 4;
+
+                        partitionTable[index].Offset = partitionTable[index].OffsetInSectors * 512;
+
+                        //Partition length in sectors
+                        partitionTable[index].TotalSpace = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo) * 512;
+                        indexPartitionInfo = indexPartitionInfo + 4;
+                    }
+
+                    //
+                    //Read partial volume information
+                    //
+                    blnResult = ReadPartialInformation(ref partitionTable, out fileSystemReaders);
+                }
+            }
+            return partitionTable;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool ReadPartialInformation(ref TORTEZA.FileSystemItems.PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders)
+        {
+            bool blnResult = false;
+
+            fileSystemReaders = null;
+
+            if (partitionTable != null && partitionTable.Length > 0)
+            {
+                if (fileSystemReaders == null)
+                {
+                    fileSystemReaders = new Dictionary<string, IFileSystemReader>();
+                }
+
+                for (int i = 0; i < partitionTable.Length; i++)
+                {
+                    partitionTable[i].PartitionID = new TORTEZA.FileSystemItems.PartitionId(this.ReaderID, partitionTable[i].Offset.ToString());
+
+                    if (!this.IsPartitionTypeExtended(partitionTable[i].FileSystemType))
+                    {
+                        if (TORTEZA.FileSystemItems.FileSystemType.NTFS == partitionTable[i].FileSystemType)
+                        {
+                            partitionTable[i].PartitionID.ReaderId = System.Guid.NewGuid().ToString();
+
+                            //
+                            //NTFS Files for readers
+                            //
+                            NTFSReader ntfsReader = new NTFSReader(this, partitionTable[i]);
+                            ntfsReader.GetPartitionInformation(ref partitionTable[i]);
+
+                            fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, ntfsReader);
+                        }
+                        else if (TORTEZA.FileSystemItems.FileSystemType.FAT32 == partitionTable[i].FileSystemType || TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA == partitionTable[i].FileSystemType)
+                        {
+                            partitionTable[i].PartitionID.ReaderId = System.Guid.NewGuid().ToString();
+
+                            //
+                            //FAT32 Files for readers
+                            //
+                            FAT32Reader fat32Reader = new FAT32Reader(this, partitionTable[i]);
+                            fat32Reader.GetPartitionInformation(ref partitionTable[i]);
+
+                            fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, fat32Reader);
+                        }
+                        else if (TORTEZA.FileSystemItems.FileSystemType.FAT16 == partitionTable[i].FileSystemType)
+                        {
+                            partitionTable[i].PartitionID.ReaderId = System.Guid.NewGuid().ToString();
+
+                            //
+                            //FAT16 Files for readers
+                            //
+                            FAT16Reader fat16Reader = new FAT16Reader(this, partitionTable[i]);
+                            fat16Reader.GetPartitionInformation(ref partitionTable[i]);
+
+                            fileSystemReaders.Add(partitionTable[i].PartitionID.ReaderId, fat16Reader);
+                        }
+
+                        //Add default label
+                        partitionTable[i].PartitionLabel = $"{(Common.DefaultPartitionLabel)}{(i + 1)}";
+                    }
+                }
+
+                blnResult = true;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private short GetPartitionCount(ref byte[] buffer)
+        {
+            short partitionCount = 0;
+
+            //Master Boot Record (MBR) is 512 bytes in size 
+
+            //Each partition table entry is 16 bytes in size and contains the following 
+
+            //    Offset  Description
+            //    0x08    LBA of partition start, 512-bytes byte sectors
+
+            //MBR Should have a signature like 0x55 0xAA ending 510 & 511 bytes in sector 0. 
+            //An MBR may also end in 0xAA55. 
+
+            //An MBR should have 1 or more partition records in the partition table starting at byte offset 0x01BE. 
+            //In the first 16 bytes of the partition table entry at 0x01BE is the first partion record. 
+
+            //The partition record starting at byte 0x01CE is the second partion record if it exists. 
+
+            //The partition record starting at byte 0x01DE is the third partion record if it exists. 
+
+            //The partition record starting at byte 0x01EE is the fourth partion record if it exists. 
+
+            //One partition record with the Partition Type GUID of 0xEE and Partition signature 0xAA55 must be present.
+            //Remaining 3 if any will be Reserved by UEFI Spec
+
+            //Master Boot Record (MBR) partition types
+
+            //    https://docs.microsoft.com/en-us/windows/desktop/FileIO/master-boot-record
+
+            if (buffer != null && buffer.Length >= 512)
+            {
+                //fisrt entry partition data availability flag
+                if (buffer[0x1C2] != 0)
+                {
+                    partitionCount = (short)(partitionCount + 1);
+                }
+
+                //second entry partition data availability flag
+                if (buffer[466] != 0)
+                {
+                    partitionCount = (short)(partitionCount + 1);
+                }
+
+                //Third entry partition data availability flag
+                if (buffer[482] != 0)
+                {
+                    partitionCount = (short)(partitionCount + 1);
+                }
+
+                //Fourth entry partition data availability flag
+                if (buffer[498] != 0)
+                {
+                    partitionCount = (short)(partitionCount + 1);
+                }
+            }
+
+            return partitionCount;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool IsGPTFound(ref byte[] dataBuffer)
+        {
+            bool blnResult = false;
+
+            if (dataBuffer != null && dataBuffer.Length >= 512)
+            {
+                if (dataBuffer[0x1C2] == 0xEE)
+                {
+                    blnResult = true;
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private bool RaisePartitionFoundEvents(TORTEZA.FileSystemItems.PartitionInfo[] partitionTable)
+        {
+            bool blnResult = false;
+
+            //Raise all partition events first
+            if (partitionTable != null)
+            {
+                for (int i = 0; i < partitionTable.Length; i++)
+                {
+                    if (this.ePartitionFound != null)
+                        this.ePartitionFound(partitionTable[i]);
+
+                    blnResult = true;
+                }
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private int ReadFromNTFS(IFileSystemReader currentFileSystemReader, TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, int p_intSize)
+        {
+            bool blnResult = true;
+
+            int bytesRead = -1;
+
+            p_btBuffer = null;
+
+            NTFSReader currentNTFSReader = currentFileSystemReader as NTFSReader;
+
+            SysFileIOMonitor objSysFileIOMonitor = SysFileIOMonitor.Instance();
+        
+            //
+            // get the file to extract
+            //
+
+            objSysFileIOMonitor.CurrentSysFile = (currentFileSystemReader as NTFSReader).GetFile(p_objFileID);
+            objSysFileIOMonitor.VHDXReaderInstance = this;
+
+            //
+            //Check attribute to retrieve data
+            //
+            if (objSysFileIOMonitor.CurrentSysFile.IsDataResident)
+            {
+                //
+                // Checking if the file resides on MFT Zone or not, if it does it will
+                // work fine else it has to check Boot Block Allocation Table to find
+                // the correct offset of it
+                //
+
+                long actualFileSize = objSysFileIOMonitor.CurrentSysFile.ActualSize;
+
+                long fileNodeNo1024 = objSysFileIOMonitor.CurrentSysFile.FileID.FileNodeNumber;
+
+                long diskOffsetToFileSystemMFT = currentNTFSReader.MFTStartOffset;
+
+                long diskOffsetToFileIndex1024Data = diskOffsetToFileSystemMFT + fileNodeNo1024 * 1024;
+
+                long readOffsetFileData = Convert.ToInt32(objSysFileIOMonitor.CurrentSysFile.VMReaderStream);
+
+                long absoluteOffset = diskOffsetToFileIndex1024Data + readOffsetFileData;
+
+                long dataOffset = this.GetBATIndex(absoluteOffset);
+
+                long physicalOffset = 0;
+
+                int j = (int)(absoluteOffset % (long)this._blockSize);
+
+                if (physicalOffset + j + actualFileSize <= (physicalOffset + this._blockSize))
+                {
+                    physicalOffset = physicalOffset + j;
+
+                    blnResult = this.SysReaderInstance.Read(out p_btBuffer, physicalOffset, p_intSize);
+
+                    bytesRead = p_btBuffer.Length;
+                }
+            }
+            else
+            {
+                blnResult = objSysFileIOMonitor.GetDataBufferFromNonResidentData(objSysFileIOMonitor.CurrentSysFile, out p_btBuffer);
+
+                if (blnResult)
+                    bytesRead = p_btBuffer.Length;
+            }
+
+            return bytesRead;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private int ReadFromFAT32(IFileSystemReader currentFileSystemReader, TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, int p_intSize)
+        {
+            bool blnResult = true;
+
+            int bytesRead = -1;
+
+            p_btBuffer = null;
+
+            SysFileIOMonitor objSysFileIOMonitor = SysFileIOMonitor.Instance();
+            
+            //
+            // get the file to extract
+            //
+
+            objSysFileIOMonitor.CurrentSysFile = (currentFileSystemReader as FAT32Reader).GetFile(p_objFileID);
+
+            objSysFileIOMonitor.VHDXReaderInstance = this;
+
+            //
+            //Check attribute to retrieve data
+            //
+            if (!objSysFileIOMonitor.CurrentSysFile.IsDataResident)
+            {
+                blnResult = objSysFileIOMonitor.GetDataBufferFromNonResidentData(objSysFileIOMonitor.CurrentSysFile, out p_btBuffer);
+
+                if (blnResult)
+                    bytesRead = p_btBuffer.Length;
+            }
+
+            return bytesRead;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private int ReadFromFAT16(IFileSystemReader currentFileSystemReader, TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, int p_intSize)
+        {
+            bool blnResult = true;
+
+            int bytesRead = -1;
+
+            p_btBuffer = null;
+
+            SysFileIOMonitor objSysFileIOMonitor = SysFileIOMonitor.Instance();
+            
+            //
+            // get the file to extract
+            //
+
+            objSysFileIOMonitor.CurrentSysFile = (currentFileSystemReader as FAT16Reader).GetFile(p_objFileID);
+
+            objSysFileIOMonitor.VHDXReaderInstance = this;
+
+            //
+            //Check attribute to retrieve data
+            //
+            if (!objSysFileIOMonitor.CurrentSysFile.IsDataResident)
+            {
+                blnResult = objSysFileIOMonitor.GetDataBufferFromNonResidentData(objSysFileIOMonitor.CurrentSysFile, out p_btBuffer);
+
+                if (blnResult)
+                    bytesRead = p_btBuffer.Length;
+            }
+
+            return bytesRead;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool RaisePercentageEvent(int percentage)
+        {
+            bool success = true;
+
+            if (percentage >= 0 && percentage <= 100)
+            {
+                if (CurrentPercentage < percentage)
+                {
+                    CurrentPercentage = percentage;
+
+                    if (this.eUpdatePercent != null) this.eUpdatePercent(percentage);
+                }
+            }
+
+            return success;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool IsBootSignatureFound(ref byte[] dataBuffer)
+        {
+            bool blnResult = false;
+
+            if (dataBuffer != null && dataBuffer.Length >= 512 && dataBuffer[511] == 0xAA && dataBuffer[510] == 0x55)
+            {
+                blnResult = true;
+            }
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int GetBATIndex(long diskOffset)
+        {
+            int batIndex = (int)Math.Floor((double)diskOffset / this._blockSize);
+
+            return batIndex;
+        }
+        #endregion
+
+        #region Public Method
+
+        /// <summary>
+        /// Return chuck ratio or -1 if error
+        /// </summary>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int GetChunckRatio()
+        {
+            return _chunkRatio;
+        }
+
+        /// <summary>
+        /// Raw diskoffset to read from actual sector, 
+        /// Based on type, starting offset will vary for BAT table/type
+        /// <para>2 Fixed</para>
+        /// <para>3 Dynamic</para>
+        /// </summary>
+        /// <param name="diskOffset"></param>
+        /// <param name="dataBuffer"></param>
+        /// <param name="size"></param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool GetDataBufferFromDiskOffset(long diskOffset, out byte[] dataBuffer, int size)
+        {
+            bool blnResult = false;
+            long physicalOffset = -1;
+            int l_intSectorOffsetInBAT = -1;
+
+            dataBuffer = null;
+
+            if (this.CurrentVHDType == Core.VHDTypeEnum.Dynamic)
+            {
+                if (_blockAllocationTable == null || this._blockSize == 0 || diskOffset < 0 || size < 0)
+                    return blnResult;
+
+                int batIndex = this.GetBATIndex(diskOffset);
+
+                if (batIndex >= _blockAllocationTable.Length || batIndex < 0)
+                    return blnResult;
+
+                physicalOffset = (_blockAllocationTable[batIndex] * (long)(512L)) + _vhdFooter.Value.DataOffset;
+
+                l_intSectorOffsetInBAT = (int)(diskOffset % (long)this._blockSize);
+
+                if (l_intSectorOffsetInBAT + size <= (long)this._blockSize)
+                {
+                    blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset + l_intSectorOffsetInBAT, size);
+                }
+                else
+                {
+                    if (batIndex + 1 >= _blockAllocationTable.Length)
+                        return blnResult;
+
+                    byte[] l_btBuffer = new byte[size];
+                    int l_intReadFirstPart = (int)((long)this._blockSize - l_intSectorOffsetInBAT);
+                    int l_intReadSecondPart = size - l_intReadFirstPart;
+
+                    blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset + l_intSectorOffsetInBAT, l_intReadFirstPart);
+                    Array.Copy(dataBuffer, 0, l_btBuffer, 0, l_intReadFirstPart);
+
+                    batIndex++;
+                    physicalOffset = (_blockAllocationTable[batIndex] * (long)(512L)) + _vhdFooter.Value.DataOffset;
+
+                    blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset, l_intReadSecondPart);
+                    Array.Copy(dataBuffer, 0, l_btBuffer, l_intReadFirstPart, l_intReadSecondPart);
+
+                    dataBuffer = l_btBuffer;
+                }
+            }
+            else if (this.CurrentVHDType == Core.VHDTypeEnum.Fixed)
+            {
+                blnResult = this.SysReaderInstance.Read(out dataBuffer, diskOffset, size);
+            }
+
+            return blnResult;
+        }
+        #endregion
+
+        #region IStorageReader Members
+
+        public string FilePath
+        {
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get
+            {
+                return _objStorageParams.FileSystemReaderParams.DriveFilePath;
+            }
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set
+            {
+                _objStorageParams.FileSystemReaderParams.DriveFilePath = value;
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public TORTEZA.FileSystemItems.PartitionInfo[] GetPartitions()
+        {
+            return _patitionTable;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public TORTEZA.FileSystemItems.SysFile[] GetFiles(TORTEZA.FileSystemItems.FileID[] p_objFileIDs)
+        {
+            List<TORTEZA.FileSystemItems.SysFile> sysFileList = null;
+
+            if (p_objFileIDs != null && p_objFileIDs.Length > 0)
+            {
+                sysFileList = new List<TORTEZA.FileSystemItems.SysFile>();
+
+                IFileSystemReader currentFileSystemReader;
+
+                foreach (TORTEZA.FileSystemItems.FileID objFileID in p_objFileIDs)
+                {
+                    //
+                    //Read File/Folder details using CTK
+                    //
+                    currentFileSystemReader = _fileSystemReaders[objFileID.ParentFolderID.PartitionID.ReaderId];
+
+                    if (currentFileSystemReader is NTFSReader)
+                    {
+                        sysFileList.Add((currentFileSystemReader as NTFSReader).GetFile(objFileID));
+                    }
+                    else if (currentFileSystemReader is FAT32Reader)
+                    {
+                        sysFileList.Add((currentFileSystemReader as FAT32Reader).GetFile(objFileID));
+                    }
+                    else if (currentFileSystemReader is FAT16Reader)
+                    {
+                        sysFileList.Add((currentFileSystemReader as FAT16Reader).GetFile(objFileID));
+                    }
+                }
+
+                if (sysFileList != null && sysFileList.Count > 0)
+                    return sysFileList.ToArray();
+            }
+
+            return null;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool GetFolderFiles(TORTEZA.FileSystemItems.FolderID p_objFolderID)
+        {
+            bool blnResult = true;
+
+            IFileSystemReader currentFileSystemReader = null;
+
+            if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
+            {
+                //
+                //Read File/Folder details using CTK
+                //
+                currentFileSystemReader = _fileSystemReaders[p_objFolderID.PartitionID.ReaderId];
+
+                if (currentFileSystemReader != null && string.Compare(currentFileSystemReader.ReaderID, p_objFolderID.ReaderID, true) == 0)
+                {
+                    currentFileSystemReader.GetFolderObjects(p_objFolderID);
+                }
+            }
+
+            CurrentPercentage = 0;
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public int Read(TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, long p_lngOffset, int p_intSize)
+        {
+            int bytesRead = -1;
+
+            p_btBuffer = null;
+
+            IFileSystemReader currentFileSystemReader = _fileSystemReaders[p_objFileID.ParentFolderID.PartitionID.ReaderId];
+
+            if (currentFileSystemReader is NTFSReader)
+            {
+                bytesRead = this.ReadFromNTFS(currentFileSystemReader, p_objFileID, out p_btBuffer, p_intSize);
+            }
+            else if (currentFileSystemReader is FAT32Reader)
+            {
+                bytesRead = this.ReadFromFAT32(currentFileSystemReader, p_objFileID, out p_btBuffer, p_intSize);
+            }
+            else if (currentFileSystemReader is FAT16Reader)
+            {
+                bytesRead = this.ReadFromFAT16(currentFileSystemReader, p_objFileID, out p_btBuffer, p_intSize);
+            }
+
+            return bytesRead;
+        }
+
+        public string ReaderID { 
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            get => _readerId; 
+
+            [MethodImpl(MethodImplOptions.NoInlining)]
+            set => _readerId = value; 
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool Scan(TORTEZA.FileSystemItems.FSReaderScanParams p_objScanParams)
+        {
+            StopScan();
+
+            CurrentPercentage = 0;
+
+            bool blnResult = true;
+
+            _stopWatch.Reset();
+            _stopWatch.Start();
+
+            if (p_objScanParams != null)
+            {
+                _tempStoragePath = p_objScanParams.TmpStoragePath;
+            }
+
+            CreateTemporaryStoragePath(GetTemporaryStoragePath());
+
+            RaisePartitionFoundEvents(this._patitionTable);
+
+            if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
+            {
+                foreach (TORTEZA.FileSystemReader.IFileSystemReader fileSystemReader in _fileSystemReaders.Values)
+                {
+                    if (this.eUpdatePercent != null) this.eUpdatePercent(0);
+
+                    fileSystemReader.eFileFoundEvent += new DelFileFound(this.FileSystemReader_eFileFoundEvent);
+                    fileSystemReader.eFolderFoundEvent += new DelFolderFound(this.FileSystemReader_eFolderFoundEvent);
+                    fileSystemReader.eUpdatePercent += new UpdatePercent(FileSystemReader_eUpdatePercent);
+
+                    fileSystemReader.NormalScan(p_objScanParams);
+
+                    if (this.eUpdatePercent != null) this.eUpdatePercent(100);
+                }
+            }
+            else
+            {
+                blnResult = false;
+            }
+
+            CurrentPercentage = 0;
+
+            _stopWatch.Stop();
+            
+            Logger.Error($"{FilePath} file scan in {_stopWatch.ElapsedMilliseconds / 1000} seconds...");
+
+            return blnResult;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FileSystemReader_eFolderFoundEvent(TORTEZA.FileSystemItems.SysFolder objFolder)
+        {
+            if (this.eFolderFound != null)
+                this.eFolderFound(objFolder);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void FileSystemReader_eFileFoundEvent(TORTEZA.FileSystemItems.SysFile objFile)
+        {
+            if (this.eFileFound != null)
+                this.eFileFound(objFile);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void FileSystemReader_eUpdatePercent(int Percent)
+        {
+            if (this.eUpdatePercent != null) this.eUpdatePercent(Percent);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Search(TORTEZA.FileSystemItems.SearchReaderParams p_objSearchReaderParams)
+        {
+            List<object> folderList = null;
+
+            object[] objFolderItems = null;
+
+            DateTime dateTime = DateTime.MinValue;
+
+            TORTEZA.FileSystemItems.SysFile file = null;
+
+            TORTEZA.FileSystemItems.EDBFile edbFile = null;
+
+            TORTEZA.FileSystemReader.IFileSystemReader currentFileSystemReader;
+
+            if (p_objSearchReaderParams != null && p_objSearchReaderParams.FoldersToSearch != null && !p_objSearchReaderParams.From.Equals(DateTime.MinValue) && !p_objSearchReaderParams.From.Equals(DateTime.MaxValue))
+            {
+                //
+                //Read File/Folder details using CTK
+                //
+                try
+                {
+                    folderList = p_objSearchReaderParams.FoldersToSearch;
+
+                    foreach (TORTEZA.FileSystemItems.SysFolder objFolder in folderList)
+                    {
+                        try
+                        {
+                            //
+                            //Iterate all sub folders from searchparams
+                            //
+                            currentFileSystemReader = GetFileSystemReaderFrom(objFolder.FolderID.ReaderID);
+
+                            if (currentFileSystemReader != null)
+                            {
+                                objFolderItems = currentFileSystemReader.GetFolderObjects(objFolder.FolderID);
+                            }
+                            else if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
+                            {
+                                currentFileSystemReader = null;
+
+                                int index = 0;
+
+                                foreach (string readerID in _fileSystemReaders.Keys)
+                                {
+                                    //Check the right partition to search in via it's offset
+                                    if (_fileSystemReaders[readerID].PartitionOffset == objFolder.FolderID.PartitionID.PartitionIdOrOffset)
+                                    {
+                                        currentFileSystemReader = _fileSystemReaders[readerID];
+
+                                        break;
+                                    }
+
+                                    index++;
+                                }
+
+                                objFolderItems = currentFileSystemReader.GetFolderObjects(objFolder.FolderID);
+                            }
+
+                            if (objFolderItems != null && objFolderItems.Length > 0)
+                            {
+                                foreach (var item in objFolderItems)
+                                {
+                                    try
+                                    {
+                                        if (item != null && item.GetType() == typeof(TORTEZA.FileSystemItems.SysFile))
+                                        {
+                                            file = (TORTEZA.FileSystemItems.SysFile)item;
+
+                                            if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreateOrModifiedOrAccessDate)))
+                                            {
+                                                if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreatedDate)))
+                                                {
+                                                    dateTime = file.Created;
+                                                }
+                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.ModifiedDate)))
+                                                {
+                                                    dateTime = file.Modified;
+                                                }
+                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.AccessedDate)))
+                                                {
+                                                    dateTime = file.LastAccess;
+                                                }
+
+                                                if (dateTime >= p_objSearchReaderParams.From && dateTime <= p_objSearchReaderParams.To)
+                                                {
+                                                    if (!string.IsNullOrEmpty(file.Name) && !string.IsNullOrEmpty(p_objSearchReaderParams.TextToSearch) && file.Name.ToLower().Contains(p_objSearchReaderParams.TextToSearch.ToLower()))
+                                                    {
+                                                        if (this.eFileFound != null)
+                                                            this.eFileFound(file);
+                                                    }
+                                                    else if (string.IsNullOrEmpty(p_objSearchReaderParams.TextToSearch) && this.eFileFound != null)
+                                                    {
+                                                        this.eFileFound(file);
+                                                    }
+                                                }
+                                            }
+                                            else
+                                            {
+                                                if (!string.IsNullOrEmpty(file.Name) && !string.IsNullOrEmpty(p_objSearchReaderParams.TextToSearch) && file.Name.ToLower().Contains(p_objSearchReaderParams.TextToSearch.ToLower()) && this.eFileFound != null)
+                                                    this.eFileFound(file);
+                                            }
+                                        }
+                                        else if (item != null && item.GetType() == typeof(TORTEZA.FileSystemItems.EDBFile))
+                                        {
+                                            edbFile = (TORTEZA.FileSystemItems.EDBFile)item;
+
+                                            if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreateOrModifiedOrAccessDate)))
+                                            {
+                                                if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreatedDate)))
+                                                {
+                                                    dateTime = edbFile.Created;
+                                                }
+                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.ModifiedDate)))
+                                                {
+                                                    dateTime = edbFile.Modified;
+                                                }
+                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.AccessedDate)))
+                                                {
+                                                    dateTime = edbFile.LastAccess;
+                                                }
+
+                                                if (dateTime >= p_objSearchReaderParams.From && dateTime <= p_objSearchReaderParams.To)
+                                                {
+                                                    if (!string.IsNullOrEmpty(edbFile.Name) && !string.IsNullOrEmpty(p_objSearchReaderParams.TextToSearch) && edbFile.Name.ToLower().Contains(p_objSearchReaderParams.TextToSearch.ToLower()))
+                                                    {
+                                                        if (this.eFileFound != null)
+                                                            this.eFileFound(edbFile);
+                                                    }
+                                                    else if (string.IsNullOrEmpty(p_objSearchReaderParams.TextToSearch) && this.eFileFound != null)
+                                                    {
+                                                        this.eFileFound(edbFile);
+                                                    }
+                                                }
+                                            }
+                                            else
+                                            {
+                                                if (!string.IsNullOrEmpty(edbFile.Name) && !string.IsNullOrEmpty(p_objSearchReaderParams.TextToSearch) && edbFile.Name.ToLower().Contains(p_objSearchReaderParams.TextToSearch.ToLower()) && this.eFileFound != null)
+                                                    this.eFileFound(edbFile);
+                                            }
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Logger.Error($"Exception iterating File Collection..!!!");
+                                        Logger.Error(ex.Message);
+                                        Logger.Error(ex.StackTrace);
+                                    }
+                                }
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.Error($"Exception iterating Folder Collection..!!!");
+                            Logger.Error(ex.Message);
+                            Logger.Error(ex.StackTrace);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex.Message);
+                    Logger.Error(ex.StackTrace);
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void StopScan()
+        {
+            if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
+            {
+                foreach (string readerId in _fileSystemReaders.Keys)
+                {
+                    _fileSystemReaders[readerId].eFileFoundEvent -= new DelFileFound(this.FileSystemReader_eFileFoundEvent);
+                    _fileSystemReaders[readerId].eFolderFoundEvent -= new DelFolderFound(this.FileSystemReader_eFolderFoundEvent);
+                    _fileSystemReaders[readerId].eUpdatePercent -= new UpdatePercent(FileSystemReader_eUpdatePercent);
+
+                    _fileSystemReaders[readerId].StopScan();
+                }
+            }
+        }
+
+        public event TORTEZA.Storage.FileFound eFileFound;
+
+        public event TORTEZA.Storage.FolderFound eFolderFound;
+
+        public event TORTEZA.Storage.PartitionFound ePartitionFound;
+
+        public event TORTEZA.Storage.UpdateProgress eUpdatePercent;
+
+        #endregion
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        ~VHDReader()
+        {
+            Dispose();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Dispose()
+        {
+            CurrentPercentage = 0;
+        
+            if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
+            {
+                _fileSystemReaders.Clear();
+
+                _fileSystemReaders = null;
+            }
+
+            if(SysReaderInstance != null)
+            {
+                this.SysReaderInstance.Dispose();
+            }
+        }
+    }
+}
