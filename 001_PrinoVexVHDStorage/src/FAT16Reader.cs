@@ -39,6 +39,11 @@ namespace PrinoVex.VHDStorage
 
         private const UInt32 EndOfClusterChain1 = 0x0FFFFFFF;
         private const UInt32 EndOfClusterChain2 = 0xFFFFFFFF;
+
+        /// <summary>
+        /// FAT16 entries from this value up to 0xFFFF end a cluster chain.
+        /// </summary>
+        private const UInt32 EndOfClusterChain16 = 0xFFF8;
         private const bool IsSystemFileShown = true;
 
         private VHDReader _vhdReaderInstance;
@@ -501,7 +506,7 @@ namespace PrinoVex.VHDStorage
             if (result)
             {
                 byte[] buffer = null;
-                result = _vhdReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryVHDOffset, out buffer, (int)_currentPartitionInfo.BytesPerCluster);
+                result = _vhdReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryVHDOffset, out buffer, _bootSector.Value.MaximumRootEntries * 32);
                 if (result)
                 {
                     result = ReadAllEntries(ref buffer, 0, (uint)2, false, false, false);
@@ -586,11 +591,13 @@ namespace PrinoVex.VHDStorage
         {
             bool result = true;
             diskOffset = -1;
+            // The data area follows the fixed root directory region, and cluster 2 is its first cluster.
             diskOffset = _currentPartitionInfo.Offset
                 + (_bootSector.Value.CountOfReservedLogicalSectors
                 + _bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.SectorsPerFAT
-                + (startClusterNumber - 1) * _bootSector.Value.LogicalSectorsPerCluster)
-                * _bootSector.Value.BytesPerLogicalSector;
+                + (startClusterNumber - 2) * _bootSector.Value.LogicalSectorsPerCluster)
+                * _bootSector.Value.BytesPerLogicalSector
+                + _bootSector.Value.MaximumRootEntries * 32;
             return result;
         }
 
@@ -785,10 +792,10 @@ namespace PrinoVex.VHDStorage
             byte[] buffer = GetFileAllocationTable();
             if (buffer != null && buffer.Length > 0)
             {
-                int startIndex = (int)startClusterNumber * 4;
-                if (buffer.Length >= startIndex + 4)
+                int startIndex = (int)startClusterNumber * 2;
+                if (buffer.Length >= startIndex + 2)
                 {
-                    nextClusterNumber = (uint)BitConverter.ToUInt32(buffer, startIndex);
+                    nextClusterNumber = BitConverter.ToUInt16(buffer, startIndex);
                     result = true;
                 }
             }
@@ -858,19 +865,19 @@ namespace PrinoVex.VHDStorage
                             byte[] temp = new byte[10];
                             Array.Copy(buffer, index + 1, temp, 0, 10);
                             this.Replace(ref temp);
-                            current += Encoding.Unicode.GetString(temp).TrimEnd();
+                            current += Encoding.Unicode.GetString(temp).TrimEnd('\0');
                             temp = null;
                             // Offset from starting index is equal to 14
                             temp = new byte[12];
                             Array.Copy(buffer, index + 14, temp, 0, 12);
                             this.Replace(ref temp);
-                            current += Encoding.Unicode.GetString(temp).TrimEnd();
+                            current += Encoding.Unicode.GetString(temp).TrimEnd('\0');
                             temp = null;
                             // Offset from starting index is equal to 28
                             temp = new byte[4];
                             Array.Copy(buffer, index + 28, temp, 0, 4);
                             this.Replace(ref temp);
-                            current += Encoding.Unicode.GetString(temp).TrimEnd();
+                            current += Encoding.Unicode.GetString(temp).TrimEnd('\0');
                             current = current.Replace("\0", string.Empty);
                             temp = null;
                             name = current + name;
@@ -926,7 +933,7 @@ namespace PrinoVex.VHDStorage
         private bool IsClusterChainEnd(UInt32 nextClusterNumber)
         {
             bool result = false;
-            if (nextClusterNumber == EndOfClusterChain1 || nextClusterNumber == EndOfClusterChain2 || nextClusterNumber == 0)
+            if (nextClusterNumber >= EndOfClusterChain16 || nextClusterNumber == 0)
             {
                 result = true;
             }
@@ -997,7 +1004,7 @@ namespace PrinoVex.VHDStorage
                                              (creationDate & 0x001F),
                                              (creationTime >> 11),
                                              (creationTime & 0x07E0) >> 5,
-                                             (creationTime & 0x001F));
+                                             (creationTime & 0x001F) * 2);
             // Last Access
             UInt16 accessDate = BitConverter.ToUInt16(buffer, startIndex + 18);
             currentFile.LastAccess = new DateTime(
@@ -1016,7 +1023,7 @@ namespace PrinoVex.VHDStorage
                                          (writeDate & 0x001F),
                                          writeTime >> 11,
                                          (writeTime & 0x07E0) >> 5,
-                                         (writeTime & 0x001F));
+                                         (writeTime & 0x001F) * 2);
 
             // (file') Content start cluster
             UInt32 fileDataClusterNumber = (uint)BitConverter.ToUInt16(buffer, startIndex + 20) << 16;
@@ -1084,7 +1091,7 @@ namespace PrinoVex.VHDStorage
                                              (creationDate & 0x001F),
                                              (creationTime >> 11),
                                              (creationTime & 0x07E0) >> 5,
-                                             (creationTime & 0x001F));
+                                             (creationTime & 0x001F) * 2);
             // Last Access
             UInt16 accessDate = BitConverter.ToUInt16(buffer, startIndex + 18);
             currentFolder.LastAccess = new DateTime(
@@ -1103,7 +1110,7 @@ namespace PrinoVex.VHDStorage
                                          (writeDate & 0x001F),
                                          writeTime >> 11,
                                          (writeTime & 0x07E0) >> 5,
-                                         (writeTime & 0x001F));
+                                         (writeTime & 0x001F) * 2);
 
             // (file') Content start cluster
             long clusterNumber = (uint)BitConverter.ToUInt16(buffer, startIndex + 20) << 16;

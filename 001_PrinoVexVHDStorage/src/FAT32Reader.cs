@@ -1163,14 +1163,14 @@ namespace PrinoVex.VHDStorage
             file.Attributes = (int)buffer[startIndex + 11];
             ushort cTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             ushort cDate = BitConverter.ToUInt16(buffer, startIndex + 16);
-            file.Created = new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, cTime & 31);
+            file.Created = new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
 
             ushort laTime = BitConverter.ToUInt16(buffer, startIndex + 18);
             file.LastAccess = new DateTime((laTime >> 9) + 1980, (laTime & 480) >> 5, laTime & 31, 0, 0, 0);
 
             ushort mTime = BitConverter.ToUInt16(buffer, startIndex + 22);
             ushort mDate = BitConverter.ToUInt16(buffer, startIndex + 24);
-            file.Modified = new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, mTime & 31);
+            file.Modified = new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, (mTime & 31) * 2);
             uint firstFileClusterByte = (uint)BitConverter.ToUInt16(buffer, startIndex + 20) << 16;
             firstFileClusterByte += BitConverter.ToUInt16(buffer, startIndex + 26);
             file.ReaderStream = firstFileClusterByte;
@@ -1222,14 +1222,14 @@ namespace PrinoVex.VHDStorage
             folder.Attributes = (int)buffer[startIndex + 11];
             ushort cTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             ushort cDate = BitConverter.ToUInt16(buffer, startIndex + 16);
-            folder.Created = new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, cTime & 31);
+            folder.Created = new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
 
             ushort laTime = BitConverter.ToUInt16(buffer, startIndex + 18);
             folder.LastAccess = new DateTime((laTime >> 9) + 1980, (laTime & 480) >> 5, laTime & 31, 0, 0, 0);
 
             ushort mTime = BitConverter.ToUInt16(buffer, startIndex + 22);
             ushort mDate = BitConverter.ToUInt16(buffer, startIndex + 24);
-            folder.Modified = new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, mTime & 31);
+            folder.Modified = new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, (mTime & 31) * 2);
             long firstFileClusterByte = (long)BitConverter.ToUInt16(buffer, startIndex + 20) << 16;
             firstFileClusterByte += BitConverter.ToUInt16(buffer, startIndex + 26);
             if (IsShown(folder))

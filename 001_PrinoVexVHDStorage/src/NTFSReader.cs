@@ -190,7 +190,7 @@ namespace PrinoVex.VHDStorage
         /// <param name="partitionInfo">Partition info.</param>
         public NTFSReader(VHDReader vhdReader, PartitionInfo partitionInfo)
         {
-            DOMConfigurator.Configure();
+            XmlConfigurator.Configure();
             if (vhdReader == null || partitionInfo == null)
             {
                 throw new NotImplementedException("Parameters not null exception");

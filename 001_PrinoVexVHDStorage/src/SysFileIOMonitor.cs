@@ -97,14 +97,17 @@ namespace PrinoVex.VHDStorage
                         }
                         if (foundCurrentRun)
                         {
-                            if (!IsValidReadLength(attribute.VHDDataRuns[i].ClusterLength))
+                            // Whole clusters are allocated, so the last run is capped at what
+                            // remains of the file.
+                            long length = System.Math.Min(attribute.VHDDataRuns[i].ClusterLength, currentFile.ActualSize - this.TotalReadCount);
+                            if (!IsValidReadLength(length))
                             {
                                 this.CurrentSysFileOperation = SysFileOperation.Failed;
                                 return false;
                             }
                             // The state is set before the read, so the call that reads the final
                             // run already reports None.
-                            if (runningLength == currentFile.ActualSize)
+                            if (runningLength >= currentFile.ActualSize)
                             {
                                 this.CurrentSysFileOperation = SysFileOperation.None;
                             }
@@ -112,8 +115,8 @@ namespace PrinoVex.VHDStorage
                             {
                                 this.CurrentSysFileOperation = SysFileOperation.InProgress;
                             }
-                            result = this.VHDXReaderInstance.SysReaderInstance.Read(out dataBuffer, attribute.VHDDataRuns[i].VCNOffset, (int) attribute.VHDDataRuns[i].ClusterLength);
-                            this.TotalReadCount += attribute.VHDDataRuns[i].ClusterLength;
+                            result = this.VHDXReaderInstance.SysReaderInstance.Read(out dataBuffer, attribute.VHDDataRuns[i].VCNOffset, (int) length);
+                            this.TotalReadCount += length;
                             return result;
                         }
                     }

@@ -1,5 +1,4 @@
 using TORTEZA.FileSystemReader;
-using PrinoVex.TSKManager;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -19,6 +18,11 @@ namespace PrinoVex.VHDStorage
         private const short DynamicHeaderSize = 512;
 
         private const short DefaultBlockSize = 4096;
+
+        /// <summary>
+        /// Size of a disk sector in bytes.
+        /// </summary>
+        public const int SectorSize = 512;
 
         /// <summary>
         /// 34 Sectors to cover two parttions, GPT, MSR and Protective structure
@@ -72,6 +76,11 @@ namespace PrinoVex.VHDStorage
 
         private string _readerId;
 
+        /// <summary>
+        /// Set while Search reads folder items, whose file events are not the search's result.
+        /// </summary>
+        private bool _isSearching;
+
         #endregion
 
         #region Constructor
@@ -79,7 +88,7 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         public VHDReader(TORTEZA.FileSystemItems.StorageParams p_objStorageParams) : base()
         {
-            log4net.Config.DOMConfigurator.Configure();
+            log4net.Config.XmlConfigurator.Configure();
 
             this._objStorageParams = p_objStorageParams;
 
@@ -677,7 +686,7 @@ namespace PrinoVex.VHDStorage
                             else
                                 return true;
                         }
-                        else if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C)
+                        else if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C || dataBuffer[index] == 6)
                         {
                             if(_partitionOffsets.Contains(pi.Offset))
                             {
@@ -838,7 +847,7 @@ namespace PrinoVex.VHDStorage
                             }
                         }
 
-                        if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C)
+                        if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C || dataBuffer[index] == 6)
                         {
                             if (_partitionOffsets.Contains(pi.Offset))
                             {
@@ -907,11 +916,8 @@ namespace PrinoVex.VHDStorage
                         partitionInfo.PartitionID.PartitionIdOrOffset = partitionInfo.Offset;
 
                         //Partition Size
-                        //TotalSpace/partitionInfo.Offset = End LBA - Start LBA
-                        //End LBA = Last LBA + 1
-                        //1 LBA = 1 block/sector
-                        //So last block/sector is already included, so there is no need to add + 1 for end LBA
-                        partitionInfo.TotalSpace = BitConverter.ToInt64(dataBuffer, index) * 512 - partitionInfo.Offset;
+                        //The ending LBA is inclusive, so the partition ends one sector after it
+                        partitionInfo.TotalSpace = (BitConverter.ToInt64(dataBuffer, index) + 1) * 512 - partitionInfo.Offset;
 
                         //Readjust index to partition label
                         index = index + 8;
@@ -1408,19 +1414,27 @@ namespace PrinoVex.VHDStorage
 
                 long readOffsetFileData = Convert.ToInt32(objSysFileIOMonitor.CurrentSysFile.VMReaderStream);
 
-                long absoluteOffset = diskOffsetToFileIndex1024Data + readOffsetFileData;
+                byte[] mftRecord = null;
 
-                long dataOffset = this.GetBATIndex(absoluteOffset);
+                blnResult = this.GetDataBufferFromDiskOffset(diskOffsetToFileIndex1024Data, out mftRecord, 1024);
 
-                long physicalOffset = 0;
-
-                int j = (int)(absoluteOffset % (long)this._blockSize);
-
-                if (physicalOffset + j + actualFileSize <= (physicalOffset + this._blockSize))
+                if (blnResult && readOffsetFileData + actualFileSize <= mftRecord.Length)
                 {
-                    physicalOffset = physicalOffset + j;
+                    //
+                    // The last 2 bytes of each sector of the record are kept in the update sequence array
+                    //
+                    int updateSequenceOffset = BitConverter.ToUInt16(mftRecord, 0x04);
+                    int updateSequenceCount = BitConverter.ToUInt16(mftRecord, 0x06);
 
-                    blnResult = this.SysReaderInstance.Read(out p_btBuffer, physicalOffset, p_intSize);
+                    for (int i = 1; i < updateSequenceCount && i * VHDReader.SectorSize <= mftRecord.Length; i++)
+                    {
+                        mftRecord[i * VHDReader.SectorSize - 2] = mftRecord[updateSequenceOffset + 2 * i];
+                        mftRecord[i * VHDReader.SectorSize - 1] = mftRecord[updateSequenceOffset + 2 * i + 1];
+                    }
+
+                    p_btBuffer = new byte[actualFileSize];
+
+                    Array.Copy(mftRecord, readOffsetFileData, p_btBuffer, 0, actualFileSize);
 
                     bytesRead = p_btBuffer.Length;
                 }
@@ -1801,7 +1815,7 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void FileSystemReader_eFileFoundEvent(TORTEZA.FileSystemItems.SysFile objFile)
         {
-            if (this.eFileFound != null)
+            if (this.eFileFound != null && !this._isSearching)
                 this.eFileFound(objFile);
         }
 
@@ -1825,6 +1839,8 @@ namespace PrinoVex.VHDStorage
             TORTEZA.FileSystemItems.EDBFile edbFile = null;
 
             TORTEZA.FileSystemReader.IFileSystemReader currentFileSystemReader;
+
+            this._isSearching = true;
 
             if (p_objSearchReaderParams != null && p_objSearchReaderParams.FoldersToSearch != null && !p_objSearchReaderParams.From.Equals(DateTime.MinValue) && !p_objSearchReaderParams.From.Equals(DateTime.MaxValue))
             {
@@ -1880,17 +1896,17 @@ namespace PrinoVex.VHDStorage
                                         {
                                             file = (TORTEZA.FileSystemItems.SysFile)item;
 
-                                            if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreateOrModifiedOrAccessDate)))
+                                            if (!p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreateOrModifiedOrAccessDate)))
                                             {
-                                                if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreatedDate)))
+                                                if (p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreatedDate)))
                                                 {
                                                     dateTime = file.Created;
                                                 }
-                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.ModifiedDate)))
+                                                else if (p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.ModifiedDate)))
                                                 {
                                                     dateTime = file.Modified;
                                                 }
-                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.AccessedDate)))
+                                                else if (p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.AccessedDate)))
                                                 {
                                                     dateTime = file.LastAccess;
                                                 }
@@ -1918,17 +1934,17 @@ namespace PrinoVex.VHDStorage
                                         {
                                             edbFile = (TORTEZA.FileSystemItems.EDBFile)item;
 
-                                            if (!p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreateOrModifiedOrAccessDate)))
+                                            if (!p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreateOrModifiedOrAccessDate)))
                                             {
-                                                if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreatedDate)))
+                                                if (p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.CreatedDate)))
                                                 {
                                                     dateTime = edbFile.Created;
                                                 }
-                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.ModifiedDate)))
+                                                else if (p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.ModifiedDate)))
                                                 {
                                                     dateTime = edbFile.Modified;
                                                 }
-                                                else if (p_objSearchReaderParams.FilterType.ToString().ToLower().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.AccessedDate)))
+                                                else if (p_objSearchReaderParams.FilterType.ToString().Equals(Enum.GetName(typeof(TORTEZA.FileSystemItems.SearchFilterType), TORTEZA.FileSystemItems.SearchFilterType.AccessedDate)))
                                                 {
                                                     dateTime = edbFile.LastAccess;
                                                 }
@@ -1976,6 +1992,8 @@ namespace PrinoVex.VHDStorage
                     Logger.Error(ex.StackTrace);
                 }
             }
+
+            this._isSearching = false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

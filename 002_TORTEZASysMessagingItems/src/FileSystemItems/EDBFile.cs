@@ -1,0 +1,9 @@
+namespace TORTEZA.FileSystemItems
+{
+    /// <summary>
+    /// A database file; a search treats it like any other file.
+    /// </summary>
+    public class EDBFile : SysFile
+    {
+    }
+}
