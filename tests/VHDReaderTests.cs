@@ -185,7 +185,7 @@ namespace PrinoVex.VHDStorage.Tests
         }
 
         [Fact]
-        public void StopScan_FromAnEventHandlerEndsThatPartitionsScan()
+        public void StopScan_FromAnEventHandlerEndsTheWholeScan()
         {
             using (VHDReader reader = _images.Open("mbr-fixed.vhd"))
             {
@@ -201,7 +201,7 @@ namespace PrinoVex.VHDStorage.Tests
 
                 reader.Scan(new FSReaderScanParams() { TmpStoragePath = System.IO.Path.Combine(_images.Folder, "tmp") });
 
-                Assert.Equal(new[] { Path("mbr-fixed.vhd", 1, "$MFT") }, raised.Where(path => path.StartsWith(Path("mbr-fixed.vhd", 1, ""))));
+                Assert.Equal(new[] { Path("mbr-fixed.vhd", 1, "$MFT") }, raised);
             }
         }
 

@@ -81,6 +81,11 @@ namespace PrinoVex.VHDStorage
         /// </summary>
         private bool _isSearching;
 
+        /// <summary>
+        /// Set by StopScan; Scan scans no further partition once it is set.
+        /// </summary>
+        private volatile bool _isStopScan;
+
         #endregion
 
         #region Constructor
@@ -1760,6 +1765,8 @@ namespace PrinoVex.VHDStorage
         {
             StopScan();
 
+            _isStopScan = false;
+
             CurrentPercentage = 0;
 
             bool blnResult = true;
@@ -1780,6 +1787,8 @@ namespace PrinoVex.VHDStorage
             {
                 foreach (TORTEZA.FileSystemReader.IFileSystemReader fileSystemReader in _fileSystemReaders.Values)
                 {
+                    if (_isStopScan) break;
+
                     if (this.eUpdatePercent != null) this.eUpdatePercent(0);
 
                     fileSystemReader.eFileFoundEvent += new DelFileFound(this.FileSystemReader_eFileFoundEvent);
@@ -1999,6 +2008,8 @@ namespace PrinoVex.VHDStorage
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopScan()
         {
+            _isStopScan = true;
+
             if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
             {
                 foreach (string readerId in _fileSystemReaders.Keys)
