@@ -185,6 +185,24 @@ namespace PrinoVex.VHDStorage.Tests
         }
 
         [Fact]
+        public void Read_GivesFilesInUnallocatedDynamicBlocksAsZerosAndTheFilesAfterThem()
+        {
+            using (VHDReader reader = _images.Open("zeros-dynamic.vhd"))
+            {
+                Dictionary<string, object> found = _images.Scan(reader);
+
+                for (int partition = 1; partition <= 3; partition++)
+                {
+                    foreach (string name in new[] { "zeros.bin", "after.bin" })
+                    {
+                        string path = Path("zeros-dynamic.vhd", partition, partition < 3 ? name.ToUpper() : name);
+                        Assert.Equal(_images.Content(name), Images.ReadAll(reader, (SysFile)found[path]));
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void StopScan_FromAnEventHandlerEndsTheWholeScan()
         {
             using (VHDReader reader = _images.Open("mbr-fixed.vhd"))

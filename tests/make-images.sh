@@ -51,8 +51,8 @@ put fat16.img "sub/Deep file.txt"
 for i in $(seq -w 1 100); do content "root16/Root file $i.txt" $((100 + 10#$i)); done
 mcopy -m -i work/fat16.img files/root16/* ::/
 
-# Places a partition image at its start sector in a disk image.
-place() { dd if="work/$1" of="work/$2" bs=512 seek="$3" conv=notrunc status=none; }
+# Places a partition image at its start sector in a disk image, leaving its zeros as holes.
+place() { dd if="work/$1" of="work/$2" bs=512 seek="$3" conv=notrunc,sparse status=none; }
 start() { sfdisk -d "work/$1" | awk -v p="$2" '$1 ~ p"$" {gsub(",", ""); print $4}'; }
 
 # MBR disk: NTFS, FAT32 and FAT16 primaries, and an NTFS logical partition in an extended one.
@@ -78,6 +78,25 @@ place gptntfs.img gpt.raw 2048
 fat gptfat.img 32 GPTFAT 38 -s 1
 place gptfat.img gpt.raw 51200
 
+# Zeros disk: FAT32 with a FAT of more than two VHD blocks, FAT16 and NTFS; each has zeros.bin,
+# whose 5 MiB of zeros the dynamic VHD leaves unallocated, and after.bin behind it.
+{ head -c 1M /dev/urandom; head -c 5M /dev/zero; head -c 1M /dev/urandom; } > files/zeros.bin
+fat zerofat32.img 32 ZEROFAT32 600 -s 1
+fat zerofat16.img 16 ZEROFAT16 16
+for img in zerofat32.img zerofat16.img; do put $img zeros.bin; put $img after.bin; done
+ntfs zerontfs.img ZERONTFS 16 zeros.bin after.bin
+truncate -s 640M work/zeros.raw
+sfdisk -q work/zeros.raw <<'PT'
+label: dos
+size=600MiB, type=c
+size=16MiB, type=6
+size=16MiB, type=7
+PT
+place zerofat32.img zeros.raw "$(start zeros.raw raw1)"
+place zerofat16.img zeros.raw "$(start zeros.raw raw2)"
+place zerontfs.img zeros.raw "$(start zeros.raw raw3)"
+
+qemu-img convert -f raw -O vpc -o subformat=dynamic work/zeros.raw zeros-dynamic.vhd
 qemu-img convert -f raw -O vpc -o subformat=fixed work/mbr.raw mbr-fixed.vhd
 qemu-img convert -f raw -O vpc -o subformat=dynamic work/mbr.raw mbr-dynamic.vhd
 qemu-img convert -f raw -O vpc -o subformat=dynamic work/gpt.raw gpt-dynamic.vhd

@@ -685,6 +685,9 @@ namespace PrinoVex.VHDStorage
 
                     currentVCNOffset += currentBlockOffset;
 
+                    if (this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] == VHDReader.UnallocatedBlock)
+                        currentVCNOffset = -1;
+
                     long read = 0;
 
                     do
@@ -716,6 +719,9 @@ namespace PrinoVex.VHDStorage
                         clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512;
 
                         currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
+
+                        if (this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] == VHDReader.UnallocatedBlock)
+                            currentVCNOffset = -1;
 
                         currentBlockOffset = 0;
                     } while (read < currentDataRunAttribute.ClusterLength);

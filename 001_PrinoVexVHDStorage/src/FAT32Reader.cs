@@ -834,6 +834,8 @@ namespace PrinoVex.VHDStorage
                     ulong iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512u;
                     long lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
                     lDiskVCNOffset = lDiskVCNOffset + VHDDistIndex;
+                    if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
+                        lDiskVCNOffset = -1;
                     long lTotalDataRun = 0;
 				    do
 				    {
@@ -858,6 +860,8 @@ namespace PrinoVex.VHDStorage
 
                         iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512u;
 					    lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
+					    if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
+						    lDiskVCNOffset = -1;
 					    VHDDistIndex = 0;
 				    }
                     while (lTotalDataRun < currentDataRunAttribute.ClusterLength);

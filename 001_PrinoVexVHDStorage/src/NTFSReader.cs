@@ -628,7 +628,7 @@ namespace PrinoVex.VHDStorage
                                     dataRunCurrentOffset = lDR.VCNOffset;
                                 }
 
-                                bStatus = this._vhdReaderInstance.SysReaderInstance.Read(out dataBuffer, dataRunCurrentOffset, (int)lDR.ClusterLength);
+                                bStatus = this._vhdReaderInstance.ReadVHDDataRun(dataRunCurrentOffset, out dataBuffer, (int)lDR.ClusterLength);
                                 if (bStatus && dataBuffer != null && dataBuffer.Length > 0)
                                 {
                                     for (; mftRecordIndex < dataBuffer.Length;
@@ -1531,6 +1531,8 @@ namespace PrinoVex.VHDStorage
 
                     long currentOffset = (long)res + this._vhdReaderInstance.Footer.Value.DataOffset;
                     currentOffset = currentOffset + readOffsetWithInBlock;
+                    if (this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] == VHDReader.UnallocatedBlock)
+                        currentOffset = -1;
 
                     long readLength = 0;
                     int vhdDataRunSize = 0;
@@ -1567,6 +1569,8 @@ namespace PrinoVex.VHDStorage
 
                         currentOffset = (long)res + this._vhdReaderInstance.Footer.Value.DataOffset;
                         currentOffset = currentOffset + readOffsetWithInBlock;
+                        if (this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] == VHDReader.UnallocatedBlock)
+                            currentOffset = -1;
                     }
                     while (readLength < currentDataRunAttribute.ClusterLength);
 

@@ -58,7 +58,7 @@ namespace PrinoVex.VHDStorage
                 {
                     return false;
                 }
-                result = this.VHDXReaderInstance.SysReaderInstance.Read(out dataBuffer, vCNOffset, (int) length);
+                result = this.VHDXReaderInstance.ReadVHDDataRun(vCNOffset, out dataBuffer, (int) length);
                 // The count is reset before adding so a leftover value from an earlier file or
                 // from Initialize (-1) never carries into this read.
                 this.TotalReadCount = 0L;
@@ -115,7 +115,7 @@ namespace PrinoVex.VHDStorage
                             {
                                 this.CurrentSysFileOperation = SysFileOperation.InProgress;
                             }
-                            result = this.VHDXReaderInstance.SysReaderInstance.Read(out dataBuffer, attribute.VHDDataRuns[i].VCNOffset, (int) length);
+                            result = this.VHDXReaderInstance.ReadVHDDataRun(attribute.VHDDataRuns[i].VCNOffset, out dataBuffer, (int) length);
                             this.TotalReadCount += length;
                             return result;
                         }

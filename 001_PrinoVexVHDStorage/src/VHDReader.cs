@@ -25,6 +25,12 @@ namespace PrinoVex.VHDStorage
         public const int SectorSize = 512;
 
         /// <summary>
+        /// The BAT entry of a block that the image leaves unallocated: the block reads as zeros,
+        /// and a VHD data run in it has the offset -1.
+        /// </summary>
+        public const uint UnallocatedBlock = 0xFFFFFFFF;
+
+        /// <summary>
         /// 34 Sectors to cover two parttions, GPT, MSR and Protective structure
         /// </summary>
         private const int GPTReadRequiredLength = 34 * 512;
@@ -1599,37 +1605,34 @@ namespace PrinoVex.VHDStorage
 
                 int batIndex = this.GetBATIndex(diskOffset);
 
-                if (batIndex >= _blockAllocationTable.Length || batIndex < 0)
+                if (batIndex >= _blockAllocationTable.Length || batIndex < 0 || this.GetBATIndex(diskOffset + size - 1) >= _blockAllocationTable.Length)
                     return blnResult;
 
-                physicalOffset = (_blockAllocationTable[batIndex] * (long)(512L)) + _vhdFooter.Value.DataOffset;
+                //
+                // Read block by block: each block lies elsewhere in the image file, and an unallocated one reads as zeros
+                //
+                byte[] l_btBuffer = new byte[size];
+                int l_intRead = 0;
+                blnResult = true;
 
-                l_intSectorOffsetInBAT = (int)(diskOffset % (long)this._blockSize);
-
-                if (l_intSectorOffsetInBAT + size <= (long)this._blockSize)
+                while (blnResult && l_intRead < size)
                 {
-                    blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset + l_intSectorOffsetInBAT, size);
+                    batIndex = this.GetBATIndex(diskOffset + l_intRead);
+                    l_intSectorOffsetInBAT = (int)((diskOffset + l_intRead) % (long)this._blockSize);
+                    int l_intReadPart = (int)Math.Min((long)this._blockSize - l_intSectorOffsetInBAT, size - l_intRead);
+
+                    if (_blockAllocationTable[batIndex] != VHDReader.UnallocatedBlock)
+                    {
+                        physicalOffset = (_blockAllocationTable[batIndex] * (long)(512L)) + _vhdFooter.Value.DataOffset;
+
+                        blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset + l_intSectorOffsetInBAT, l_intReadPart);
+                        Array.Copy(dataBuffer, 0, l_btBuffer, l_intRead, dataBuffer.Length);
+                    }
+
+                    l_intRead += l_intReadPart;
                 }
-                else
-                {
-                    if (batIndex + 1 >= _blockAllocationTable.Length)
-                        return blnResult;
 
-                    byte[] l_btBuffer = new byte[size];
-                    int l_intReadFirstPart = (int)((long)this._blockSize - l_intSectorOffsetInBAT);
-                    int l_intReadSecondPart = size - l_intReadFirstPart;
-
-                    blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset + l_intSectorOffsetInBAT, l_intReadFirstPart);
-                    Array.Copy(dataBuffer, 0, l_btBuffer, 0, l_intReadFirstPart);
-
-                    batIndex++;
-                    physicalOffset = (_blockAllocationTable[batIndex] * (long)(512L)) + _vhdFooter.Value.DataOffset;
-
-                    blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset, l_intReadSecondPart);
-                    Array.Copy(dataBuffer, 0, l_btBuffer, l_intReadFirstPart, l_intReadSecondPart);
-
-                    dataBuffer = l_btBuffer;
-                }
+                dataBuffer = l_btBuffer;
             }
             else if (this.CurrentVHDType == Core.VHDTypeEnum.Fixed)
             {
@@ -1637,6 +1640,26 @@ namespace PrinoVex.VHDStorage
             }
 
             return blnResult;
+        }
+
+        /// <summary>
+        /// Reads a VHD data run from the image file; a run in an unallocated block (offset -1) reads as zeros.
+        /// </summary>
+        /// <param name="vhdOffset"></param>
+        /// <param name="dataBuffer"></param>
+        /// <param name="size"></param>
+        /// <returns></returns>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public bool ReadVHDDataRun(long vhdOffset, out byte[] dataBuffer, int size)
+        {
+            if (vhdOffset == -1)
+            {
+                dataBuffer = new byte[size];
+
+                return true;
+            }
+
+            return this.SysReaderInstance.Read(out dataBuffer, vhdOffset, size);
         }
         #endregion
 
