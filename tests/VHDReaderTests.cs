@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using PrinoVex.VHDStorage;
 using PrinoVex.VHDStorage.IO;
 using TORTEZA.FileSystemItems;
@@ -52,6 +53,13 @@ namespace PrinoVex.VHDStorage.Tests
                 string[] partitions = reader.GetPartitions().Select(p => $"{p.FileSystemType} {p.Offset} {p.TotalSpace}").ToArray();
 
                 Assert.Equal(new[] { "NTFS 1048576 25165824", "FAT32 26214400 40877568" }, partitions);
+
+                // A boot sector that the host hands in is read as the partition's.
+                PartitionInfo ntfs = reader.GetPartitions()[0];
+                byte[] bootSector;
+                reader.GetDataBufferFromDiskOffset(ntfs.Offset, out bootSector, 512);
+                ntfs.BootSector = bootSector;
+                Assert.True(new NTFSReader(reader, ntfs).GetPartitionInformation(ref ntfs));
             }
         }
 
@@ -71,10 +79,31 @@ namespace PrinoVex.VHDStorage.Tests
         }
 
         [Fact]
+        public void Scan_GoesOnPastNtfsRecordsWhoseFlagsOrParentsDisagree()
+        {
+            using (VHDReader reader = _images.Open("gpt-dynamic.vhd"))
+            {
+                Task<Dictionary<string, object>> scan = Task.Run(() => _images.Scan(reader));
+                // A scan that has not ended within a minute is stopped.
+                bool ended = scan.Wait(TimeSpan.FromMinutes(1));
+                reader.StopScan();
+
+                // The damaged record is passed over; of the two folders, one goes under the orphan folder and the other under it.
+                Assert.True(ended);
+                string[] loops = scan.Result.Values.OfType<SysFolder>().Where(f => f.Name.StartsWith("loop-")).Select(f => f.FolderPath).OrderBy(p => p.Length).ToArray();
+                Assert.Equal(2, loops.Length);
+                Assert.StartsWith(Path("gpt-dynamic.vhd", 1, @"Orphan-Folder\loop-"), loops[0]);
+                Assert.StartsWith(loops[0] + @"\loop-", loops[1]);
+            }
+        }
+
+        [Fact]
         public void Scan_RaisesFat32LongNameSubfolderAndDeletedFileWithTheirTimes()
         {
             using (VHDReader reader = _images.Open("mbr-fixed.vhd"))
             {
+                // A first scan without a temporary path; the second one on the same reader reads the subfolder again.
+                Assert.True(reader.Scan(new FSReaderScanParams()));
                 Dictionary<string, object> found = _images.Scan(reader);
 
                 SysFile longName = (SysFile)found[Path("mbr-fixed.vhd", 2, "A long file name.txt")];
@@ -85,6 +114,8 @@ namespace PrinoVex.VHDStorage.Tests
                 Assert.True(deleted.Deleted);
                 Assert.False(longName.Deleted);
                 Assert.Equal(new[] { Written, Written, Written, Written }, new[] { longName.Created, longName.Modified, subfolder.Created, subfolder.Modified });
+                SysFile nodate = (SysFile)found[Path("mbr-fixed.vhd", 2, "NODATE.TXT")];
+                Assert.Equal(new[] { DateTime.MinValue, DateTime.MinValue, Written }, new[] { nodate.Created, nodate.LastAccess, nodate.Modified });
             }
         }
 
@@ -98,13 +129,17 @@ namespace PrinoVex.VHDStorage.Tests
                 Dictionary<string, object> found = _images.Scan(reader);
                 List<SysFile> files = found.Values.OfType<SysFile>().Where(f => f.FolderPath.StartsWith(Path(image, 3, ""))).ToList();
 
-                Assert.Equal(102, files.Count);
+                Assert.Equal(108, files.Count);
                 SysFile multi = (SysFile)found[Path(image, 3, "MULTI.BIN")];
                 SysFile deep = (SysFile)found[Path(image, 3, @"SUB\Deep file.txt")];
+                SysFile nodate = (SysFile)found[Path(image, 3, "NODATE.TXT")];
+                SysFolder nodated = (SysFolder)found[Path(image, 3, "NODATED")];
                 Assert.Equal(new[] { Written, Written }, new[] { multi.Created, multi.Modified });
+                Assert.Equal(new[] { DateTime.MinValue, DateTime.MinValue, Written }, new[] { nodate.Created, nodate.LastAccess, nodate.Modified });
+                Assert.Equal(new[] { DateTime.MinValue, DateTime.MinValue, Written }, new[] { nodated.Created, nodated.LastAccess, nodated.Modified });
                 Assert.Equal(_images.Content("multi.bin"), Images.ReadAll(reader, multi));
                 Assert.Equal(_images.Content("sub/Deep file.txt"), Images.ReadAll(reader, deep));
-                for (int i = 1; i <= 100; i++)
+                for (int i = 1; i <= 105; i++)
                 {
                     string name = $"Root file {i:000}.txt";
                     Assert.Equal(_images.Content("root16/" + name), Images.ReadAll(reader, (SysFile)found[Path(image, 3, name)]));
@@ -148,9 +183,13 @@ namespace PrinoVex.VHDStorage.Tests
             using (VHDReader reader = _images.Open("mbr-fixed.vhd"))
             {
                 Dictionary<string, object> found = _images.Scan(reader);
+                SysFile longName = (SysFile)found[Path("mbr-fixed.vhd", 2, "A long file name.txt")];
 
+                // A read left after its first chunk; the next read from offset 0 starts the file anew.
+                byte[] firstChunk;
+                Assert.Equal(512, reader.Read(longName.FileID, out firstChunk, 0, Common.BufferSize));
                 Assert.Equal(_images.Content("big.bin"), Images.ReadAll(reader, (SysFile)found[Path("mbr-fixed.vhd", 1, "big.bin")]));
-                Assert.Equal(_images.Content("A long file name.txt"), Images.ReadAll(reader, (SysFile)found[Path("mbr-fixed.vhd", 2, "A long file name.txt")]));
+                Assert.Equal(_images.Content("A long file name.txt"), Images.ReadAll(reader, longName));
                 Assert.Equal(_images.Content("sub/inner.bin"), Images.ReadAll(reader, (SysFile)found[Path("mbr-fixed.vhd", 2, @"SUB\INNER.BIN")]));
             }
         }
@@ -181,6 +220,19 @@ namespace PrinoVex.VHDStorage.Tests
 
                 Assert.Equal(_images.Content("big.bin"), Images.ReadAll(reader, (SysFile)found[Path("mbr-dynamic.vhd", 1, "big.bin")]));
                 Assert.Equal(_images.Content("after.bin"), Images.ReadAll(reader, (SysFile)found[Path("mbr-dynamic.vhd", 1, "after.bin")]));
+            }
+        }
+
+        [Fact]
+        public void Read_GivesFilesWhoseBlocksLieMoreThan4GiBIntoTheImageFile()
+        {
+            using (VHDReader reader = _images.Open("mbr-far.vhd"))
+            {
+                Dictionary<string, object> found = _images.Scan(reader);
+
+                Assert.Equal(_images.Content("big.bin"), Images.ReadAll(reader, (SysFile)found[Path("mbr-far.vhd", 1, "big.bin")]));
+                Assert.Equal(_images.Content("A long file name.txt"), Images.ReadAll(reader, (SysFile)found[Path("mbr-far.vhd", 2, "A long file name.txt")]));
+                Assert.Equal(_images.Content("multi.bin"), Images.ReadAll(reader, (SysFile)found[Path("mbr-far.vhd", 3, "MULTI.BIN")]));
             }
         }
 

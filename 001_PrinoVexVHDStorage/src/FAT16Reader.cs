@@ -166,7 +166,7 @@ namespace PrinoVex.VHDStorage
 
                 currentPartitionInfo.PartitionLabel = string.Empty;
                 byte attribute = dataBuffer[0xB];
-                attribute = (byte)(attribute & 0x8);
+                attribute = (byte)(attribute & 0x0F);
                 if (attribute == 0x8)
                 {
                     currentPartitionInfo.PartitionLabel = Encoding.ASCII.GetString(dataBuffer, 0, 11);
@@ -509,7 +509,8 @@ namespace PrinoVex.VHDStorage
                 result = _vhdReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryVHDOffset, out buffer, _bootSector.Value.MaximumRootEntries * 32);
                 if (result)
                 {
-                    result = ReadAllEntries(ref buffer, 0, (uint)2, false, false, false);
+                    // The fixed root region has no cluster chain: cluster 0 stands for it
+                    result = ReadAllEntries(ref buffer, 0, (uint)0, false, false, false);
                 }
             }
             return result;
@@ -593,7 +594,7 @@ namespace PrinoVex.VHDStorage
             diskOffset = -1;
             // The data area follows the fixed root directory region, and cluster 2 is its first cluster.
             diskOffset = _currentPartitionInfo.Offset
-                + (_bootSector.Value.CountOfReservedLogicalSectors
+                + ((long)_bootSector.Value.CountOfReservedLogicalSectors
                 + _bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.SectorsPerFAT
                 + (startClusterNumber - 2) * _bootSector.Value.LogicalSectorsPerCluster)
                 * _bootSector.Value.BytesPerLogicalSector
@@ -679,7 +680,7 @@ namespace PrinoVex.VHDStorage
                 {
                     callStatus = true;
 
-                    ulong clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512;
+                    ulong clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512UL;
 
                     long currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
 
@@ -716,7 +717,7 @@ namespace PrinoVex.VHDStorage
                             break;
                         }
 
-                        clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512;
+                        clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512UL;
 
                         currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
 
@@ -848,7 +849,7 @@ namespace PrinoVex.VHDStorage
                     else
                     {
                         index += 11;
-                        if (buffer[index] == 0)
+                        if (buffer[index - 11] == 0)
                         {
                             break;
                         }
@@ -913,7 +914,7 @@ namespace PrinoVex.VHDStorage
                         }
                     }
                 }
-                if (index >= buffer.Length)
+                if (index >= buffer.Length && !IsClusterChainEnd(currentClusterNumber))
                 {
                     uint clusterNumber = EndOfClusterChain1;
                     result = ReadNextClusterFromFAT(currentClusterNumber, out clusterNumber);
@@ -952,11 +953,11 @@ namespace PrinoVex.VHDStorage
             bool result = false;
             if (buffer != null && buffer.Length > 0)
             {
-                for (int i = 0; i < buffer.Length; i++)
+                for (int i = 0; i + 1 < buffer.Length; i += 2)
                 {
-                    if (buffer[i] == find)
+                    if (buffer[i] == find && buffer[i + 1] == find)
                     {
-                        buffer[i] = replace;
+                        buffer[i] = buffer[i + 1] = replace;
                         result = true;
                     }
                 }
@@ -1004,7 +1005,7 @@ namespace PrinoVex.VHDStorage
             // Creation Date
             UInt16 creationTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             UInt16 creationDate = BitConverter.ToUInt16(buffer, startIndex + 16);
-            currentFile.Created = new DateTime(
+            currentFile.Created = creationDate == 0 ? DateTime.MinValue : new DateTime(
                                              (creationDate >> 9) + 1980,
                                              (creationDate & 0x01E0) >> 5,
                                              (creationDate & 0x001F),
@@ -1013,7 +1014,7 @@ namespace PrinoVex.VHDStorage
                                              (creationTime & 0x001F) * 2);
             // Last Access
             UInt16 accessDate = BitConverter.ToUInt16(buffer, startIndex + 18);
-            currentFile.LastAccess = new DateTime(
+            currentFile.LastAccess = accessDate == 0 ? DateTime.MinValue : new DateTime(
                                              (accessDate >> 9) + 1980,
                                              (accessDate & 0x01E0) >> 5,
                                              (accessDate & 0x001F),
@@ -1023,7 +1024,7 @@ namespace PrinoVex.VHDStorage
             // Modify Date
             UInt16 writeTime = BitConverter.ToUInt16(buffer, startIndex + 22);
             UInt16 writeDate = BitConverter.ToUInt16(buffer, startIndex + 24);
-            currentFile.Modified = new DateTime(
+            currentFile.Modified = writeDate == 0 ? DateTime.MinValue : new DateTime(
                                          (writeDate >> 9) + 1980,
                                          (writeDate & 0x01E0) >> 5,
                                          (writeDate & 0x001F),
@@ -1091,7 +1092,7 @@ namespace PrinoVex.VHDStorage
             // Creation Date
             UInt16 creationTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             UInt16 creationDate = BitConverter.ToUInt16(buffer, startIndex + 16);
-            currentFolder.Created = new DateTime(
+            currentFolder.Created = creationDate == 0 ? DateTime.MinValue : new DateTime(
                                              (creationDate >> 9) + 1980,
                                              (creationDate & 0x01E0) >> 5,
                                              (creationDate & 0x001F),
@@ -1100,7 +1101,7 @@ namespace PrinoVex.VHDStorage
                                              (creationTime & 0x001F) * 2);
             // Last Access
             UInt16 accessDate = BitConverter.ToUInt16(buffer, startIndex + 18);
-            currentFolder.LastAccess = new DateTime(
+            currentFolder.LastAccess = accessDate == 0 ? DateTime.MinValue : new DateTime(
                                              (accessDate >> 9) + 1980,
                                              (accessDate & 0x01E0) >> 5,
                                              (accessDate & 0x001F),
@@ -1110,7 +1111,7 @@ namespace PrinoVex.VHDStorage
             // Modify Date
             UInt16 writeTime = BitConverter.ToUInt16(buffer, startIndex + 22);
             UInt16 writeDate = BitConverter.ToUInt16(buffer, startIndex + 24);
-            currentFolder.Modified = new DateTime(
+            currentFolder.Modified = writeDate == 0 ? DateTime.MinValue : new DateTime(
                                          (writeDate >> 9) + 1980,
                                          (writeDate & 0x01E0) >> 5,
                                          (writeDate & 0x001F),

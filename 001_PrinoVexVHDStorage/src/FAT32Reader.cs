@@ -34,6 +34,11 @@ namespace PrinoVex.VHDStorage
         private const long OrphanFolderNodeNumber = (long)-1;
         private const uint EndOfClusterChain1 = (uint)268435455; //0x0FFFFFFF;
         private const uint EndOfClusterChain2 = (uint)4294967295; //0xFFFFFFFF;
+
+        /// <summary>
+        /// FAT32 entries from this value up to 0x0FFFFFFF end a cluster chain; the upper 4 bits of an entry are reserved.
+        /// </summary>
+        private const uint EndOfClusterChain32 = 0x0FFFFFF8;
         private const bool IsSystemFileShown = true;
 
         private VHDReader _vhdReaderInstance = null;
@@ -211,7 +216,7 @@ namespace PrinoVex.VHDStorage
 
                 currentPartitionInfo.PartitionLabel = string.Empty;
                 byte attribute = dataBuffer[11];
-                attribute &= 8;
+                attribute &= 0x0F;
                 if(attribute == 8)
                 {
                     currentPartitionInfo.PartitionLabel = System.Text.Encoding.ASCII.GetString(dataBuffer, 0, 11);
@@ -345,8 +350,9 @@ namespace PrinoVex.VHDStorage
             bool isValid = true;
             rootDirectoryVHDOffset = (long)(-1);
             rootDirectoryVHDOffset = this._currentPartitionInfo.Offset + 
-                                     ((_bootSector.Value.CountOfReservedLogicalSectors + //  start of FAT is reserved logical sector
-                                       (_bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.NumberOfSectorsPerFAT)) * //  skip the file allocation tables
+                                     (((long)_bootSector.Value.CountOfReservedLogicalSectors + //  start of FAT is reserved logical sector
+                                       (_bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.NumberOfSectorsPerFAT) + //  skip the file allocation tables
+                                       ((_bootSector.Value.StartClusterNumberOfRootDirectory - 2) * _bootSector.Value.LogicalSectorsPerCluster)) * //  the root directory's first cluster
                                       _bootSector.Value.BytesPerLogicalSector);
             return isValid;
         }
@@ -651,7 +657,7 @@ namespace PrinoVex.VHDStorage
                 isRead = _vhdReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryDiskOffset, out buffer, (int)this._currentPartitionInfo.BytesPerCluster);
                 if (isRead)
                 {
-                    isRead = ReadAllEntries(ref buffer, RootFolderNodeNumber, 2, false);
+                    isRead = ReadAllEntries(ref buffer, RootFolderNodeNumber, _bootSector.Value.StartClusterNumberOfRootDirectory, false);
                 }
             }
             return isRead;
@@ -755,7 +761,7 @@ namespace PrinoVex.VHDStorage
             bool isValid = true;
             diskOffset = -1;
             diskOffset = this._currentPartitionInfo.Offset + 
-                         ((_bootSector.Value.CountOfReservedLogicalSectors + //  start of FAT is reserved logical sector
+                         (((long)_bootSector.Value.CountOfReservedLogicalSectors + //  start of FAT is reserved logical sector
                            (_bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.NumberOfSectorsPerFAT) + //  skip the file allocation tables
                            ((startClusterNumber - 2) * _bootSector.Value.LogicalSectorsPerCluster)) * //  skip the root directory and start
                                                                                                       //  the offset in the 2nd logical cluster
@@ -831,7 +837,7 @@ namespace PrinoVex.VHDStorage
                 if (iBATIndex < _vhdReaderInstance.BlockAllocationTable.Length && iBATIndex >= 0)
                 {
                     isRead = true;
-                    ulong iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512u;
+                    ulong iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512UL;
                     long lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
                     lDiskVCNOffset = lDiskVCNOffset + VHDDistIndex;
                     if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
@@ -858,7 +864,7 @@ namespace PrinoVex.VHDStorage
 					    if (iBATIndex >= _vhdReaderInstance.BlockAllocationTable.Length || iBATIndex < 0)
 						    break;
 
-                        iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512u;
+                        iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512UL;
 					    lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
 					    if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
 						    lDiskVCNOffset = -1;
@@ -957,7 +963,7 @@ namespace PrinoVex.VHDStorage
                 int offset = ((int)startClusterNumber * 4);
                 if (fileAllocationTableData.Length >= (offset + 4))
                 {
-                    nextClusterNumber = BitConverter.ToUInt32(fileAllocationTableData, offset);
+                    nextClusterNumber = BitConverter.ToUInt32(fileAllocationTableData, offset) & EndOfClusterChain1;
                     isRead = true;
                 }
             }
@@ -1016,7 +1022,7 @@ namespace PrinoVex.VHDStorage
                     else
                     {
                         offset += 11;
-                        if ((buffer[offset] == 0x00))
+                        if ((buffer[offset - 11] == 0x00))
                         {
                             break;
                         }
@@ -1102,7 +1108,7 @@ namespace PrinoVex.VHDStorage
         private bool IsClusterChainEnd(uint nextClusterNumber)
         {
             bool isEnd = false;
-            if (nextClusterNumber == EndOfClusterChain1 || nextClusterNumber == EndOfClusterChain2 || nextClusterNumber == 0)
+            if (nextClusterNumber >= EndOfClusterChain32 || nextClusterNumber == 0)
             {
                 isEnd = true;
             }
@@ -1121,11 +1127,11 @@ namespace PrinoVex.VHDStorage
             bool isReplaced = false;
             if(buffer != null && buffer.Length > 0)
             {
-                for (int i = 0; i < buffer.Length; i++)
+                for (int i = 0; i + 1 < buffer.Length; i += 2)
                 {
-                    if (buffer[i] == find)
+                    if (buffer[i] == find && buffer[i + 1] == find)
                     {
-                        buffer[i] = replace;
+                        buffer[i] = buffer[i + 1] = replace;
                         isReplaced = true;
                     }     
                 }
@@ -1167,14 +1173,14 @@ namespace PrinoVex.VHDStorage
             file.Attributes = (int)buffer[startIndex + 11];
             ushort cTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             ushort cDate = BitConverter.ToUInt16(buffer, startIndex + 16);
-            file.Created = new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
+            file.Created = cDate == 0 ? DateTime.MinValue : new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
 
             ushort laTime = BitConverter.ToUInt16(buffer, startIndex + 18);
-            file.LastAccess = new DateTime((laTime >> 9) + 1980, (laTime & 480) >> 5, laTime & 31, 0, 0, 0);
+            file.LastAccess = laTime == 0 ? DateTime.MinValue : new DateTime((laTime >> 9) + 1980, (laTime & 480) >> 5, laTime & 31, 0, 0, 0);
 
             ushort mTime = BitConverter.ToUInt16(buffer, startIndex + 22);
             ushort mDate = BitConverter.ToUInt16(buffer, startIndex + 24);
-            file.Modified = new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, (mTime & 31) * 2);
+            file.Modified = mDate == 0 ? DateTime.MinValue : new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, (mTime & 31) * 2);
             uint firstFileClusterByte = (uint)BitConverter.ToUInt16(buffer, startIndex + 20) << 16;
             firstFileClusterByte += BitConverter.ToUInt16(buffer, startIndex + 26);
             file.ReaderStream = firstFileClusterByte;
@@ -1226,14 +1232,14 @@ namespace PrinoVex.VHDStorage
             folder.Attributes = (int)buffer[startIndex + 11];
             ushort cTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             ushort cDate = BitConverter.ToUInt16(buffer, startIndex + 16);
-            folder.Created = new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
+            folder.Created = cDate == 0 ? DateTime.MinValue : new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
 
             ushort laTime = BitConverter.ToUInt16(buffer, startIndex + 18);
-            folder.LastAccess = new DateTime((laTime >> 9) + 1980, (laTime & 480) >> 5, laTime & 31, 0, 0, 0);
+            folder.LastAccess = laTime == 0 ? DateTime.MinValue : new DateTime((laTime >> 9) + 1980, (laTime & 480) >> 5, laTime & 31, 0, 0, 0);
 
             ushort mTime = BitConverter.ToUInt16(buffer, startIndex + 22);
             ushort mDate = BitConverter.ToUInt16(buffer, startIndex + 24);
-            folder.Modified = new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, (mTime & 31) * 2);
+            folder.Modified = mDate == 0 ? DateTime.MinValue : new DateTime((mDate >> 9) + 1980, (mDate & 480) >> 5, mDate & 31, mTime >> 11, (mTime & 2016) >> 5, (mTime & 31) * 2);
             long firstFileClusterByte = (long)BitConverter.ToUInt16(buffer, startIndex + 20) << 16;
             firstFileClusterByte += BitConverter.ToUInt16(buffer, startIndex + 26);
             if (IsShown(folder))
@@ -1389,6 +1395,10 @@ namespace PrinoVex.VHDStorage
             if (_allPendingFolderClusters != null && _allPendingFolderClusters.Count > 0)
             {
                 _allPendingFolderClusters.Clear();
+            }
+            if (_allProcessedFolderNodeNumbers != null && _allProcessedFolderNodeNumbers.Count > 0)
+            {
+                _allProcessedFolderNodeNumbers.Clear();
             }
 
             _count = 1;

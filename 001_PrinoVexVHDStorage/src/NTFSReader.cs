@@ -323,6 +323,7 @@ namespace PrinoVex.VHDStorage
             byte[] dataBuffer = null;
             if (currentPartitionInfo.BootSector != null && currentPartitionInfo.BootSector.Length >= VHDReader.SectorSize)
             {
+                bStatus = true;
                 dataBuffer = currentPartitionInfo.BootSector;
             }
             else
@@ -703,10 +704,12 @@ namespace PrinoVex.VHDStorage
             if (bStatus)
             {
                 ushort updateSequenceOffset = BitConverter.ToUInt16(dataBuffer, initialMFTIndex + 0x04);
-                if (updateSequenceOffset + 0x04 <= 0x1FE)
+                if (updateSequenceOffset + 0x06 <= 0x1FE)
                 {
                     dataBuffer[initialMFTIndex + 0x1FE] = dataBuffer[initialMFTIndex + updateSequenceOffset + 0x02];
                     dataBuffer[initialMFTIndex + 0x1FF] = dataBuffer[initialMFTIndex + updateSequenceOffset + 0x03];
+                    dataBuffer[initialMFTIndex + 0x3FE] = dataBuffer[initialMFTIndex + updateSequenceOffset + 0x04];
+                    dataBuffer[initialMFTIndex + 0x3FF] = dataBuffer[initialMFTIndex + updateSequenceOffset + 0x05];
                 }
 
                 int mftNodeNumber = BitConverter.ToInt32(dataBuffer, initialMFTIndex + 0x2C);
@@ -964,7 +967,7 @@ namespace PrinoVex.VHDStorage
                             }
                             else
                             {
-                                parentFolder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + previousFolder.FolderPath + @"\" + sysFile.Name;
+                                sysFile.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + previousFolder.FolderPath + @"\" + sysFile.Name;
                                 break;
                             }
                         }
@@ -1215,8 +1218,9 @@ namespace PrinoVex.VHDStorage
                 bool _bool_FileName_Directory_Attribute_Flag = (dosAttribute & 0x10000000) == 0x10000000 ? true : false;
                 if (_bool_FileName_Directory_Attribute_Flag != isDirectory)
                 {
+                    //Directory flag not matching with MFT record header flag: the record is not read
                     bStatus = false;
-                    throw new NotImplementedException("Directory Flag not matching with MFTRecord Header Flag");
+                    return bStatus;
                 }
 
                 //Add subtotal 
@@ -1527,7 +1531,7 @@ namespace PrinoVex.VHDStorage
                 {
                     bStatus = true;
 
-                    ulong res = this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
+                    ulong res = (ulong)this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
 
                     long currentOffset = (long)res + this._vhdReaderInstance.Footer.Value.DataOffset;
                     currentOffset = currentOffset + readOffsetWithInBlock;
@@ -1565,7 +1569,7 @@ namespace PrinoVex.VHDStorage
                         }
                         readOffsetWithInBlock = (int)(readOffset % this._vhdReaderInstance.BlockSize);
 
-                        res = this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
+                        res = (ulong)this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
 
                         currentOffset = (long)res + this._vhdReaderInstance.Footer.Value.DataOffset;
                         currentOffset = currentOffset + readOffsetWithInBlock;
@@ -1655,6 +1659,8 @@ namespace PrinoVex.VHDStorage
         {
             bool result = true;
             int folderIndex = 0, percent = 0, initialCount = 0;
+            //Folders whose pending parent was followed from the current folder, so a loop of parents ends
+            HashSet<long> followedFolders = new HashSet<long>();
             if (this._allPendingFolders != null)
             {
                 initialCount = this._allPendingFolders.Count;
@@ -1682,13 +1688,14 @@ namespace PrinoVex.VHDStorage
                     long key = this._allPendingFolders.Keys.ElementAt(this._allPendingFolders.Keys.Count - 1);
                     currentFolder = this._allPendingFolders[key];
                     result = this._allPendingFolders.Remove(currentFolder.FolderID.FolderNodeNumber);
+                    followedFolders.Clear();
                 }
 
                 try
                 {
                     if (currentFolder != null)
                     {
-                        if (this.IsParentPending(this._allPendingFolders, currentFolder))
+                        if (this.IsParentPending(this._allPendingFolders, currentFolder) && followedFolders.Add(currentFolder.FolderID.FolderNodeNumber))
                         {
                             this._allPendingFolders.Add(currentFolder.FolderID.FolderNodeNumber, currentFolder);
                             long parentNodeNumber = currentFolder.ParentFolderID;

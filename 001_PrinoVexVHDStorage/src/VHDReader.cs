@@ -411,10 +411,12 @@ namespace PrinoVex.VHDStorage
                 index = index + 8;
 
                 //Features
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.Features = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
                 //FileFormatVersion
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.FileFormatVersion = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
@@ -426,6 +428,7 @@ namespace PrinoVex.VHDStorage
                 index = index + 8;
 
                 //TimeStamp
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.TimeStamp = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
@@ -434,10 +437,12 @@ namespace PrinoVex.VHDStorage
                 index = index + 4;
 
                 //CreatorVersion
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.CreatorVersion = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
                 //CreatorHostOS
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.CreatorHostOS = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
@@ -454,6 +459,7 @@ namespace PrinoVex.VHDStorage
                 index = index + 8;
 
                 //DiskGeometry
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.DiskGeometry = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
@@ -467,6 +473,7 @@ namespace PrinoVex.VHDStorage
                 vhdType = (Core.VHDTypeEnum)hardDiskFooter.DiskType;
 
                 //Checksum
+                Array.Reverse(expectedFooterData, index, 4);
                 hardDiskFooter.Checksum = BitConverter.ToUInt32(expectedFooterData, index);
                 index = index + 4;
 
@@ -521,13 +528,13 @@ namespace PrinoVex.VHDStorage
                 string executableFilePath = Assembly.GetExecutingAssembly().Location;
 
                 //Remove the last \\ExecutableName.exe string
-                executableFilePath.Remove(executableFilePath.LastIndexOf("\\"));
+                executableFilePath = executableFilePath.Remove(executableFilePath.LastIndexOf(Path.DirectorySeparatorChar));
 
                 //Remove the last \\bin string
-                string rootFolderPath = executableFilePath.Remove(executableFilePath.LastIndexOf("\\"));
+                string rootFolderPath = executableFilePath.Remove(executableFilePath.LastIndexOf(Path.DirectorySeparatorChar));
 
                 //Get the Temp full directory path
-                string temporaryStoragePath = rootFolderPath + "\\Temp";
+                string temporaryStoragePath = rootFolderPath + Path.DirectorySeparatorChar + "Temp";
 
                 return temporaryStoragePath;
             }
@@ -1758,6 +1765,14 @@ namespace PrinoVex.VHDStorage
             p_btBuffer = null;
 
             IFileSystemReader currentFileSystemReader = _fileSystemReaders[p_objFileID.ParentFolderID.PartitionID.ReaderId];
+
+            //
+            // A read at offset 0 starts the file anew, whatever an earlier read left unfinished
+            //
+            if (p_lngOffset == 0)
+            {
+                SysFileIOMonitor.Instance().CurrentSysFileOperation = SysFileIOMonitor.SysFileOperation.None;
+            }
 
             if (currentFileSystemReader is NTFSReader)
             {
