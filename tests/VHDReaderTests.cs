@@ -79,18 +79,18 @@ namespace PrinoVex.VHDStorage.Tests
         }
 
         [Fact]
-        public void Scan_GoesOnPastNtfsRecordsWhoseFlagsOrParentsDisagree()
+        public async Task Scan_GoesOnPastNtfsRecordsWhoseFlagsOrParentsDisagree()
         {
             using (VHDReader reader = _images.Open("gpt-dynamic.vhd"))
             {
                 Task<Dictionary<string, object>> scan = Task.Run(() => _images.Scan(reader));
                 // A scan that has not ended within a minute is stopped.
-                bool ended = scan.Wait(TimeSpan.FromMinutes(1));
+                bool ended = await Task.WhenAny(scan, Task.Delay(TimeSpan.FromMinutes(1))) == scan;
                 reader.StopScan();
 
                 // The damaged record is passed over; of the two folders, one goes under the orphan folder and the other under it.
                 Assert.True(ended);
-                string[] loops = scan.Result.Values.OfType<SysFolder>().Where(f => f.Name.StartsWith("loop-")).Select(f => f.FolderPath).OrderBy(p => p.Length).ToArray();
+                string[] loops = (await scan).Values.OfType<SysFolder>().Where(f => f.Name.StartsWith("loop-")).Select(f => f.FolderPath).OrderBy(p => p.Length).ToArray();
                 Assert.Equal(2, loops.Length);
                 Assert.StartsWith(Path("gpt-dynamic.vhd", 1, @"Orphan-Folder\loop-"), loops[0]);
                 Assert.StartsWith(loops[0] + @"\loop-", loops[1]);
