@@ -6,7 +6,6 @@ namespace PrinoVex.VHDStorage
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
-    using System.Runtime.CompilerServices;
     using System.Text;
     using PrinoVex.VHDStorage.Core;
     using PrinoVex.VHDStorage.Core.FAT16Structure;
@@ -76,7 +75,6 @@ namespace PrinoVex.VHDStorage
 
         private string PartialName;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public FAT16Reader(VHDReader vhdReader, PartitionInfo currentPartitionInfo)
         {
             _vhdReaderInstance = vhdReader;
@@ -84,7 +82,6 @@ namespace PrinoVex.VHDStorage
             _nodeIterator = 1;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetPartitionInformation(ref PartitionInfo currentPartitionInfo)
         {
             bool result = false;
@@ -106,7 +103,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SysFile GetFile(FileID fileID)
         {
             if (this._allFolders[fileID.ParentFolderID.FolderNodeNumber] != null
@@ -115,7 +111,6 @@ namespace PrinoVex.VHDStorage
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private byte[] GetFileAllocationTable()
         {
             bool read = true;
@@ -137,14 +132,12 @@ namespace PrinoVex.VHDStorage
             return buffer;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateCSVReports()
         {
             bool result = false;
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPartitionInfo(ref byte[] dataBuffer, ref PartitionInfo currentPartitionInfo)
         {
             bool result = false;
@@ -176,7 +169,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadBootSector(ref byte[] buffer, out BootSectorOrVBR? bootSector)
         {
             bool result = false;
@@ -234,7 +226,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool GetRootDirectoryDiskOffset(out long rootDirectoryVHDOffset)
         {
             bool result = true;
@@ -246,7 +237,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateRootFolder()
         {
             bool result = true;
@@ -267,7 +257,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateOrphanFolder()
         {
             bool result = true;
@@ -287,7 +276,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RaiseFolderFoundEvent(SysFolder folder)
         {
             if (folder != null)
@@ -328,7 +316,6 @@ namespace PrinoVex.VHDStorage
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPath(object mftNode)
         {
             bool result = false;
@@ -431,7 +418,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AddFolder(SysFolder folder, ref Dictionary<long, Dictionary<long, object>> allFolders)
         {
             bool result = false;
@@ -464,7 +450,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AddFile(SysFile file, ref HashSet<long> allFiles)
         {
             bool result = false;
@@ -497,7 +482,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadRootDirectory()
         {
             bool result = false;
@@ -516,7 +500,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ProcessPendingFolders(Dictionary<long, SysFolder> pendingFolders, Dictionary<long, uint> pendingFoldersCluster)
         {
             bool result = true;
@@ -587,7 +570,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool GetDiskOffsetFrom(uint startClusterNumber, out long diskOffset)
         {
             bool result = true;
@@ -602,7 +584,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ConvertFAT32FileClustersChainToVHDDataRuns(SysFile currentFile, out List<DataRunAttribute> dataRuns)
         {
             bool result = true;
@@ -665,7 +646,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadVHDDataRun(ref DataRunAttribute currentDataRunAttribute)
         {
             bool callStatus = false;
@@ -749,7 +729,6 @@ namespace PrinoVex.VHDStorage
             return callStatus;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ConvertDataRunsToVHDDataRuns(List<DataRunAttribute> diskDataRuns, out List<DataRunAttribute> vhdDataRuns)
         {
             bool result = false;
@@ -791,7 +770,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadNextClusterFromFAT(uint startClusterNumber, out uint nextClusterNumber)
         {
             bool result = false;
@@ -809,7 +787,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadAllEntries(ref byte[] buffer, long parentNodeNumber, uint currentClusterNumber, bool isDeleted, bool isOtherCluster, bool isLongName)
         {
             bool result = true;
@@ -936,7 +913,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsClusterChainEnd(UInt32 nextClusterNumber)
         {
             bool result = false;
@@ -947,7 +923,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool Replace(ref byte[] buffer, byte find = 0xFF, byte replace = 0x00)
         {
             bool result = false;
@@ -965,7 +940,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadFileFromFATEntry(int startIndex, long parentNodeNumber, byte[] buffer, bool isLongName, string name, bool isDeleted)
         {
             bool result = true;
@@ -1053,7 +1027,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadDirectoryFromFATEntry(int startIndex, long parentNodeNumber, byte[] buffer, bool isLongName, string name, bool isDeleted)
         {
             bool result = true;
@@ -1131,7 +1104,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void ValidateName(object fileSystemItem)
         {
             if (fileSystemItem is SysFile)
@@ -1164,7 +1136,6 @@ namespace PrinoVex.VHDStorage
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsShown(object fileSystemItem)
         {
             bool show = false;
@@ -1172,7 +1143,6 @@ namespace PrinoVex.VHDStorage
             return show;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void RaiseFileFoundEvent(SysFile file)
         {
             if (file != null)
@@ -1212,7 +1182,6 @@ namespace PrinoVex.VHDStorage
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool AddFolderToPendingState(SysFolder currentFolder, uint clusterNumber)
         {
             bool result = true;
@@ -1232,7 +1201,6 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Reset()
         {
             if (_allFiles != null && _allFiles.Count > 0)
@@ -1273,14 +1241,12 @@ namespace PrinoVex.VHDStorage
             _nodeIterator = 1;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         ~FAT16Reader()
         {
             Reset();
         }
         #region IFileSystemReader Members
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public object[] GetFolderObjects(FolderID p_objFolderID)
         {
             object[] result = null;
@@ -1309,13 +1275,11 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public PartitionInfo GetPartitionInfo(byte[] p_btBootSector, long p_lngRelativeOffset)
         {
             return _currentPartitionInfo;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool NormalScan(FSReaderScanParams p_objScanParams)
         {
             this._isStopScan = false;
@@ -1339,12 +1303,10 @@ namespace PrinoVex.VHDStorage
 
         public long PartitionOffset
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _currentPartitionInfo.Offset;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 if (this._currentPartitionInfo == null)
@@ -1357,19 +1319,16 @@ namespace PrinoVex.VHDStorage
 
         public string ReaderID
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._currentPartitionInfo.PartitionID.ReaderId;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this._currentPartitionInfo.PartitionID.ReaderId = value;
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopScan()
         {
             this._isStopScan = true;

@@ -3,7 +3,6 @@ namespace PrinoVex.VHDStorage
     using TORTEZA.FileSystemItems;
     using PrinoVex.VHDStorage.Core;
     using System.Collections.Generic;
-    using System.Runtime.CompilerServices;
 
     /// <summary>
     /// This class holds the state of one chunked file read at a time, so it is shared through
@@ -19,12 +18,10 @@ namespace PrinoVex.VHDStorage
         private VHDReader _vhdxReaderInstance;
         private long _currentDiskOffset;
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private SysFileIOMonitor()
         {
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static SysFileIOMonitor Instance()
         {
             // The single instance is created lazily with no locking, and Initialize runs once on
@@ -37,7 +34,6 @@ namespace PrinoVex.VHDStorage
             return _instance;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetDataBufferFromNonResidentData(SysFile currentFile, out byte[] dataBuffer)
         {
             bool result = false;
@@ -131,7 +127,6 @@ namespace PrinoVex.VHDStorage
             return (length >= 0L) && (length <= int.MaxValue);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Initialize()
         {
             this.CurrentSysFileOperation = SysFileOperation.None;
@@ -142,12 +137,10 @@ namespace PrinoVex.VHDStorage
 
         public SysFileOperation CurrentSysFileOperation
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._currentSysFileOperation;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this._currentSysFileOperation = value;
@@ -156,12 +149,10 @@ namespace PrinoVex.VHDStorage
 
         public long TotalReadCount
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._totalReadCount;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this._totalReadCount = value;
@@ -170,12 +161,10 @@ namespace PrinoVex.VHDStorage
 
         public VHDReader VHDXReaderInstance
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._vhdxReaderInstance;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this._vhdxReaderInstance = value;
@@ -184,12 +173,10 @@ namespace PrinoVex.VHDStorage
 
         public long CurrentDiskOffset
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._currentDiskOffset;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             private set
             {
                 this._currentDiskOffset = value;
@@ -198,12 +185,10 @@ namespace PrinoVex.VHDStorage
 
         public SysFile CurrentSysFile
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._currentSysFile;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 this._currentSysFile = value;

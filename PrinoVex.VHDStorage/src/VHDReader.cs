@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace PrinoVex.VHDStorage
@@ -96,7 +95,6 @@ namespace PrinoVex.VHDStorage
 
         #region Constructor
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public VHDReader(TORTEZA.FileSystemItems.StorageParams p_objStorageParams) : base()
         {
             log4net.Config.XmlConfigurator.Configure();
@@ -144,7 +142,6 @@ namespace PrinoVex.VHDStorage
 
         public Core.VHDTypeEnum CurrentVHDType
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._vhdType;
@@ -153,7 +150,6 @@ namespace PrinoVex.VHDStorage
 
         public long CurrentReadBytes
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._currentReadBytes;
@@ -162,7 +158,6 @@ namespace PrinoVex.VHDStorage
 
         public long TableOffset
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._tableOffset;
@@ -171,7 +166,6 @@ namespace PrinoVex.VHDStorage
 
         public uint MaxTableEntries
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._maxTableEntries;
@@ -180,7 +174,6 @@ namespace PrinoVex.VHDStorage
 
         public uint BlockSize
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._blockSize;
@@ -189,7 +182,6 @@ namespace PrinoVex.VHDStorage
 
         public uint[] BlockAllocationTable
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._blockAllocationTable;
@@ -198,7 +190,6 @@ namespace PrinoVex.VHDStorage
 
         public Core.HardDiskFooterStructure? Footer
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return this._vhdFooter;
@@ -214,7 +205,6 @@ namespace PrinoVex.VHDStorage
         /// </summary>
         /// <param name="readerId"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private IFileSystemReader GetFileSystemReaderFrom(string readerId)
         {
             IFileSystemReader fileSystemReader = null;
@@ -233,7 +223,6 @@ namespace PrinoVex.VHDStorage
             return fileSystemReader;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPartitions(out TORTEZA.FileSystemItems.PartitionInfo[] partitionTable)
         {
             bool blnResult = false;
@@ -245,7 +234,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadBlockAllocationTable(long tableOffset, uint maxTableEntries, out uint[] blockAllocationTable)
         {
             bool blnResult = false;
@@ -287,19 +275,16 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private long GetBlockNumber(long rawSectorNumber, long sectorsPerBlock)
         {
             return rawSectorNumber / sectorsPerBlock;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private long GetSectorInBlock(long rawSectorNumber, long sectorsPerBlock)
         {
             return rawSectorNumber % sectorsPerBlock;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadHeader(out long tableOffset, out uint maxTableEntries, out uint blockSize)
         {
             tableOffset = -1;
@@ -358,7 +343,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsValidFooter(byte[] dataBuffer)
         {
             bool blnResults = false;
@@ -370,7 +354,6 @@ namespace PrinoVex.VHDStorage
             return blnResults;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsValidHeader(byte[] dataBuffer)
         {
             bool blnResults = false;
@@ -382,7 +365,6 @@ namespace PrinoVex.VHDStorage
             return blnResults;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadVHDFooter(out Core.HardDiskFooterStructure? vhdfooter, out Core.VHDTypeEnum vhdType)
         {
             bool blnResult = false;
@@ -495,7 +477,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool CreateTemporaryStoragePath(string temporaryStoragePath)
         {
             bool blnResult = false;
@@ -517,7 +498,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private string GetTemporaryStoragePath()
         {
             //Use _tmpStoragePath if not provided
@@ -543,7 +523,6 @@ namespace PrinoVex.VHDStorage
             return _tempStoragePath;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool Open()
         {
             bool blnResult = false;
@@ -562,7 +541,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPartitionTable(out TORTEZA.FileSystemItems.PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders)
         {
             bool blnResult = false;
@@ -600,7 +578,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<TORTEZA.FileSystemItems.PartitionInfo> RemoveAllExtendedPartitionsIfAny(List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable)
         {
             if (partitionTable == null)
@@ -622,7 +599,6 @@ namespace PrinoVex.VHDStorage
             return listPartitions;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPartitions(int index, ref byte[] dataBuffer, out List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable, TORTEZA.FileSystemItems.PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended)
         {
             if (_partitionOffsets == null)
@@ -729,7 +705,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadExtendedPartitions(ref byte[] buffer, ref List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable)
         {
             if (_partitionExtendedOffsets == null)
@@ -778,7 +753,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPartitionsFromExtended(int index, ref byte[] dataBuffer, out List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable, TORTEZA.FileSystemItems.PartitionInfo partitionInfo, long nextPartitionDiskOffsetFromExtended)
         {
             if (_partitionOffsets == null)
@@ -892,7 +866,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private List<TORTEZA.FileSystemItems.PartitionInfo> GetGPTEntries(byte[] dataBuffer)
         {
             List<TORTEZA.FileSystemItems.PartitionInfo> partitionTable = null;
@@ -979,7 +952,6 @@ namespace PrinoVex.VHDStorage
             return partitionTable;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsValidPartitionOffset(long startOffset, TORTEZA.FileSystemItems.PartitionInfo currentPartitionInfo)
         {
             bool blnResult = false;
@@ -1002,7 +974,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadBootSector(ref TORTEZA.FileSystemItems.PartitionInfo partitionInfo)
         {
             bool blnResult = false;
@@ -1037,7 +1008,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private TORTEZA.FileSystemItems.FileSystemType? GetFileSystemType(byte[] dataBuffer)
         {
             TORTEZA.FileSystemItems.FileSystemType? type = null;
@@ -1061,7 +1031,6 @@ namespace PrinoVex.VHDStorage
             return type;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsNTFSSignatureFound(byte[] dataBuffer)
         {
             bool blnResult = false;
@@ -1073,7 +1042,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsFAT32SignatureFound(byte[] dataBuffer)
         {
             bool blnResult = false;
@@ -1085,7 +1053,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsFAT16SignatureFound(byte[] dataBuffer)
         {
             bool blnResult = false;
@@ -1097,7 +1064,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsGPTHeaderFound(byte[] dataBuffer)
         {
             bool blnResult = false;
@@ -1109,7 +1075,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsValidGPTPartition(byte[] dataBuffer, int startIndex)
         {
             bool blnResult = true;
@@ -1152,7 +1117,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsPartitionTypeExtended(TORTEZA.FileSystemItems.FileSystemType type)
         {
             bool blnResult = false;
@@ -1165,7 +1129,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private TORTEZA.FileSystemItems.PartitionInfo[] GetPartitionTable(ref byte[] dataBuffer, out Dictionary<string, IFileSystemReader> fileSystemReaders)
         {
             TORTEZA.FileSystemItems.PartitionInfo[] partitionTable = null;
@@ -1226,7 +1189,6 @@ namespace PrinoVex.VHDStorage
             return partitionTable;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool ReadPartialInformation(ref TORTEZA.FileSystemItems.PartitionInfo[] partitionTable, out Dictionary<string, IFileSystemReader> fileSystemReaders)
         {
             bool blnResult = false;
@@ -1294,7 +1256,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private short GetPartitionCount(ref byte[] buffer)
         {
             short partitionCount = 0;
@@ -1355,7 +1316,6 @@ namespace PrinoVex.VHDStorage
             return partitionCount;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsGPTFound(ref byte[] dataBuffer)
         {
             bool blnResult = false;
@@ -1371,7 +1331,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private bool RaisePartitionFoundEvents(TORTEZA.FileSystemItems.PartitionInfo[] partitionTable)
         {
             bool blnResult = false;
@@ -1391,7 +1350,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int ReadFromNTFS(IFileSystemReader currentFileSystemReader, TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, int p_intSize)
         {
             bool blnResult = true;
@@ -1468,7 +1426,6 @@ namespace PrinoVex.VHDStorage
             return bytesRead;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int ReadFromFAT32(IFileSystemReader currentFileSystemReader, TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, int p_intSize)
         {
             bool blnResult = true;
@@ -1501,7 +1458,6 @@ namespace PrinoVex.VHDStorage
             return bytesRead;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private int ReadFromFAT16(IFileSystemReader currentFileSystemReader, TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, int p_intSize)
         {
             bool blnResult = true;
@@ -1534,7 +1490,6 @@ namespace PrinoVex.VHDStorage
             return bytesRead;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool RaisePercentageEvent(int percentage)
         {
             bool success = true;
@@ -1552,7 +1507,6 @@ namespace PrinoVex.VHDStorage
             return success;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool IsBootSignatureFound(ref byte[] dataBuffer)
         {
             bool blnResult = false;
@@ -1565,7 +1519,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetBATIndex(long diskOffset)
         {
             int batIndex = (int)Math.Floor((double)diskOffset / this._blockSize);
@@ -1580,7 +1533,6 @@ namespace PrinoVex.VHDStorage
         /// Return chuck ratio or -1 if error
         /// </summary>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int GetChunckRatio()
         {
             return _chunkRatio;
@@ -1596,7 +1548,6 @@ namespace PrinoVex.VHDStorage
         /// <param name="dataBuffer"></param>
         /// <param name="size"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetDataBufferFromDiskOffset(long diskOffset, out byte[] dataBuffer, int size)
         {
             bool blnResult = false;
@@ -1656,7 +1607,6 @@ namespace PrinoVex.VHDStorage
         /// <param name="dataBuffer"></param>
         /// <param name="size"></param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool ReadVHDDataRun(long vhdOffset, out byte[] dataBuffer, int size)
         {
             if (vhdOffset == -1)
@@ -1674,26 +1624,22 @@ namespace PrinoVex.VHDStorage
 
         public string FilePath
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _objStorageParams.FileSystemReaderParams.DriveFilePath;
             }
 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 _objStorageParams.FileSystemReaderParams.DriveFilePath = value;
             }
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public TORTEZA.FileSystemItems.PartitionInfo[] GetPartitions()
         {
             return _patitionTable;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public TORTEZA.FileSystemItems.SysFile[] GetFiles(TORTEZA.FileSystemItems.FileID[] p_objFileIDs)
         {
             List<TORTEZA.FileSystemItems.SysFile> sysFileList = null;
@@ -1732,7 +1678,6 @@ namespace PrinoVex.VHDStorage
             return null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool GetFolderFiles(TORTEZA.FileSystemItems.FolderID p_objFolderID)
         {
             bool blnResult = true;
@@ -1757,7 +1702,6 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public int Read(TORTEZA.FileSystemItems.FileID p_objFileID, out byte[] p_btBuffer, long p_lngOffset, int p_intSize)
         {
             int bytesRead = -1;
@@ -1791,14 +1735,11 @@ namespace PrinoVex.VHDStorage
         }
 
         public string ReaderID { 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get => _readerId; 
 
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set => _readerId = value; 
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Scan(TORTEZA.FileSystemItems.FSReaderScanParams p_objScanParams)
         {
             StopScan();
@@ -1852,27 +1793,23 @@ namespace PrinoVex.VHDStorage
             return blnResult;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void FileSystemReader_eFolderFoundEvent(TORTEZA.FileSystemItems.SysFolder objFolder)
         {
             if (this.eFolderFound != null)
                 this.eFolderFound(objFolder);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void FileSystemReader_eFileFoundEvent(TORTEZA.FileSystemItems.SysFile objFile)
         {
             if (this.eFileFound != null && !this._isSearching)
                 this.eFileFound(objFile);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void FileSystemReader_eUpdatePercent(int Percent)
         {
             if (this.eUpdatePercent != null) this.eUpdatePercent(Percent);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Search(TORTEZA.FileSystemItems.SearchReaderParams p_objSearchReaderParams)
         {
             List<object> folderList = null;
@@ -2043,7 +1980,6 @@ namespace PrinoVex.VHDStorage
             this._isSearching = false;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void StopScan()
         {
             _isStopScan = true;
@@ -2071,13 +2007,11 @@ namespace PrinoVex.VHDStorage
 
         #endregion
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         ~VHDReader()
         {
             Dispose();
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
             CurrentPercentage = 0;

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.CompilerServices;
 
 namespace PrinoVex.IO
 {
@@ -18,7 +17,6 @@ namespace PrinoVex.IO
         /// <summary>
         /// Constructor which takes Target file / device name as input
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public SysReader(string fileName)
         {
             if (string.IsNullOrEmpty(fileName) && !File.Exists(fileName))
@@ -31,7 +29,6 @@ namespace PrinoVex.IO
         /// <summary>
         /// This API will be called to open the target File / Device
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Open()
         {
             bool success = false;
@@ -51,7 +48,6 @@ namespace PrinoVex.IO
         /// <param name="dataBuffer">Buffer in which data will be filled</param>
         /// <param name="offset">Offset form where to read</param>
         /// <param name="size">Size of the data to be read</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Read(out byte[] dataBuffer, long offset, int size)
         {
             bool success = false;
@@ -95,7 +91,6 @@ namespace PrinoVex.IO
         /// <summary>
         /// This API will be called to close the Open File / Device handle
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public bool Close()
         {
             bool success = false;
@@ -119,7 +114,6 @@ namespace PrinoVex.IO
             _binaryReader = null;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public string GetFileName()
         {
             return _fileName;
@@ -128,7 +122,6 @@ namespace PrinoVex.IO
         ///[
         /// This method returns the FileLength obtained from BinaryStream object
         /// ]
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public long GetLength()
         {
             if (_binaryReader != null)
