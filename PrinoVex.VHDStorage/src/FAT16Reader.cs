@@ -494,7 +494,7 @@ namespace PrinoVex.VHDStorage
                 if (result)
                 {
                     // The fixed root region has no cluster chain: cluster 0 stands for it
-                    result = ReadAllEntries(ref buffer, 0, (uint)0, false, false, false);
+                    result = ReadAllEntries(ref buffer, 0, 0, false, false, false);
                 }
             }
             return result;
@@ -523,7 +523,7 @@ namespace PrinoVex.VHDStorage
                     break;
                 }
                 i++;
-                percent = (int)((double)i * 100 / (double)totalFolders);
+                percent = (int)((double)i * 100 / totalFolders);
 
                 if (eUpdatePercent != null && percent >= 0 && percent <= 100)
                 {
@@ -596,7 +596,7 @@ namespace PrinoVex.VHDStorage
             {
                 return result;
             }
-            long totalSectors = _bootSector.Value.TotalSector16 != 0 ? (long)_bootSector.Value.TotalSector16 : (long)_bootSector.Value.NumberOfSectorsInPartition;
+            long totalSectors = _bootSector.Value.TotalSector16 != 0 ? _bootSector.Value.TotalSector16 : _bootSector.Value.NumberOfSectorsInPartition;
             long maxClusterNumber = totalSectors / _bootSector.Value.LogicalSectorsPerCluster + 1;
             HashSet<uint> visitedClusters = new HashSet<uint>();
 
@@ -1060,7 +1060,7 @@ namespace PrinoVex.VHDStorage
             currentFolder.ShortName = Encoding.ASCII.GetString(buffer, startIndex, 11).Trim();
             ValidateName(currentFolder);
 
-            currentFolder.Attributes = (int)buffer[startIndex + 11];
+            currentFolder.Attributes = buffer[startIndex + 11];
 
             // Creation Date
             UInt16 creationTime = BitConverter.ToUInt16(buffer, startIndex + 14);
@@ -1138,9 +1138,7 @@ namespace PrinoVex.VHDStorage
 
         private bool IsShown(object fileSystemItem)
         {
-            bool show = false;
-            show = true;
-            return show;
+            return true;
         }
 
         private void RaiseFileFoundEvent(SysFile file)

@@ -30,10 +30,10 @@ namespace PrinoVex.VHDStorage
         private const int folderReportIndex = 3;
         private const int pendingFolderReportIndex = 4;
         private const int duplicateFolderReportIndex = 5;
-        private const long RootFolderNodeNumber = (long)0;
-        private const long OrphanFolderNodeNumber = (long)-1;
-        private const uint EndOfClusterChain1 = (uint)268435455; //0x0FFFFFFF;
-        private const uint EndOfClusterChain2 = (uint)4294967295; //0xFFFFFFFF;
+        private const long RootFolderNodeNumber = 0;
+        private const long OrphanFolderNodeNumber = -1;
+        private const uint EndOfClusterChain1 = 0x0FFFFFFF;
+        private const uint EndOfClusterChain2 = 0xFFFFFFFF;
 
         /// <summary>
         /// FAT32 entries from this value up to 0x0FFFFFFF end a cluster chain; the upper 4 bits of an entry are reserved.
@@ -54,7 +54,7 @@ namespace PrinoVex.VHDStorage
         private CSVWriter[] _csvWriter = new CSVWriter[6];
         private int _count = 1;
         private int _noNameFileIterator = 0;
-        private long _nodeIterator = (long)1;
+        private long _nodeIterator = 1;
         private string PartialName = null;
         private BootSectorOrVBR? _bootSector = null;
         private byte[] _fileAllocationTable = null;
@@ -80,7 +80,7 @@ namespace PrinoVex.VHDStorage
         {
             this._vhdReaderInstance = vhdReader;
             this._currentPartitionInfo = currentPartitionInfo;
-            this._nodeIterator = (long)1;
+            this._nodeIterator = 1;
         }
 
         /// <summary>
@@ -199,8 +199,8 @@ namespace PrinoVex.VHDStorage
             isRead = ReadBootSector(ref dataBuffer, out this._bootSector);
             if (isRead)
             {
-                currentPartitionInfo.BytesPerSectors = (long)this._bootSector.Value.BytesPerLogicalSector;
-                currentPartitionInfo.SectorsPerCluster = (long)this._bootSector.Value.LogicalSectorsPerCluster;
+                currentPartitionInfo.BytesPerSectors = this._bootSector.Value.BytesPerLogicalSector;
+                currentPartitionInfo.SectorsPerCluster = this._bootSector.Value.LogicalSectorsPerCluster;
                 currentPartitionInfo.BytesPerCluster = currentPartitionInfo.BytesPerSectors *
                                                        currentPartitionInfo.SectorsPerCluster;
 
@@ -209,7 +209,7 @@ namespace PrinoVex.VHDStorage
 
                 byte numberOfCopiesOfFAT = this._bootSector.Value.NumberOfCopiesOfFileAllocationTables;
 
-                long rootDirectoryOffset = (long)(-1);
+                long rootDirectoryOffset = -1;
                 GetRootDirectoryDiskOffset(out rootDirectoryOffset);
 
                 isRead = _vhdReaderInstance.GetDataBufferFromDiskOffset(rootDirectoryOffset, out dataBuffer, 32);
@@ -240,93 +240,93 @@ namespace PrinoVex.VHDStorage
             {
                 int offset = 0;
                 BootSectorOrVBR tempBootSector = new BootSectorOrVBR();
-                tempBootSector.JumpInstruction = (UInt32)BitConverter.ToUInt32(buffer, offset);
+                tempBootSector.JumpInstruction = BitConverter.ToUInt32(buffer, offset);
                 offset += 3;
 
-                tempBootSector.OEMName = (UInt64)BitConverter.ToUInt64(buffer, offset);
-                offset += 8 /*sizeof(UInt64)*/;
+                tempBootSector.OEMName = BitConverter.ToUInt64(buffer, offset);
+                offset += sizeof(UInt64);
 
-                tempBootSector.BytesPerLogicalSector = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.BytesPerLogicalSector = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.LogicalSectorsPerCluster = (byte)buffer[offset];
-                offset += 1 /*sizeof(byte)*/;
+                tempBootSector.LogicalSectorsPerCluster = buffer[offset];
+                offset += sizeof(byte);
 
-                tempBootSector.CountOfReservedLogicalSectors = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.CountOfReservedLogicalSectors = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.NumberOfCopiesOfFileAllocationTables = (byte)buffer[offset];
-                offset += 1 /*sizeof(byte)*/;
+                tempBootSector.NumberOfCopiesOfFileAllocationTables = buffer[offset];
+                offset += sizeof(byte);
 
-                tempBootSector.MaximumRootEntries = (UInt16)System.BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.MaximumRootEntries = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.Unused = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.Unused = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.MediaDescriptor = (byte)buffer[offset];
-                offset += 1 /*sizeof(byte)*/;
+                tempBootSector.MediaDescriptor = buffer[offset];
+                offset += sizeof(byte);
 
-                tempBootSector.SectorsPerFAT = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.SectorsPerFAT = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.SectorsPerTrack = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.SectorsPerTrack = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.NumberOfHeads = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.NumberOfHeads = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.NumberOfHiddenSectorsInPartition = (UInt32)BitConverter.ToUInt32(buffer, offset);
-                offset += 4 /*sizeof(UInt32)*/;
+                tempBootSector.NumberOfHiddenSectorsInPartition = BitConverter.ToUInt32(buffer, offset);
+                offset += sizeof(UInt32);
 
-                tempBootSector.NumberOfSectorsInPartition = (UInt32)BitConverter.ToUInt32(buffer, offset);
-                offset += 4 /*sizeof(UInt32)*/;
+                tempBootSector.NumberOfSectorsInPartition = BitConverter.ToUInt32(buffer, offset);
+                offset += sizeof(UInt32);
 
-                tempBootSector.NumberOfSectorsPerFAT = (UInt32)BitConverter.ToUInt32(buffer, offset);
-                offset += 4 /*sizeof(UInt32)*/;
+                tempBootSector.NumberOfSectorsPerFAT = BitConverter.ToUInt32(buffer, offset);
+                offset += sizeof(UInt32);
 
-                tempBootSector.Flags = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.Flags = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.VersionOfFAT32Drive = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.VersionOfFAT32Drive = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.StartClusterNumberOfRootDirectory = (UInt32)BitConverter.ToUInt32(buffer, offset);
-                offset += 4 /*sizeof(UInt32)*/;
+                tempBootSector.StartClusterNumberOfRootDirectory = BitConverter.ToUInt32(buffer, offset);
+                offset += sizeof(UInt32);
 
-                tempBootSector.FileInformationSectorNumber = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.FileInformationSectorNumber = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
-                tempBootSector.BackupBootSectorNumber = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.BackupBootSectorNumber = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
                 tempBootSector.Reserved = new byte[12];
-                Array.Copy(buffer, offset, tempBootSector.Reserved, 0, 12 /*sizeof(byte)*12*/);
-                offset += 12 /*sizeof(byte)*/;
+                Array.Copy(buffer, offset, tempBootSector.Reserved, 0, 12);
+                offset += 12;
 
-                tempBootSector.LogicalDriveNumberOfPartition = (byte)buffer[offset];
-                offset += 1 /*sizeof(byte)*/;
+                tempBootSector.LogicalDriveNumberOfPartition = buffer[offset];
+                offset += sizeof(byte);
 
-                tempBootSector.Unused1 = (byte)buffer[offset];
-                offset += 1 /*sizeof(byte)*/;
+                tempBootSector.Unused1 = buffer[offset];
+                offset += sizeof(byte);
 
-                tempBootSector.ExtendedSignature = (byte)buffer[offset];
-                offset += 1 /*sizeof(byte)*/;
+                tempBootSector.ExtendedSignature = buffer[offset];
+                offset += sizeof(byte);
 
-                tempBootSector.SerialNumberOfPartition = (UInt32)BitConverter.ToUInt32(buffer, offset);
-                offset += 4 /*sizeof(UInt32)*/;
+                tempBootSector.SerialNumberOfPartition = BitConverter.ToUInt32(buffer, offset);
+                offset += sizeof(UInt32);
 
                 tempBootSector.VolumeNameOfPartition = new byte[11];
-                Array.Copy(buffer, offset, tempBootSector.VolumeNameOfPartition, 0, 11 /*sizeof(byte)*11*/);
-                offset += 11 /*sizeof(byte)*/;
+                Array.Copy(buffer, offset, tempBootSector.VolumeNameOfPartition, 0, 11);
+                offset += 11;
 
-                tempBootSector.FATName = (UInt64)BitConverter.ToUInt64(buffer, offset);
-                offset += 8 /*sizeof(UInt64)*/;
+                tempBootSector.FATName = BitConverter.ToUInt64(buffer, offset);
+                offset += sizeof(UInt64);
 
                 offset += 420;
 
-                tempBootSector.BootRecordSignature = (UInt16)BitConverter.ToUInt16(buffer, offset);
-                offset += 2 /*sizeof(UInt16)*/;
+                tempBootSector.BootRecordSignature = BitConverter.ToUInt16(buffer, offset);
+                offset += sizeof(UInt16);
 
                 if (tempBootSector.BytesPerLogicalSector > 0 &&
                     tempBootSector.LogicalSectorsPerCluster > 0 &&
@@ -348,7 +348,7 @@ namespace PrinoVex.VHDStorage
         private bool GetRootDirectoryDiskOffset(out long rootDirectoryVHDOffset)
         {
             bool isValid = true;
-            rootDirectoryVHDOffset = (long)(-1);
+            rootDirectoryVHDOffset = -1;
             rootDirectoryVHDOffset = this._currentPartitionInfo.Offset + 
                                      (((long)_bootSector.Value.CountOfReservedLogicalSectors + //  start of FAT is reserved logical sector
                                        (_bootSector.Value.NumberOfCopiesOfFileAllocationTables * _bootSector.Value.NumberOfSectorsPerFAT) + //  skip the file allocation tables
@@ -915,7 +915,7 @@ namespace PrinoVex.VHDStorage
                     DataRunAttribute currentDataRun = new DataRunAttribute();
                     DataRunAttribute diskDataRun = diskDataRuns[0];
                     int iBATIndex = _vhdReaderInstance.GetBATIndex(diskDataRun.VCNOffset);
-                    long lDiskVCNOffset = (long)0;
+                    long lDiskVCNOffset = 0;
                     int VHDDistIndex = (int)(diskDataRun.VCNOffset % _vhdReaderInstance.BlockSize);
 
                     if (vhdDataRuns == null)
@@ -1040,18 +1040,18 @@ namespace PrinoVex.VHDStorage
                                 name = "";
                             }
                             byte[] partialNameData = new byte[10];
-                            Array.Copy(buffer, offset + 1, partialNameData, 0, 1 * 10);
-                            Replace(ref partialNameData, 0xFF, (byte)0x00);
+                            Array.Copy(buffer, offset + 1, partialNameData, 0, 10);
+                            Replace(ref partialNameData, 0xFF, 0x00);
                             fineName += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
                             partialNameData = null;
                             partialNameData = new byte[12];
-                            Array.Copy(buffer, offset + 14, partialNameData, 0, 1 * 12);
-                            Replace(ref partialNameData, 0xFF, (byte)0x00);
+                            Array.Copy(buffer, offset + 14, partialNameData, 0, 12);
+                            Replace(ref partialNameData, 0xFF, 0x00);
                             fineName += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
                             partialNameData = null;
                             partialNameData = new byte[4];
-                            Array.Copy(buffer, offset + 28, partialNameData, 0, 1 * 4);
-                            Replace(ref partialNameData, 0xFF, (byte)0x00);
+                            Array.Copy(buffer, offset + 28, partialNameData, 0, 4);
+                            Replace(ref partialNameData, 0xFF, 0x00);
                             fineName += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
                             fineName = fineName.Replace("\0", String.Empty);
                             partialNameData = null;
@@ -1170,7 +1170,7 @@ namespace PrinoVex.VHDStorage
 
             file.ShortName = System.Text.Encoding.ASCII.GetString(buffer, startIndex, 8).Trim() + "." + System.Text.Encoding.ASCII.GetString(buffer, startIndex + 8, 3).Trim();
             ValidateName(file);
-            file.Attributes = (int)buffer[startIndex + 11];
+            file.Attributes = buffer[startIndex + 11];
             ushort cTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             ushort cDate = BitConverter.ToUInt16(buffer, startIndex + 16);
             file.Created = cDate == 0 ? DateTime.MinValue : new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
@@ -1185,7 +1185,7 @@ namespace PrinoVex.VHDStorage
             firstFileClusterByte += BitConverter.ToUInt16(buffer, startIndex + 26);
             file.ReaderStream = firstFileClusterByte;
 
-            ulong size = (uint)BitConverter.ToUInt32(buffer, startIndex + 28);
+            ulong size = BitConverter.ToUInt32(buffer, startIndex + 28);
             file.ActualSize = file.SizeOnDisk = (long)size;
             file.IsDataResident = false;
             List<DataRunAttribute> VMReaderStream;
@@ -1229,7 +1229,7 @@ namespace PrinoVex.VHDStorage
 
             folder.ShortName = System.Text.Encoding.ASCII.GetString(buffer, startIndex, 11).Trim();
             ValidateName(folder);
-            folder.Attributes = (int)buffer[startIndex + 11];
+            folder.Attributes = buffer[startIndex + 11];
             ushort cTime = BitConverter.ToUInt16(buffer, startIndex + 14);
             ushort cDate = BitConverter.ToUInt16(buffer, startIndex + 16);
             folder.Created = cDate == 0 ? DateTime.MinValue : new DateTime((cDate >> 9) + 1980, (cDate & 480) >> 5, cDate & 31, cTime >> 11, (cTime & 2016) >> 5, (cTime & 31) * 2);
@@ -1289,9 +1289,7 @@ namespace PrinoVex.VHDStorage
         /// <returns></returns>
         private bool IsShown(object fileSystemItem)
         {
-            bool isShown = false;
-            isShown = true;
-            return isShown;
+            return true;
         }
 
         /// <summary>

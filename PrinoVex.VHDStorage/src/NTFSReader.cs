@@ -363,7 +363,7 @@ namespace PrinoVex.VHDStorage
                 volumeRecordIndex = volumeRecordIndex + currentPartitionInfo.Offset + 3 * volumeMFTRecordSize;
 
                 dataBuffer = null;
-                this._vhdReaderInstance.GetDataBufferFromDiskOffset(volumeRecordIndex, out dataBuffer, (int)volumeMFTRecordSize);
+                this._vhdReaderInstance.GetDataBufferFromDiskOffset(volumeRecordIndex, out dataBuffer, volumeMFTRecordSize);
 
                 return this.GetPartitionLabelFromMFTRecord(dataBuffer);
             }
@@ -863,9 +863,7 @@ namespace PrinoVex.VHDStorage
         /// <returns></returns>
         private bool IsMFTEntryShown(object mftNode)
         {
-            bool bIsShownFlag = false;
-            bIsShownFlag = true;
-            return bIsShownFlag;
+            return true;
         }
 
         /// <summary>
@@ -1008,7 +1006,7 @@ namespace PrinoVex.VHDStorage
                         AddFile(file, ref this._allFiles);
                         if (this.eFileFoundEvent != null)
                         {
-                            this.eFileFoundEvent(file as SysFile);
+                            this.eFileFoundEvent(file);
                         }
                         return;
                     }
@@ -1057,7 +1055,7 @@ namespace PrinoVex.VHDStorage
                         AddFolder(folder, ref this._allFolders);
                         if (this.eFolderFoundEvent != null)
                         {
-                            this.eFolderFoundEvent(folder as SysFolder);
+                            this.eFolderFoundEvent(folder);
                         }
                         return;
                     }
@@ -1161,7 +1159,7 @@ namespace PrinoVex.VHDStorage
 
             //0x0003 - Allocated directory.
 
-            bool isAllocatedFile = (mftRecordFlag & 0x0001) == 0x0001 ? true : false;
+            bool isAllocatedFile = (mftRecordFlag & 0x0001) == 0x0001;
             if (0x0002 == (mftRecordFlag & 0x0002))
             {
                 isDirectory = true;
@@ -1215,7 +1213,7 @@ namespace PrinoVex.VHDStorage
                 //Add 56 bytes to get fileAttribute(DOS fileAttribute)
                 startIndex += 56;
                 uint dosAttribute = BitConverter.ToUInt32(dataBuffer, startIndex);
-                bool _bool_FileName_Directory_Attribute_Flag = (dosAttribute & 0x10000000) == 0x10000000 ? true : false;
+                bool _bool_FileName_Directory_Attribute_Flag = (dosAttribute & 0x10000000) == 0x10000000;
                 if (_bool_FileName_Directory_Attribute_Flag != isDirectory)
                 {
                     //Directory flag not matching with MFT record header flag: the record is not read
@@ -1403,7 +1401,7 @@ namespace PrinoVex.VHDStorage
             else if (!isDirectory)
             {
                 (mftNode as SysFile).IsDataResident = _bool_IsDataResident;
-                (mftNode as SysFile).ActualSize = (long)(BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 16));
+                (mftNode as SysFile).ActualSize = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 16);
                 (mftNode as SysFile).SizeOnDisk = 1024;
                 (mftNode as SysFile).VMReaderStream = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 20) + currentMFTIndex;
             }
@@ -1718,7 +1716,7 @@ namespace PrinoVex.VHDStorage
                         this.AddFolder(currentFolder, ref this._allFolders);
                         if (this.eFolderFoundEvent != null)
                         {
-                            this.eFolderFoundEvent(currentFolder as SysFolder);
+                            this.eFolderFoundEvent(currentFolder);
                         }
                     }
                 }
@@ -1786,7 +1784,7 @@ namespace PrinoVex.VHDStorage
                         this.AddFile(currentFile, ref this._allFiles);
                         if (this.eFileFoundEvent != null)
                         {
-                            this.eFileFoundEvent(currentFile as SysFile);
+                            this.eFileFoundEvent(currentFile);
                         }
 
                     }
@@ -1801,7 +1799,7 @@ namespace PrinoVex.VHDStorage
                         this.AddFile(currentFile, ref this._allFiles);
                         if (this.eFileFoundEvent != null)
                         {
-                            this.eFileFoundEvent(currentFile as SysFile);
+                            this.eFileFoundEvent(currentFile);
                         }
 
                     }

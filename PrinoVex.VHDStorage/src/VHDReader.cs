@@ -95,7 +95,7 @@ namespace PrinoVex.VHDStorage
 
         #region Constructor
 
-        public VHDReader(TORTEZA.FileSystemItems.StorageParams p_objStorageParams) : base()
+        public VHDReader(TORTEZA.FileSystemItems.StorageParams p_objStorageParams)
         {
             log4net.Config.XmlConfigurator.Configure();
 
@@ -252,7 +252,7 @@ namespace PrinoVex.VHDStorage
 
                 int intSize = (int)lngSize;
 
-                byte[] bufferBlockAllocationTable = new byte[intSize];
+                byte[] bufferBlockAllocationTable = null;
 
                 blnResult = SysReaderInstance.Read(out bufferBlockAllocationTable, tableOffset, intSize);
 
@@ -624,7 +624,7 @@ namespace PrinoVex.VHDStorage
 
                         TORTEZA.FileSystemItems.PartitionInfo pi = new TORTEZA.FileSystemItems.PartitionInfo();
 
-                        pi.FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)((int)dataBuffer[indexPartitionInfo]);
+                        pi.FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)dataBuffer[indexPartitionInfo];
 
                         //Skip boot indicator and cloud indicator
                         indexPartitionInfo += 4;
@@ -783,7 +783,7 @@ namespace PrinoVex.VHDStorage
 
                         TORTEZA.FileSystemItems.PartitionInfo pi = new TORTEZA.FileSystemItems.PartitionInfo();
 
-                        pi.FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)((int)dataBuffer[indexPartitionInfo]);
+                        pi.FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)dataBuffer[indexPartitionInfo];
 
                         //Skip boot indicator and cloud indicator
                         indexPartitionInfo += 4;
@@ -1162,7 +1162,7 @@ namespace PrinoVex.VHDStorage
                         indexPartitionInfo = indexPartitionInfo + 3;
 
                         //Partition FileSystemType
-                        partitionTable[index].FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)((int)dataBuffer[indexPartitionInfo]);
+                        partitionTable[index].FileSystemType = (TORTEZA.FileSystemItems.FileSystemType)dataBuffer[indexPartitionInfo];
 
                         indexPartitionInfo = indexPartitionInfo + 1;
 
@@ -1366,7 +1366,7 @@ namespace PrinoVex.VHDStorage
             // get the file to extract
             //
 
-            objSysFileIOMonitor.CurrentSysFile = (currentFileSystemReader as NTFSReader).GetFile(p_objFileID);
+            objSysFileIOMonitor.CurrentSysFile = currentNTFSReader.GetFile(p_objFileID);
             objSysFileIOMonitor.VHDXReaderInstance = this;
 
             //
@@ -1576,8 +1576,8 @@ namespace PrinoVex.VHDStorage
                 while (blnResult && l_intRead < size)
                 {
                     batIndex = this.GetBATIndex(diskOffset + l_intRead);
-                    l_intSectorOffsetInBAT = (int)((diskOffset + l_intRead) % (long)this._blockSize);
-                    int l_intReadPart = (int)Math.Min((long)this._blockSize - l_intSectorOffsetInBAT, size - l_intRead);
+                    l_intSectorOffsetInBAT = (int)((diskOffset + l_intRead) % this._blockSize);
+                    int l_intReadPart = (int)Math.Min(this._blockSize - l_intSectorOffsetInBAT, size - l_intRead);
 
                     if (_blockAllocationTable[batIndex] != VHDReader.UnallocatedBlock)
                     {
@@ -1852,8 +1852,6 @@ namespace PrinoVex.VHDStorage
                             {
                                 currentFileSystemReader = null;
 
-                                int index = 0;
-
                                 foreach (string readerID in _fileSystemReaders.Keys)
                                 {
                                     //Check the right partition to search in via it's offset
@@ -1863,8 +1861,6 @@ namespace PrinoVex.VHDStorage
 
                                         break;
                                     }
-
-                                    index++;
                                 }
 
                                 objFolderItems = currentFileSystemReader.GetFolderObjects(objFolder.FolderID);

@@ -74,7 +74,6 @@ namespace PrinoVex.IO
             // Each read seeks to an absolute offset, so calls do not depend on where the last read
             // stopped.
             _binaryReader.BaseStream.Position = offset;
-            dataBuffer = new byte[size];
             // ReadBytes returns a shorter array when the stream ends first. The buffer then holds
             // the bytes that were there and the call returns false. For example, 512 bytes asked
             // for at 100 bytes before the end gives 100 bytes.
