@@ -86,14 +86,14 @@ namespace PrinoVex.VHDStorage
         {
             bool result = false;
             byte[] buffer = null;
-            if (currentPartitionInfo.BootSector != null && currentPartitionInfo.BootSector.Length >= 512)
+            if (currentPartitionInfo.BootSector != null && currentPartitionInfo.BootSector.Length >= VHDReader.SectorSize)
             {
                 result = true;
                 buffer = currentPartitionInfo.BootSector;
             }
             else
             {
-                result = _vhdReaderInstance.GetDataBufferFromDiskOffset(currentPartitionInfo.Offset, out buffer, 512);
+                result = _vhdReaderInstance.GetDataBufferFromDiskOffset(currentPartitionInfo.Offset, out buffer, VHDReader.SectorSize);
             }
 
             if (result && _vhdReaderInstance.IsBootSignatureFound(ref buffer))
@@ -242,8 +242,8 @@ namespace PrinoVex.VHDStorage
             bool result = true;
             SysFolder currentFolder = new SysFolder()
             {
-                Name = "Root-Folder",
-                FolderPath = string.Format("{0}{1}{2}{3}{4}{5}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\", "Root-Folder"),
+                Name = Common.RootFolderName,
+                FolderPath = string.Format("{0}{1}{2}{3}{4}{5}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\", Common.RootFolderName),
                 FolderType = SysFolderType.Normal
             };
 
@@ -262,8 +262,8 @@ namespace PrinoVex.VHDStorage
             bool result = true;
             SysFolder currentFolder = new SysFolder()
             {
-                Name = "Orphan-Folder",
-                FolderPath = string.Format("{0}{1}{2}{3}{4}{5}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\", "Orphan-Folder"),
+                Name = Common.OrphanFolderName,
+                FolderPath = string.Format("{0}{1}{2}{3}{4}{5}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\", Common.OrphanFolderName),
                 FolderType = SysFolderType.Normal
             };
             currentFolder.FolderID = new FolderID(_currentPartitionInfo.PartitionID.ReaderId, _currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), OrphanFolderNodeNumber.ToString())
@@ -326,7 +326,7 @@ namespace PrinoVex.VHDStorage
                 {
                     if (currentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                     {
-                        currentFolder.FolderPath = string.Format("{0}{1}{2}{3}{4}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\Root-Folder");
+                        currentFolder.FolderPath = string.Format("{0}{1}{2}{3}{4}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, Common.RootFolderPath);
                     }
                     else
                     {
@@ -344,7 +344,7 @@ namespace PrinoVex.VHDStorage
                     {
                         if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            currentFolder.FolderPath = string.Format("{0}{1}{2}{3}{4}{5}{6}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\Root-Folder", path, @"\" + currentFolder.Name);
+                            currentFolder.FolderPath = string.Format("{0}{1}{2}{3}{4}{5}{6}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, Common.RootFolderPath, path, @"\" + currentFolder.Name);
                             break;
                         }
                         else
@@ -392,7 +392,7 @@ namespace PrinoVex.VHDStorage
                     {
                         if (grandParentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            currentFile.FolderPath = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, @"\Root-Folder", path, @"\" + parentFolder.Name, @"\" + currentFile.Name);
+                            currentFile.FolderPath = string.Format("{0}{1}{2}{3}{4}{5}{6}{7}", @"\", Path.GetFileName(_vhdReaderInstance.FilePath), @"\", _currentPartitionInfo.PartitionLabel, Common.RootFolderPath, path, @"\" + parentFolder.Name, @"\" + currentFile.Name);
                             break;
                         }
                         else
@@ -429,7 +429,7 @@ namespace PrinoVex.VHDStorage
                 }
                 if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                 {
-                    folder.Name = "Root-Folder";
+                    folder.Name = Common.RootFolderName;
                 }
                 this.ReadPath(folder);
                 while (allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
@@ -494,7 +494,7 @@ namespace PrinoVex.VHDStorage
                 if (result)
                 {
                     // The fixed root region has no cluster chain: cluster 0 stands for it
-                    result = ReadAllEntries(ref buffer, 0, 0, false, false, false);
+                    result = ReadAllEntries(ref buffer, RootFolderNodeNumber, 0, false, false, false);
                 }
             }
             return result;
@@ -660,7 +660,7 @@ namespace PrinoVex.VHDStorage
                 {
                     callStatus = true;
 
-                    ulong clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512UL;
+                    ulong clusterNumber = (ulong)this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * VHDReader.SectorSize;
 
                     long currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
 
@@ -697,7 +697,7 @@ namespace PrinoVex.VHDStorage
                             break;
                         }
 
-                        clusterNumber = this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * 512UL;
+                        clusterNumber = (ulong)this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * VHDReader.SectorSize;
 
                         currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
 
@@ -813,7 +813,7 @@ namespace PrinoVex.VHDStorage
                     {
                         break;
                     }
-                    if (!isOtherCluster && index == 0 && (parentNodeNumber != 0) && (buffer[index] != 46 && buffer[index + 32] != 46 && buffer[index + 32 + 1] != 46))
+                    if (!isOtherCluster && index == 0 && (parentNodeNumber != RootFolderNodeNumber) && (buffer[index] != 46 && buffer[index + 32] != 46 && buffer[index + 32 + 1] != 46))
                     {
                         result = false;
                         return result;

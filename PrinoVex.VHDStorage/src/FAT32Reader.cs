@@ -92,14 +92,14 @@ namespace PrinoVex.VHDStorage
         {
             bool isGet = false;
             byte[] buffer = null;
-            if (currentPartitionInfo.BootSector != null && currentPartitionInfo.BootSector.Length >= 512)
+            if (currentPartitionInfo.BootSector != null && currentPartitionInfo.BootSector.Length >= VHDReader.SectorSize)
             {
                 isGet = true;
                 buffer = currentPartitionInfo.BootSector;
             }
             else
             {
-                isGet = _vhdReaderInstance.GetDataBufferFromDiskOffset(currentPartitionInfo.Offset, out buffer, 512);
+                isGet = _vhdReaderInstance.GetDataBufferFromDiskOffset(currentPartitionInfo.Offset, out buffer, VHDReader.SectorSize);
             }
             if (isGet && _vhdReaderInstance.IsBootSignatureFound(ref buffer))
             {
@@ -366,7 +366,7 @@ namespace PrinoVex.VHDStorage
             bool isValid = true;
             SysFolder rootFolder = new SysFolder()
             {
-                Name = "Root-Folder"
+                Name = Common.RootFolderName
             };
             rootFolder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\" + rootFolder.Name;
             rootFolder.FolderType = SysFolderType.Root;
@@ -389,7 +389,7 @@ namespace PrinoVex.VHDStorage
             bool isValid = true;
             SysFolder orphanFolder = new SysFolder()
             {
-                Name = "Orphan-Folder"
+                Name = Common.OrphanFolderName
             };
             orphanFolder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\" + orphanFolder.Name;
             orphanFolder.FolderType = SysFolderType.Root;
@@ -464,7 +464,7 @@ namespace PrinoVex.VHDStorage
                 {
                     if(Folder.FolderID.FolderNodeNumber == FAT32Reader.RootFolderNodeNumber)
                     {
-                        Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\Root-Folder";
+                        Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath;
                     }
                     else
                     {
@@ -482,7 +482,7 @@ namespace PrinoVex.VHDStorage
                     {
                         if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\Root-Folder" + FolderPath + @"\" + Folder.Name;
+                            Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath + FolderPath + @"\" + Folder.Name;
                             break;
                         }
                         else
@@ -533,7 +533,7 @@ namespace PrinoVex.VHDStorage
                     {
                         if (fo.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            file.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\Root-Folder" + FolderPath + @"\" + parentFolder.Name + @"\" + file.Name;
+                            file.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath + FolderPath + @"\" + parentFolder.Name + @"\" + file.Name;
                             break;
                         }
                         else
@@ -577,7 +577,7 @@ namespace PrinoVex.VHDStorage
                 }
                 if (folder.FolderID.FolderNodeNumber == FAT32Reader.RootFolderNodeNumber)
                 {
-                    folder.Name = "Root-Folder";
+                    folder.Name = Common.RootFolderName;
                 }
                 ReadPath(folder);
                 while (allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
@@ -837,7 +837,7 @@ namespace PrinoVex.VHDStorage
                 if (iBATIndex < _vhdReaderInstance.BlockAllocationTable.Length && iBATIndex >= 0)
                 {
                     isRead = true;
-                    ulong iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512UL;
+                    ulong iOffset = (ulong)_vhdReaderInstance.BlockAllocationTable[iBATIndex] * VHDReader.SectorSize;
                     long lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
                     lDiskVCNOffset = lDiskVCNOffset + VHDDistIndex;
                     if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
@@ -864,7 +864,7 @@ namespace PrinoVex.VHDStorage
 					    if (iBATIndex >= _vhdReaderInstance.BlockAllocationTable.Length || iBATIndex < 0)
 						    break;
 
-                        iOffset = _vhdReaderInstance.BlockAllocationTable[iBATIndex] * 512UL;
+                        iOffset = (ulong)_vhdReaderInstance.BlockAllocationTable[iBATIndex] * VHDReader.SectorSize;
 					    lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
 					    if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
 						    lDiskVCNOffset = -1;
@@ -1304,7 +1304,7 @@ namespace PrinoVex.VHDStorage
                 {
                     _allFiles = new HashSet<long>();
                 }
-                if (file.FileID.ParentFolderID.FolderNodeNumber == 0 || _allFolders.ContainsKey(file.FileID.ParentFolderID.FolderNodeNumber))
+                if (file.FileID.ParentFolderID.FolderNodeNumber == RootFolderNodeNumber || _allFolders.ContainsKey(file.FileID.ParentFolderID.FolderNodeNumber))
                 {
                     AddFile(file, ref _allFiles);
                     

@@ -328,7 +328,7 @@ namespace PrinoVex.VHDStorage
             }
             else
             {
-                bStatus = _vhdReaderInstance.GetDataBufferFromDiskOffset(currentPartitionInfo.Offset, out dataBuffer, 512);
+                bStatus = _vhdReaderInstance.GetDataBufferFromDiskOffset(currentPartitionInfo.Offset, out dataBuffer, VHDReader.SectorSize);
             }
 
             int startIndex = 0;
@@ -357,13 +357,12 @@ namespace PrinoVex.VHDStorage
             // Cluster index of MFT
             if ((startIndex + 8) < dataBuffer.Length)
             {
-                int volumeMFTRecordSize = 1024;
                 long volumeRecordIndex = BitConverter.ToInt64(dataBuffer, startIndex) * currentPartitionInfo.BytesPerCluster;
                 this.MFTStartOffset = volumeRecordIndex + currentPartitionInfo.Offset;
-                volumeRecordIndex = volumeRecordIndex + currentPartitionInfo.Offset + 3 * volumeMFTRecordSize;
+                volumeRecordIndex = volumeRecordIndex + currentPartitionInfo.Offset + 3 * Common.MFTRecordSize;
 
                 dataBuffer = null;
-                this._vhdReaderInstance.GetDataBufferFromDiskOffset(volumeRecordIndex, out dataBuffer, volumeMFTRecordSize);
+                this._vhdReaderInstance.GetDataBufferFromDiskOffset(volumeRecordIndex, out dataBuffer, Common.MFTRecordSize);
 
                 return this.GetPartitionLabelFromMFTRecord(dataBuffer);
             }
@@ -452,7 +451,7 @@ namespace PrinoVex.VHDStorage
         {
             bool bStatus = true;
             SysFolder sysRootFolder = new SysFolder();
-            sysRootFolder.Name = "Root-Folder";
+            sysRootFolder.Name = Common.RootFolderName;
             sysRootFolder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + sysRootFolder.Name;
             sysRootFolder.FolderType = SysFolderType.NTFSDirectory;
             sysRootFolder.FolderID = new FolderID(this._currentPartitionInfo.PartitionID.ReaderId, this._currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), RootFolderNodeNumber.ToString());
@@ -470,7 +469,7 @@ namespace PrinoVex.VHDStorage
         {
             bool bStatus = true;
             SysFolder sysOrphanFolder = new SysFolder();
-            sysOrphanFolder.Name = "Orphan-Folder";
+            sysOrphanFolder.Name = Common.OrphanFolderName;
             sysOrphanFolder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + sysOrphanFolder.Name;
             sysOrphanFolder.FolderType = SysFolderType.NTFSDirectory;
             sysOrphanFolder.FolderID = new FolderID(this._currentPartitionInfo.PartitionID.ReaderId, this._currentPartitionInfo.PartitionID.PartitionIdOrOffset.ToString(), OrphanFolderNodeNumber.ToString());
@@ -495,9 +494,9 @@ namespace PrinoVex.VHDStorage
                 {
                     allFolders = new Dictionary<long, Dictionary<long, object>>();
                 }
-                if (folder.FolderID.FolderNodeNumber == 5)
+                if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                 {
-                    folder.Name = "Root-Folder";
+                    folder.Name = Common.RootFolderName;
                 }
                 this.ReadPath(folder);
 
@@ -573,7 +572,7 @@ namespace PrinoVex.VHDStorage
             byte[] dataBuffer = null;
             
             //Read at once for 1024 bytes of data for 
-            bStatus = _vhdReaderInstance.GetDataBufferFromDiskOffset(this.MFTStartOffset, out dataBuffer, 1024);
+            bStatus = _vhdReaderInstance.GetDataBufferFromDiskOffset(this.MFTStartOffset, out dataBuffer, Common.MFTRecordSize);
             this._currentBytesRead += dataBuffer.Length;
 
             //Update current reading percentage
@@ -594,7 +593,7 @@ namespace PrinoVex.VHDStorage
                     }
                     long mftFileSize = (mftNode as SysFile).ActualSize;
 
-                    int mftRecordIndex = 1024;
+                    int mftRecordIndex = Common.MFTRecordSize;
 
                     long bytesRead = 0;
 
@@ -602,9 +601,9 @@ namespace PrinoVex.VHDStorage
                     {
                         List<DataRunAttribute> dataRuns = (mftFile2.VMReaderStream as List<DataRunAttribute>);
 
-                        mftRecordIndex = 1024;
+                        mftRecordIndex = Common.MFTRecordSize;
                         long dataRunCurrentOffset = 0;
-                        bytesRead = 1024;
+                        bytesRead = Common.MFTRecordSize;
                         int percent = 0;
                         foreach (DataRunAttribute dr in dataRuns)
                         {
@@ -633,7 +632,7 @@ namespace PrinoVex.VHDStorage
                                 if (bStatus && dataBuffer != null && dataBuffer.Length > 0)
                                 {
                                     for (; mftRecordIndex < dataBuffer.Length;
-                                        mftRecordIndex += 1024, bytesRead += 1024)
+                                        mftRecordIndex += Common.MFTRecordSize, bytesRead += Common.MFTRecordSize)
                                     {
                                         if (this._isStopScan)
                                         {
@@ -700,7 +699,7 @@ namespace PrinoVex.VHDStorage
             int dataAttributeCounter = 0;
 
             //Check whether MFT file entry is FILE
-            bStatus = this.IsMFTFileIdentifierFound(startIndex, ref dataBuffer) && initialMFTIndex + 1024 <= dataBuffer.Length;
+            bStatus = this.IsMFTFileIdentifierFound(startIndex, ref dataBuffer) && initialMFTIndex + Common.MFTRecordSize <= dataBuffer.Length;
             if (bStatus)
             {
                 ushort updateSequenceOffset = BitConverter.ToUInt16(dataBuffer, initialMFTIndex + 0x04);
@@ -732,7 +731,7 @@ namespace PrinoVex.VHDStorage
                 int attributeStartIndex = 0;
                 bStatus = this.InitializeMFTObject(ref mftNode, mftFlag, ref isDirectory, mftNodeNumber);
                 long terminationCondition = -1;
-                while (bStatus && startIndex + 8 <= initialMFTIndex + 1024 && !this._isStopScan)
+                while (bStatus && startIndex + 8 <= initialMFTIndex + Common.MFTRecordSize && !this._isStopScan)
                 {
                     attributeStartIndex = startIndex;
 
@@ -743,7 +742,7 @@ namespace PrinoVex.VHDStorage
                     startIndex += 4;
 
                     //Attribute must have a header and lie within the record
-                    if (attributeSize < 24 || attributeSize > initialMFTIndex + 1024 - attributeStartIndex)
+                    if (attributeSize < 24 || attributeSize > initialMFTIndex + Common.MFTRecordSize - attributeStartIndex)
                     {
                         break;
                     }
@@ -876,11 +875,11 @@ namespace PrinoVex.VHDStorage
             if (mftNode is SysFolder)
             {
                 SysFolder folder = mftNode as SysFolder;
-                if (folder.ParentFolderID == 5)
+                if (folder.ParentFolderID == RootFolderNodeNumber)
                 {
-                    if (folder.FolderID.FolderNodeNumber == 5)
+                    if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                     {
-                        folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + @"Root-Folder";
+                        folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName;
                     }
                     else
                     {
@@ -891,16 +890,16 @@ namespace PrinoVex.VHDStorage
                 {
                     bStatus = true;
                     string empty = "";
-                    SysFolder previousFolder = this._allFolders[-1][-1] as SysFolder;
+                    SysFolder previousFolder = this._allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                     if (this._allFolders.ContainsKey(folder.ParentFolderID))
                     {
                         previousFolder = this._allFolders[folder.ParentFolderID][folder.ParentFolderID] as SysFolder;
                     }
                     while (bStatus)
                     {
-                        if (previousFolder.FolderID.FolderNodeNumber == 5)
+                        if (previousFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + @"Root-Folder" + empty + @"\" + folder.Name;
+                            folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + empty + @"\" + folder.Name;
                             break;
                         }
                         else
@@ -923,15 +922,15 @@ namespace PrinoVex.VHDStorage
             else if (mftNode is SysFile)
             {
                 SysFile sysFile = mftNode as SysFile;
-                SysFolder parentFolder = this._allFolders[-1][-1] as SysFolder;
+                SysFolder parentFolder = this._allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                 if (this._allFolders.ContainsKey(sysFile.FileID.ParentFolderID.FolderNodeNumber))
                 {
                     parentFolder = this._allFolders[sysFile.FileID.ParentFolderID.FolderNodeNumber][sysFile.FileID.ParentFolderID.FolderNodeNumber] as SysFolder;
                 }
 
-                if (parentFolder.ParentFolderID == 5)
+                if (parentFolder.ParentFolderID == RootFolderNodeNumber)
                 {
-                    if (parentFolder.FolderID.FolderNodeNumber == 5)
+                    if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                     {
                         sysFile.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + @"Root-Folder\" + sysFile.Name;
                     }
@@ -944,16 +943,16 @@ namespace PrinoVex.VHDStorage
                 {
                     bStatus = true;
                     string empty = "";
-                    SysFolder previousFolder = this._allFolders[-1][-1] as SysFolder;
+                    SysFolder previousFolder = this._allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                     if (this._allFolders.ContainsKey(parentFolder.ParentFolderID))
                     {
                         previousFolder = this._allFolders[parentFolder.ParentFolderID][parentFolder.ParentFolderID] as SysFolder;
                     }
                     while (bStatus)
                     {
-                        if (previousFolder.FolderID.FolderNodeNumber == 5)
+                        if (previousFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            sysFile.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + @"Root-Folder" + empty + @"\" + parentFolder.Name + @"\" + sysFile.Name;
+                            sysFile.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + empty + @"\" + parentFolder.Name + @"\" + sysFile.Name;
                             break;
                         }
                         else
@@ -999,7 +998,7 @@ namespace PrinoVex.VHDStorage
                 {
                     file.FileID.FileNodeNumber = _mftNodeNumber++;
                 }
-                if (file.FileID.ParentFolderID.FolderNodeNumber == 5 || _allFolders.ContainsKey(file.FileID.ParentFolderID.FolderNodeNumber))
+                if (file.FileID.ParentFolderID.FolderNodeNumber == RootFolderNodeNumber || _allFolders.ContainsKey(file.FileID.ParentFolderID.FolderNodeNumber))
                 {
                     if (!_allFiles.Contains(file.FileID.FileNodeNumber))
                     {
@@ -1048,7 +1047,7 @@ namespace PrinoVex.VHDStorage
                     folder.FolderID.FolderNodeNumber = _mftNodeNumber++;
                 }
 
-                if (folder.FolderID.FolderNodeNumber == 5 || folder.ParentFolderID == 5 || _allFolders.ContainsKey(folder.ParentFolderID))
+                if (folder.FolderID.FolderNodeNumber == RootFolderNodeNumber || folder.ParentFolderID == RootFolderNodeNumber || _allFolders.ContainsKey(folder.ParentFolderID))
                 {
                     if (!_allFolders.ContainsKey(folder.FolderID.FolderNodeNumber))
                     {
@@ -1402,7 +1401,7 @@ namespace PrinoVex.VHDStorage
             {
                 (mftNode as SysFile).IsDataResident = _bool_IsDataResident;
                 (mftNode as SysFile).ActualSize = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 16);
-                (mftNode as SysFile).SizeOnDisk = 1024;
+                (mftNode as SysFile).SizeOnDisk = Common.MFTRecordSize;
                 (mftNode as SysFile).VMReaderStream = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 20) + currentMFTIndex;
             }
 

@@ -32,7 +32,7 @@ namespace PrinoVex.VHDStorage
         /// <summary>
         /// 34 Sectors to cover two parttions, GPT, MSR and Protective structure
         /// </summary>
-        private const int GPTReadRequiredLength = 34 * 512;
+        private const int GPTReadRequiredLength = 34 * SectorSize;
 
         #endregion
 
@@ -293,12 +293,12 @@ namespace PrinoVex.VHDStorage
 
             bool blnResult = false;
 
-            long offset = 512;
+            long offset = HardDiskFooterStructureSize;
             byte[] expectedHeaderData = null;
 
-            blnResult = SysReaderInstance.Read(out expectedHeaderData, offset, 512);
+            blnResult = SysReaderInstance.Read(out expectedHeaderData, offset, DynamicHeaderSize);
 
-            if(blnResult && expectedHeaderData != null && expectedHeaderData.Length == 512)
+            if(blnResult && expectedHeaderData != null && expectedHeaderData.Length == DynamicHeaderSize)
             {
                 bool blnIsValidFooter = this.IsValidHeader(expectedHeaderData);
 
@@ -514,7 +514,7 @@ namespace PrinoVex.VHDStorage
                 string rootFolderPath = executableFilePath.Remove(executableFilePath.LastIndexOf(Path.DirectorySeparatorChar));
 
                 //Get the Temp full directory path
-                string temporaryStoragePath = rootFolderPath + Path.DirectorySeparatorChar + "Temp";
+                string temporaryStoragePath = rootFolderPath + Path.DirectorySeparatorChar + Common.TempStorageFolderName;
 
                 return temporaryStoragePath;
             }
@@ -612,7 +612,7 @@ namespace PrinoVex.VHDStorage
 
             if (this.IsBootSignatureFound(ref dataBuffer))
             {
-                for (; index < dataBuffer.Length && (dataBuffer[index] != 0 && index < 512); index += 16)
+                for (; index < dataBuffer.Length && (dataBuffer[index] != 0 && index < Common.BootSectorSize); index += Common.PartitionEntrySizeInBootRecord)
                 {
                     if (dataBuffer[index] != 0)
                     {
@@ -633,12 +633,12 @@ namespace PrinoVex.VHDStorage
                         diskOffsetInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
                         indexPartitionInfo += 4;
                         diskOffsetInSectors = diskOffsetInSectors + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
-                        diskOffset = diskOffsetInSectors * 512;
+                        diskOffset = diskOffsetInSectors * SectorSize;
 
                         //Size in sectors
                         sizeInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
 
-                        pi.TotalSpace = sizeInSectors * 512;
+                        pi.TotalSpace = sizeInSectors * SectorSize;
 
                         indexPartitionInfo += 4;
 
@@ -663,7 +663,7 @@ namespace PrinoVex.VHDStorage
                             if (IsValidPartitionOffset(diskOffset, pi))
                             {
                                 pi.Offset = nextPartitionDiskOffsetFromExtended;
-                                pi.OffsetInSectors = nextPartitionDiskOffsetFromExtended / 512;
+                                pi.OffsetInSectors = nextPartitionDiskOffsetFromExtended / SectorSize;
                             }
                         }
 
@@ -680,7 +680,7 @@ namespace PrinoVex.VHDStorage
                             else
                                 return true;
                         }
-                        else if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C || dataBuffer[index] == 6)
+                        else if (IsPartitionTypeExtended(pi.FileSystemType) || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32 || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT16)
                         {
                             if(_partitionOffsets.Contains(pi.Offset))
                             {
@@ -730,7 +730,7 @@ namespace PrinoVex.VHDStorage
                     _partitionExtendedOffsets.Add(partitionTable[i].Offset);
                     //2. Read extended partition's next partition table that has a valid mbr boot signature
                     buffer = null;
-                    blnResult = GetDataBufferFromDiskOffset(partitionTable[i].Offset, out buffer, 512);
+                    blnResult = GetDataBufferFromDiskOffset(partitionTable[i].Offset, out buffer, Common.BootSectorSize);
 
                     if (blnResult && IsBootSignatureFound(ref buffer))
                     {
@@ -771,7 +771,7 @@ namespace PrinoVex.VHDStorage
 
             if (this.IsBootSignatureFound(ref dataBuffer))
             {
-                for (; index < dataBuffer.Length && (dataBuffer[index] != 0 && index < 512); index += 16)
+                for (; index < dataBuffer.Length && (dataBuffer[index] != 0 && index < Common.BootSectorSize); index += Common.PartitionEntrySizeInBootRecord)
                 {
                     if (dataBuffer[index] != 0)
                     {
@@ -792,12 +792,12 @@ namespace PrinoVex.VHDStorage
                         diskOffsetInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
                         indexPartitionInfo += 4;
                         diskOffsetInSectors = diskOffsetInSectors + (partitionInfo == null ? 0 : partitionInfo.OffsetInSectors);
-                        diskOffset = diskOffsetInSectors * 512;
+                        diskOffset = diskOffsetInSectors * SectorSize;
 
                         //Size in sectors
                         sizeInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
 
-                        pi.TotalSpace = sizeInSectors * 512;
+                        pi.TotalSpace = sizeInSectors * SectorSize;
 
                         indexPartitionInfo += 4;
 
@@ -822,7 +822,7 @@ namespace PrinoVex.VHDStorage
                             if (IsValidPartitionOffset(diskOffset, pi))
                             {
                                 pi.Offset = nextPartitionDiskOffsetFromExtended;
-                                pi.OffsetInSectors = nextPartitionDiskOffsetFromExtended / 512;
+                                pi.OffsetInSectors = nextPartitionDiskOffsetFromExtended / SectorSize;
                             }
                             else
                             {
@@ -834,12 +834,12 @@ namespace PrinoVex.VHDStorage
                                 if (last > 0 && IsValidPartitionOffset(diskOffset, pi))
                                 {
                                     pi.Offset = diskOffset;
-                                    pi.OffsetInSectors = diskOffset / 512;
+                                    pi.OffsetInSectors = diskOffset / SectorSize;
                                 }
                             }
                         }
 
-                        if (dataBuffer[index] == 7 || dataBuffer[index] == 0x0F || dataBuffer[index] == 5 || dataBuffer[index] == 0x0B || dataBuffer[index] == 0x0C || dataBuffer[index] == 6)
+                        if (IsPartitionTypeExtended(pi.FileSystemType) || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32 || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT16)
                         {
                             if (_partitionOffsets.Contains(pi.Offset))
                             {
@@ -900,7 +900,7 @@ namespace PrinoVex.VHDStorage
                         //Offset
                         partitionInfo.OffsetInSectors = BitConverter.ToInt64(dataBuffer, index);
                         index = index + 8;
-                        partitionInfo.Offset = (partitionInfo.OffsetInSectors * 512);
+                        partitionInfo.Offset = (partitionInfo.OffsetInSectors * SectorSize);
 
                         partitionInfo.PartitionID = new TORTEZA.FileSystemItems.PartitionId();
 
@@ -908,7 +908,7 @@ namespace PrinoVex.VHDStorage
 
                         //Partition Size
                         //The ending LBA is inclusive, so the partition ends one sector after it
-                        partitionInfo.TotalSpace = (BitConverter.ToInt64(dataBuffer, index) + 1) * 512 - partitionInfo.Offset;
+                        partitionInfo.TotalSpace = (BitConverter.ToInt64(dataBuffer, index) + 1) * SectorSize - partitionInfo.Offset;
 
                         //Readjust index to partition label
                         index = index + 8;
@@ -964,7 +964,7 @@ namespace PrinoVex.VHDStorage
 
                 byte[] buffer = null;
 
-                blnResult = GetDataBufferFromDiskOffset(startOffset, out buffer, 512);
+                blnResult = GetDataBufferFromDiskOffset(startOffset, out buffer, Common.BootSectorSize);
 
                 blnResult = this.IsBootSignatureFound(ref buffer);
 
@@ -985,9 +985,9 @@ namespace PrinoVex.VHDStorage
 
             byte[] dataBuffer = null;
 
-            blnResult = GetDataBufferFromDiskOffset(intDiskOffset, out dataBuffer, 512);
+            blnResult = GetDataBufferFromDiskOffset(intDiskOffset, out dataBuffer, Common.BootSectorSize);
 
-            if (blnResult && dataBuffer != null && dataBuffer.Length == 512)
+            if (blnResult && dataBuffer != null && dataBuffer.Length == Common.BootSectorSize)
             {
                 partitionInfo.BytesPerSectors = BitConverter.ToUInt16(dataBuffer, 0xb);
                 partitionInfo.SectorsPerCluster = dataBuffer[0xD];
@@ -1173,10 +1173,10 @@ namespace PrinoVex.VHDStorage
                         partitionTable[index].OffsetInSectors = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo);
                         indexPartitionInfo = indexPartitionInfo + 4;
 
-                        partitionTable[index].Offset = partitionTable[index].OffsetInSectors * 512;
+                        partitionTable[index].Offset = partitionTable[index].OffsetInSectors * SectorSize;
 
                         //Partition length in sectors
-                        partitionTable[index].TotalSpace = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo) * 512;
+                        partitionTable[index].TotalSpace = BitConverter.ToUInt32(dataBuffer, indexPartitionInfo) * SectorSize;
                         indexPartitionInfo = indexPartitionInfo + 4;
                     }
 
@@ -1286,7 +1286,7 @@ namespace PrinoVex.VHDStorage
 
             //    https://docs.microsoft.com/en-us/windows/desktop/FileIO/master-boot-record
 
-            if (buffer != null && buffer.Length >= 512)
+            if (buffer != null && buffer.Length >= Common.BootSectorSize)
             {
                 //fisrt entry partition data availability flag
                 if (buffer[0x1C2] != 0)
@@ -1320,7 +1320,7 @@ namespace PrinoVex.VHDStorage
         {
             bool blnResult = false;
 
-            if (dataBuffer != null && dataBuffer.Length >= 512)
+            if (dataBuffer != null && dataBuffer.Length >= Common.BootSectorSize)
             {
                 if (dataBuffer[0x1C2] == 0xEE)
                 {
@@ -1386,13 +1386,13 @@ namespace PrinoVex.VHDStorage
 
                 long diskOffsetToFileSystemMFT = currentNTFSReader.MFTStartOffset;
 
-                long diskOffsetToFileIndex1024Data = diskOffsetToFileSystemMFT + fileNodeNo1024 * 1024;
+                long diskOffsetToFileIndex1024Data = diskOffsetToFileSystemMFT + fileNodeNo1024 * Common.MFTRecordSize;
 
                 long readOffsetFileData = Convert.ToInt32(objSysFileIOMonitor.CurrentSysFile.VMReaderStream);
 
                 byte[] mftRecord = null;
 
-                blnResult = this.GetDataBufferFromDiskOffset(diskOffsetToFileIndex1024Data, out mftRecord, 1024);
+                blnResult = this.GetDataBufferFromDiskOffset(diskOffsetToFileIndex1024Data, out mftRecord, Common.MFTRecordSize);
 
                 if (blnResult && readOffsetFileData + actualFileSize <= mftRecord.Length)
                 {
@@ -1511,7 +1511,7 @@ namespace PrinoVex.VHDStorage
         {
             bool blnResult = false;
 
-            if (dataBuffer != null && dataBuffer.Length >= 512 && dataBuffer[511] == 0xAA && dataBuffer[510] == 0x55)
+            if (dataBuffer != null && dataBuffer.Length >= Common.BootSectorSize && dataBuffer[511] == 0xAA && dataBuffer[510] == 0x55)
             {
                 blnResult = true;
             }
@@ -1581,7 +1581,7 @@ namespace PrinoVex.VHDStorage
 
                     if (_blockAllocationTable[batIndex] != VHDReader.UnallocatedBlock)
                     {
-                        physicalOffset = (_blockAllocationTable[batIndex] * (long)(512L)) + _vhdFooter.Value.DataOffset;
+                        physicalOffset = (_blockAllocationTable[batIndex] * (long)SectorSize) + _vhdFooter.Value.DataOffset;
 
                         blnResult = this.SysReaderInstance.Read(out dataBuffer, physicalOffset + l_intSectorOffsetInBAT, l_intReadPart);
                         Array.Copy(dataBuffer, 0, l_btBuffer, l_intRead, dataBuffer.Length);
