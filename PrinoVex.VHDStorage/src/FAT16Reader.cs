@@ -316,12 +316,12 @@ namespace PrinoVex.VHDStorage
             }
         }
 
-        private bool ReadPath(object mftNode)
+        private bool ReadPath(object fileSystemItem)
         {
             bool result = false;
-            if (mftNode is SysFolder)
+            if (fileSystemItem is SysFolder)
             {
-                SysFolder currentFolder = mftNode as SysFolder;
+                SysFolder currentFolder = fileSystemItem as SysFolder;
                 if (currentFolder.ParentFolderID == RootFolderNodeNumber)
                 {
                     if (currentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
@@ -362,9 +362,9 @@ namespace PrinoVex.VHDStorage
                     result = true;
                 }
             }
-            else if (mftNode is SysFile)
+            else if (fileSystemItem is SysFile)
             {
-                SysFile currentFile = mftNode as SysFile;
+                SysFile currentFile = fileSystemItem as SysFile;
                 SysFolder parentFolder = _allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                 if (_allFolders.ContainsKey(currentFile.FileID.ParentFolderID.FolderNodeNumber))
                 {
@@ -584,7 +584,7 @@ namespace PrinoVex.VHDStorage
             return result;
         }
 
-        private bool ConvertFAT32FileClustersChainToVHDDataRuns(SysFile currentFile, out List<DataRunAttribute> dataRuns)
+        private bool ConvertFAT16FileClustersChainToVHDDataRuns(SysFile currentFile, out List<DataRunAttribute> dataRuns)
         {
             bool result = true;
             dataRuns = null;
@@ -660,9 +660,9 @@ namespace PrinoVex.VHDStorage
                 {
                     callStatus = true;
 
-                    ulong clusterNumber = (ulong)this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * VHDReader.SectorSize;
+                    ulong blockOffset = (ulong)this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * VHDReader.SectorSize;
 
-                    long currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
+                    long currentVCNOffset = (long)blockOffset + this._vhdReaderInstance.Footer.Value.DataOffset;
 
                     currentVCNOffset += currentBlockOffset;
 
@@ -697,9 +697,9 @@ namespace PrinoVex.VHDStorage
                             break;
                         }
 
-                        clusterNumber = (ulong)this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * VHDReader.SectorSize;
+                        blockOffset = (ulong)this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] * VHDReader.SectorSize;
 
-                        currentVCNOffset = (long)clusterNumber + this._vhdReaderInstance.Footer.Value.DataOffset;
+                        currentVCNOffset = (long)blockOffset + this._vhdReaderInstance.Footer.Value.DataOffset;
 
                         if (this._vhdReaderInstance.BlockAllocationTable[currentChunkIndex] == VHDReader.UnallocatedBlock)
                             currentVCNOffset = -1;
@@ -1019,7 +1019,7 @@ namespace PrinoVex.VHDStorage
             currentFile.IsDataResident = false;
 
             List<DataRunAttribute> vmReaderStream;
-            result = ConvertFAT32FileClustersChainToVHDDataRuns(currentFile, out vmReaderStream);
+            result = ConvertFAT16FileClustersChainToVHDDataRuns(currentFile, out vmReaderStream);
             currentFile.VMReaderStream = vmReaderStream;
 
             if (IsShown(currentFile))

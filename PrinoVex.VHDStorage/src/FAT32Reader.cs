@@ -358,7 +358,7 @@ namespace PrinoVex.VHDStorage
         }
 
         /// <summary>
-        /// To create a VModel for the Root-Folder
+        /// To create the Root-Folder
         /// </summary>
         /// <returns></returns>
         private bool CreateRootFolder()
@@ -381,7 +381,7 @@ namespace PrinoVex.VHDStorage
         }
 
         /// <summary>
-        /// To create a VModel for the Orphan-Folder
+        /// To create the Orphan-Folder
         /// </summary>
         /// <returns></returns>
         private bool CreateOrphanFolder()
@@ -452,49 +452,49 @@ namespace PrinoVex.VHDStorage
         /// <summary>
         /// To get the FolderPath of a folder or file
         /// </summary>
-        /// <param name="mftNode"></param>
+        /// <param name="fileSystemItem"></param>
         /// <returns></returns>
-        private bool ReadPath(object mftNode)
+        private bool ReadPath(object fileSystemItem)
         {
             bool isRead = false;
-            if (mftNode is SysFolder)
+            if (fileSystemItem is SysFolder)
             {
-                SysFolder Folder = mftNode as SysFolder;
-                if (Folder.ParentFolderID == FAT32Reader.RootFolderNodeNumber)
+                SysFolder folder = fileSystemItem as SysFolder;
+                if (folder.ParentFolderID == FAT32Reader.RootFolderNodeNumber)
                 {
-                    if(Folder.FolderID.FolderNodeNumber == FAT32Reader.RootFolderNodeNumber)
+                    if(folder.FolderID.FolderNodeNumber == FAT32Reader.RootFolderNodeNumber)
                     {
-                        Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath;
+                        folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath;
                     }
                     else
                     {
-                        Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\Root-Folder\" + Folder.Name;
+                        folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\Root-Folder\" + folder.Name;
                     }
                 }
                 else
                 {
                     isRead = true;
-                    string FolderPath = "";
+                    string path = "";
                     SysFolder parentFolder = _allFolders[FAT32Reader.OrphanFolderNodeNumber][FAT32Reader.OrphanFolderNodeNumber] as SysFolder;
-                    if (_allFolders.ContainsKey(Folder.ParentFolderID))
-                        parentFolder = _allFolders[Folder.ParentFolderID][Folder.ParentFolderID] as SysFolder;
+                    if (_allFolders.ContainsKey(folder.ParentFolderID))
+                        parentFolder = _allFolders[folder.ParentFolderID][folder.ParentFolderID] as SysFolder;
                     while (isRead)
                     {
                         if (parentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath + FolderPath + @"\" + Folder.Name;
+                            folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath + path + @"\" + folder.Name;
                             break;
                         }
                         else
                         {
-                            FolderPath = @"\" + parentFolder.Name + FolderPath;
+                            path = @"\" + parentFolder.Name + path;
                             if (_allFolders.ContainsKey(parentFolder.ParentFolderID))
                             {
                                 parentFolder = _allFolders[parentFolder.ParentFolderID][parentFolder.ParentFolderID] as SysFolder;
                             }
                             else
                             {
-                                Folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\"  + parentFolder.FolderPath + @"\" + Folder.Name;
+                                folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\"  + parentFolder.FolderPath + @"\" + folder.Name;
                                 break;
                             }
                         }
@@ -502,9 +502,9 @@ namespace PrinoVex.VHDStorage
                     isRead = true;
                 }
             }
-            else if (mftNode is SysFile)
+            else if (fileSystemItem is SysFile)
             {
-                SysFile file = mftNode as SysFile;
+                SysFile file = fileSystemItem as SysFile;
                 SysFolder parentFolder = _allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                 if (_allFolders.ContainsKey(file.FileID.ParentFolderID.FolderNodeNumber))
                 {
@@ -525,27 +525,27 @@ namespace PrinoVex.VHDStorage
                 else
                 {
                     isRead = true;
-                    string FolderPath = "";
-                    SysFolder fo = _allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
+                    string path = "";
+                    SysFolder grandParentFolder = _allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                     if (_allFolders.ContainsKey(parentFolder.ParentFolderID))
-                        fo = _allFolders[parentFolder.ParentFolderID][parentFolder.ParentFolderID] as SysFolder;
+                        grandParentFolder = _allFolders[parentFolder.ParentFolderID][parentFolder.ParentFolderID] as SysFolder;
                     while (isRead)
                     {
-                        if (fo.FolderID.FolderNodeNumber == RootFolderNodeNumber)
+                        if (grandParentFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            file.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath + FolderPath + @"\" + parentFolder.Name + @"\" + file.Name;
+                            file.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + Common.RootFolderPath + path + @"\" + parentFolder.Name + @"\" + file.Name;
                             break;
                         }
                         else
                         {
-                            FolderPath = @"\" + fo.Name + FolderPath;
-                            if (_allFolders.ContainsKey(fo.ParentFolderID))
+                            path = @"\" + grandParentFolder.Name + path;
+                            if (_allFolders.ContainsKey(grandParentFolder.ParentFolderID))
                             {
-                                fo = _allFolders[fo.ParentFolderID][fo.ParentFolderID] as SysFolder;
+                                grandParentFolder = _allFolders[grandParentFolder.ParentFolderID][grandParentFolder.ParentFolderID] as SysFolder;
                             }
                             else
                             {
-                                file.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\" + fo.FolderPath + @"\" + file.Name;
+                                file.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + _currentPartitionInfo.PartitionLabel + @"\" + grandParentFolder.FolderPath + @"\" + file.Name;
                                 break;
                             }
                         }
@@ -677,10 +677,10 @@ namespace PrinoVex.VHDStorage
             uint clusterNumber = 0;
 
             int progressValue = 1;
-            int metroBarMaximumValue = 1;
+            int totalFolders = 1;
             if(pendingFolders != null && pendingFolders.Count > 0)
             {
-                metroBarMaximumValue = pendingFolders.Count + 1;
+                totalFolders = pendingFolders.Count + 1;
             }
 
             #region Check & Process pending folders
@@ -696,7 +696,7 @@ namespace PrinoVex.VHDStorage
                 #region Update Progress
 
                 progressValue++;
-                percent = (int)((progressValue * 100.0) / metroBarMaximumValue);
+                percent = (int)((progressValue * 100.0) / totalFolders);
                 if (_eUpdatePercent != null && percent >= 0 && percent <= 100)
                 {
                     if (percent == 100)
@@ -833,32 +833,32 @@ namespace PrinoVex.VHDStorage
             if (_vhdReaderInstance.CurrentVHDType == VHDTypeEnum.Dynamic)
             {
                 int iBATIndex = _vhdReaderInstance.GetBATIndex(currentDataRunAttribute.VCNOffset);
-                int VHDDistIndex = (int)(currentDataRunAttribute.VCNOffset % _vhdReaderInstance.BlockSize);
+                int offsetInBlock = (int)(currentDataRunAttribute.VCNOffset % _vhdReaderInstance.BlockSize);
                 if (iBATIndex < _vhdReaderInstance.BlockAllocationTable.Length && iBATIndex >= 0)
                 {
                     isRead = true;
                     ulong iOffset = (ulong)_vhdReaderInstance.BlockAllocationTable[iBATIndex] * VHDReader.SectorSize;
                     long lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
-                    lDiskVCNOffset = lDiskVCNOffset + VHDDistIndex;
+                    lDiskVCNOffset = lDiskVCNOffset + offsetInBlock;
                     if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
                         lDiskVCNOffset = -1;
                     long lTotalDataRun = 0;
 				    do
 				    {
-					    int iClusterLength = (int)_vhdReaderInstance.BlockSize - VHDDistIndex;
+					    int iClusterLength = (int)_vhdReaderInstance.BlockSize - offsetInBlock;
 					    lTotalDataRun += iClusterLength;
 					    if (currentDataRunAttribute.VHDDataRuns == null)
 					    {
 						    currentDataRunAttribute.VHDDataRuns = new List<DataRunAttribute>();
 					    }
 
-					    DataRunAttribute d = new DataRunAttribute()
+					    DataRunAttribute vhdDataRun = new DataRunAttribute()
 					    {
 						    VCNOffset = lDiskVCNOffset,
 						    ClusterLength = iClusterLength
 					    };
 
-					    currentDataRunAttribute.VHDDataRuns.Add(d);
+					    currentDataRunAttribute.VHDDataRuns.Add(vhdDataRun);
 
 					    iBATIndex++;
 					    if (iBATIndex >= _vhdReaderInstance.BlockAllocationTable.Length || iBATIndex < 0)
@@ -868,7 +868,7 @@ namespace PrinoVex.VHDStorage
 					    lDiskVCNOffset = (long)iOffset + _vhdReaderInstance.Footer.Value.DataOffset;
 					    if (_vhdReaderInstance.BlockAllocationTable[iBATIndex] == VHDReader.UnallocatedBlock)
 						    lDiskVCNOffset = -1;
-					    VHDDistIndex = 0;
+					    offsetInBlock = 0;
 				    }
                     while (lTotalDataRun < currentDataRunAttribute.ClusterLength);
 				    if (lTotalDataRun > currentDataRunAttribute.ClusterLength)
@@ -916,23 +916,23 @@ namespace PrinoVex.VHDStorage
                     DataRunAttribute diskDataRun = diskDataRuns[0];
                     int iBATIndex = _vhdReaderInstance.GetBATIndex(diskDataRun.VCNOffset);
                     long lDiskVCNOffset = 0;
-                    int VHDDistIndex = (int)(diskDataRun.VCNOffset % _vhdReaderInstance.BlockSize);
+                    int offsetInBlock = (int)(diskDataRun.VCNOffset % _vhdReaderInstance.BlockSize);
 
                     if (vhdDataRuns == null)
                     {
                         vhdDataRuns = new List<DataRunAttribute>();
                     }
                     
-                    if (VHDDistIndex + diskDataRun.ClusterLength <= _vhdReaderInstance.BlockSize)
+                    if (offsetInBlock + diskDataRun.ClusterLength <= _vhdReaderInstance.BlockSize)
                     {
-                        currentDataRun.VCNOffset = lDiskVCNOffset + VHDDistIndex;
+                        currentDataRun.VCNOffset = lDiskVCNOffset + offsetInBlock;
                         currentDataRun.ClusterLength = diskDataRun.ClusterLength;
                         vhdDataRuns.Add(currentDataRun);
                     }
                     else
                     {
-                        currentDataRun.VCNOffset = lDiskVCNOffset + VHDDistIndex;
-                        currentDataRun.ClusterLength = _vhdReaderInstance.BlockSize - VHDDistIndex;
+                        currentDataRun.VCNOffset = lDiskVCNOffset + offsetInBlock;
+                        currentDataRun.ClusterLength = _vhdReaderInstance.BlockSize - offsetInBlock;
                         vhdDataRuns.Add(currentDataRun);
                         DataRunAttribute destDataRun = new DataRunAttribute();
                         iBATIndex++;
@@ -1034,7 +1034,7 @@ namespace PrinoVex.VHDStorage
                         else if ((buffer[offset] & 0x0F) == 0x0F)
                         {
                             offset -= 11;
-                            string fineName = "";
+                            string namePart = "";
                             if (name == null)
                             {
                                 name = "";
@@ -1042,20 +1042,20 @@ namespace PrinoVex.VHDStorage
                             byte[] partialNameData = new byte[10];
                             Array.Copy(buffer, offset + 1, partialNameData, 0, 10);
                             Replace(ref partialNameData, 0xFF, 0x00);
-                            fineName += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
+                            namePart += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
                             partialNameData = null;
                             partialNameData = new byte[12];
                             Array.Copy(buffer, offset + 14, partialNameData, 0, 12);
                             Replace(ref partialNameData, 0xFF, 0x00);
-                            fineName += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
+                            namePart += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
                             partialNameData = null;
                             partialNameData = new byte[4];
                             Array.Copy(buffer, offset + 28, partialNameData, 0, 4);
                             Replace(ref partialNameData, 0xFF, 0x00);
-                            fineName += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
-                            fineName = fineName.Replace("\0", String.Empty);
+                            namePart += System.Text.Encoding.Unicode.GetString(partialNameData).TrimEnd('\0');
+                            namePart = namePart.Replace("\0", String.Empty);
                             partialNameData = null;
-                            name = fineName + name;
+                            name = namePart + name;
                             PartialName = name;
                             offset += 32;
                             isLongName = true;
@@ -1140,7 +1140,7 @@ namespace PrinoVex.VHDStorage
         }
 
         /// <summary>
-        /// To parse the MFT node Record as SysFile model
+        /// To parse a directory entry as SysFile model
         /// </summary>
         /// <param name="startIndex"></param>
         /// <param name="parentNodeNumber"></param>
@@ -1199,7 +1199,7 @@ namespace PrinoVex.VHDStorage
         }
 
         /// <summary>
-        /// To parse the MFT node Record as SysFolder model
+        /// To parse a directory entry as SysFolder model
         /// </summary>
         /// <param name="startIndex"></param>
         /// <param name="parentNodeNumber"></param>

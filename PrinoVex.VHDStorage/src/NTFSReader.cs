@@ -586,20 +586,19 @@ namespace PrinoVex.VHDStorage
                 bStatus = this.GetMFTFile(0, ref dataBuffer, out mftNode);
                 if (bStatus)
                 {
-                    SysFile mftFile2 = mftNode as SysFile; 
+                    SysFile mftFile = mftNode as SysFile;
                     if (this.IsMFTEntryShown(mftNode))
                     {
                         this.RaiseFileFoundEvent(mftNode as SysFile);
                     }
-                    long mftFileSize = (mftNode as SysFile).ActualSize;
 
                     int mftRecordIndex = Common.MFTRecordSize;
 
                     long bytesRead = 0;
 
-                    if (!mftFile2.IsDataResident )
+                    if (!mftFile.IsDataResident )
                     {
-                        List<DataRunAttribute> dataRuns = (mftFile2.VMReaderStream as List<DataRunAttribute>);
+                        List<DataRunAttribute> dataRuns = (mftFile.VMReaderStream as List<DataRunAttribute>);
 
                         mftRecordIndex = Common.MFTRecordSize;
                         long dataRunCurrentOffset = 0;
@@ -638,13 +637,13 @@ namespace PrinoVex.VHDStorage
                                         {
                                             break;
                                         }
-                                        if (bytesRead >= mftFile2.ActualSize)
+                                        if (bytesRead >= mftFile.ActualSize)
                                         {
                                             return true;
                                         }
 
                                         //Update current reading percentage
-                                        percent = (int)((bytesRead * 100) / mftFile2.ActualSize);
+                                        percent = (int)((bytesRead * 100) / mftFile.ActualSize);
                                         if (percent > 0 && percent <= 100 && this._previousUpdatedPercentage != percent)
                                         {
                                             this._previousUpdatedPercentage = percent;
@@ -730,7 +729,7 @@ namespace PrinoVex.VHDStorage
                 bool isDirectory = false;
                 int attributeStartIndex = 0;
                 bStatus = this.InitializeMFTObject(ref mftNode, mftFlag, ref isDirectory, mftNodeNumber);
-                long terminationCondition = -1;
+                long parentMFTRecordNumber = -1;
                 while (bStatus && startIndex + 8 <= initialMFTIndex + Common.MFTRecordSize && !this._isStopScan)
                 {
                     attributeStartIndex = startIndex;
@@ -757,15 +756,15 @@ namespace PrinoVex.VHDStorage
                     {
                         //Read $FILE_NAME Attribute
                         isMFTFileFound = true;
-                        bStatus = this.ReadAttributeFileName(startIndex, ref dataBuffer, attributeStartIndex, ref mftNode, isDirectory, out terminationCondition);
+                        bStatus = this.ReadAttributeFileName(startIndex, ref dataBuffer, attributeStartIndex, ref mftNode, isDirectory, out parentMFTRecordNumber);
                         {
                             if (parentNumbers == null)
                             {
                                 parentNumbers = new List<long>();
                             }
-                            if (!parentNumbers.Contains(terminationCondition))
+                            if (!parentNumbers.Contains(parentMFTRecordNumber))
                             {
-                                parentNumbers.Add(terminationCondition);
+                                parentNumbers.Add(parentMFTRecordNumber);
                             }
                         }
                     }
@@ -889,7 +888,7 @@ namespace PrinoVex.VHDStorage
                 else
                 {
                     bStatus = true;
-                    string empty = "";
+                    string path = "";
                     SysFolder previousFolder = this._allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                     if (this._allFolders.ContainsKey(folder.ParentFolderID))
                     {
@@ -899,12 +898,12 @@ namespace PrinoVex.VHDStorage
                     {
                         if (previousFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + empty + @"\" + folder.Name;
+                            folder.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + path + @"\" + folder.Name;
                             break;
                         }
                         else
                         {
-                            empty = @"\" + previousFolder.Name + empty;
+                            path = @"\" + previousFolder.Name + path;
                             if (this._allFolders.ContainsKey(previousFolder.ParentFolderID))
                             {
                                 previousFolder = this._allFolders[previousFolder.ParentFolderID][previousFolder.ParentFolderID] as SysFolder;
@@ -942,7 +941,7 @@ namespace PrinoVex.VHDStorage
                 else
                 {
                     bStatus = true;
-                    string empty = "";
+                    string path = "";
                     SysFolder previousFolder = this._allFolders[OrphanFolderNodeNumber][OrphanFolderNodeNumber] as SysFolder;
                     if (this._allFolders.ContainsKey(parentFolder.ParentFolderID))
                     {
@@ -952,12 +951,12 @@ namespace PrinoVex.VHDStorage
                     {
                         if (previousFolder.FolderID.FolderNodeNumber == RootFolderNodeNumber)
                         {
-                            sysFile.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + empty + @"\" + parentFolder.Name + @"\" + sysFile.Name;
+                            sysFile.FolderPath = @"\" + Path.GetFileName(_vhdReaderInstance.FilePath) + @"\" + this._currentPartitionInfo.PartitionLabel + @"\" + Common.RootFolderName + path + @"\" + parentFolder.Name + @"\" + sysFile.Name;
                             break;
                         }
                         else
                         {
-                            empty = @"\" + previousFolder.Name + empty;
+                            path = @"\" + previousFolder.Name + path;
                             if (this._allFolders.ContainsKey(previousFolder.ParentFolderID))
                             {
                                 previousFolder = this._allFolders[previousFolder.ParentFolderID][previousFolder.ParentFolderID] as SysFolder;
@@ -1212,8 +1211,8 @@ namespace PrinoVex.VHDStorage
                 //Add 56 bytes to get fileAttribute(DOS fileAttribute)
                 startIndex += 56;
                 uint dosAttribute = BitConverter.ToUInt32(dataBuffer, startIndex);
-                bool _bool_FileName_Directory_Attribute_Flag = (dosAttribute & 0x10000000) == 0x10000000;
-                if (_bool_FileName_Directory_Attribute_Flag != isDirectory)
+                bool isFileNameDirectory = (dosAttribute & 0x10000000) == 0x10000000;
+                if (isFileNameDirectory != isDirectory)
                 {
                     //Directory flag not matching with MFT record header flag: the record is not read
                     bStatus = false;
@@ -1294,11 +1293,11 @@ namespace PrinoVex.VHDStorage
                 startIndex = attributeStartIndex + 24;
                 long creationTime = BitConverter.ToInt64(dataBuffer, startIndex);
                 startIndex += 8;
-                //Get NTFS content hived modified Time
-                long hivedModifiedTime = BitConverter.ToInt64(dataBuffer, startIndex);
+                //Get NTFS content modified Time
+                long modifiedTime = BitConverter.ToInt64(dataBuffer, startIndex);
                 startIndex += 8;
 
-                //Get NTFS content modified Time
+                //Skip NTFS MFT record changed Time
                 startIndex += 8;
 
                 //Get NTFS content Last access Time
@@ -1308,7 +1307,7 @@ namespace PrinoVex.VHDStorage
                 //Get NTFS content File Attribute
                 fileAttribute = BitConverter.ToInt32(dataBuffer, startIndex);
                 DateTime Created = DateTime.FromFileTime(creationTime);
-                DateTime Modified = DateTime.FromFileTime(hivedModifiedTime);
+                DateTime Modified = DateTime.FromFileTime(modifiedTime);
                 DateTime LastAccess = DateTime.FromFileTime(lastAccessTime);
 
                 if (!isDirectory)
@@ -1344,28 +1343,28 @@ namespace PrinoVex.VHDStorage
         private bool ReadAttributeData(int currentMFTIndex, int startIndex, ref byte[] dataBuffer, int attributeStartIndex, bool isDirectory, ref object mftNode, int dataAttributeCounter)
         {
             bool bStatus = true;
-            bool _bool_IsDataResident = false;
+            bool isDataResident = false;
             if (0 == dataBuffer[startIndex])
             {
-                _bool_IsDataResident = true;
+                isDataResident = true;
             }
             else
             {
-                _bool_IsDataResident = false;
+                isDataResident = false;
             }
 
             Int16 dataRunNFlag = BitConverter.ToInt16(dataBuffer, attributeStartIndex + 14);
 
             if (dataAttributeCounter == 2 && dataRunNFlag == 3)
             {
-                if (_bool_IsDataResident)
+                if (isDataResident)
                 {
                     return true;
                 }
             }
 
 
-            if (!_bool_IsDataResident && !isDirectory)
+            if (!isDataResident && !isDirectory)
             {
                 if (attributeStartIndex + 64 > dataBuffer.Length)
                 {
@@ -1393,13 +1392,13 @@ namespace PrinoVex.VHDStorage
                     
                 }
 
-                (mftNode as SysFile).IsDataResident = _bool_IsDataResident;
+                (mftNode as SysFile).IsDataResident = isDataResident;
                 (mftNode as SysFile).ActualSize = actualSize;
                 (mftNode as SysFile).SizeOnDisk = sizeOnDisk;
             }
             else if (!isDirectory)
             {
-                (mftNode as SysFile).IsDataResident = _bool_IsDataResident;
+                (mftNode as SysFile).IsDataResident = isDataResident;
                 (mftNode as SysFile).ActualSize = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 16);
                 (mftNode as SysFile).SizeOnDisk = Common.MFTRecordSize;
                 (mftNode as SysFile).VMReaderStream = BitConverter.ToUInt32(dataBuffer, attributeStartIndex + 20) + currentMFTIndex;
@@ -1528,9 +1527,9 @@ namespace PrinoVex.VHDStorage
                 {
                     bStatus = true;
 
-                    ulong res = (ulong)this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
+                    ulong blockOffset = (ulong)this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
 
-                    long currentOffset = (long)res + this._vhdReaderInstance.Footer.Value.DataOffset;
+                    long currentOffset = (long)blockOffset + this._vhdReaderInstance.Footer.Value.DataOffset;
                     currentOffset = currentOffset + readOffsetWithInBlock;
                     if (this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] == VHDReader.UnallocatedBlock)
                         currentOffset = -1;
@@ -1566,9 +1565,9 @@ namespace PrinoVex.VHDStorage
                         }
                         readOffsetWithInBlock = (int)(readOffset % this._vhdReaderInstance.BlockSize);
 
-                        res = (ulong)this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
+                        blockOffset = (ulong)this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] * VHDReader.SectorSize;
 
-                        currentOffset = (long)res + this._vhdReaderInstance.Footer.Value.DataOffset;
+                        currentOffset = (long)blockOffset + this._vhdReaderInstance.Footer.Value.DataOffset;
                         currentOffset = currentOffset + readOffsetWithInBlock;
                         if (this._vhdReaderInstance.BlockAllocationTable[blockAllocationTableIndex] == VHDReader.UnallocatedBlock)
                             currentOffset = -1;

@@ -15,7 +15,7 @@ namespace PrinoVex.VHDStorage
         private SysFile _currentSysFile;
         private SysFileOperation _currentSysFileOperation;
         private long _totalReadCount;
-        private VHDReader _vhdxReaderInstance;
+        private VHDReader _vhdReaderInstance;
         private long _currentDiskOffset;
 
         private SysFileIOMonitor()
@@ -54,7 +54,7 @@ namespace PrinoVex.VHDStorage
                 {
                     return false;
                 }
-                result = this.VHDXReaderInstance.ReadVHDDataRun(vCNOffset, out dataBuffer, (int) length);
+                result = this.VHDReaderInstance.ReadVHDDataRun(vCNOffset, out dataBuffer, (int) length);
                 // The count is reset before adding so a leftover value from an earlier file or
                 // from Initialize (-1) never carries into this read.
                 this.TotalReadCount = 0L;
@@ -111,7 +111,7 @@ namespace PrinoVex.VHDStorage
                             {
                                 this.CurrentSysFileOperation = SysFileOperation.InProgress;
                             }
-                            result = this.VHDXReaderInstance.ReadVHDDataRun(attribute.VHDDataRuns[i].VCNOffset, out dataBuffer, (int) length);
+                            result = this.VHDReaderInstance.ReadVHDDataRun(attribute.VHDDataRuns[i].VCNOffset, out dataBuffer, (int) length);
                             this.TotalReadCount += length;
                             return result;
                         }
@@ -159,15 +159,15 @@ namespace PrinoVex.VHDStorage
             }
         }
 
-        public VHDReader VHDXReaderInstance
+        public VHDReader VHDReaderInstance
         {
             get
             {
-                return this._vhdxReaderInstance;
+                return this._vhdReaderInstance;
             }
             set
             {
-                this._vhdxReaderInstance = value;
+                this._vhdReaderInstance = value;
             }
         }
 

@@ -44,7 +44,7 @@ namespace PrinoVex.VHDStorage
 
         private TORTEZA.FileSystemItems.StorageParams _objStorageParams;
 
-        private TORTEZA.FileSystemItems.PartitionInfo[] _patitionTable;
+        private TORTEZA.FileSystemItems.PartitionInfo[] _partitionTable;
 
         /// <summary>
         /// Stoage to store temporary files during IO read and DB write
@@ -131,7 +131,7 @@ namespace PrinoVex.VHDStorage
                 //
                 //Read partition tables
                 //
-                ReadPartitions(out this._patitionTable);
+                ReadPartitions(out this._partitionTable);
             }
         }
         #endregion
@@ -981,11 +981,11 @@ namespace PrinoVex.VHDStorage
             //Ignore boot sector for fixed or dynamic
             //Start the raw sector number based on VHD type, Dynamic/Fixed
             //Track the calculated sector number by counting the BAT
-            long intDiskOffset = partitionInfo.Offset;
+            long diskOffset = partitionInfo.Offset;
 
             byte[] dataBuffer = null;
 
-            blnResult = GetDataBufferFromDiskOffset(intDiskOffset, out dataBuffer, Common.BootSectorSize);
+            blnResult = GetDataBufferFromDiskOffset(diskOffset, out dataBuffer, Common.BootSectorSize);
 
             if (blnResult && dataBuffer != null && dataBuffer.Length == Common.BootSectorSize)
             {
@@ -1367,7 +1367,7 @@ namespace PrinoVex.VHDStorage
             //
 
             objSysFileIOMonitor.CurrentSysFile = currentNTFSReader.GetFile(p_objFileID);
-            objSysFileIOMonitor.VHDXReaderInstance = this;
+            objSysFileIOMonitor.VHDReaderInstance = this;
 
             //
             //Check attribute to retrieve data
@@ -1382,17 +1382,17 @@ namespace PrinoVex.VHDStorage
 
                 long actualFileSize = objSysFileIOMonitor.CurrentSysFile.ActualSize;
 
-                long fileNodeNo1024 = objSysFileIOMonitor.CurrentSysFile.FileID.FileNodeNumber;
+                long fileNodeNumber = objSysFileIOMonitor.CurrentSysFile.FileID.FileNodeNumber;
 
                 long diskOffsetToFileSystemMFT = currentNTFSReader.MFTStartOffset;
 
-                long diskOffsetToFileIndex1024Data = diskOffsetToFileSystemMFT + fileNodeNo1024 * Common.MFTRecordSize;
+                long diskOffsetToMFTRecord = diskOffsetToFileSystemMFT + fileNodeNumber * Common.MFTRecordSize;
 
                 long readOffsetFileData = Convert.ToInt32(objSysFileIOMonitor.CurrentSysFile.VMReaderStream);
 
                 byte[] mftRecord = null;
 
-                blnResult = this.GetDataBufferFromDiskOffset(diskOffsetToFileIndex1024Data, out mftRecord, Common.MFTRecordSize);
+                blnResult = this.GetDataBufferFromDiskOffset(diskOffsetToMFTRecord, out mftRecord, Common.MFTRecordSize);
 
                 if (blnResult && readOffsetFileData + actualFileSize <= mftRecord.Length)
                 {
@@ -1442,7 +1442,7 @@ namespace PrinoVex.VHDStorage
 
             objSysFileIOMonitor.CurrentSysFile = (currentFileSystemReader as FAT32Reader).GetFile(p_objFileID);
 
-            objSysFileIOMonitor.VHDXReaderInstance = this;
+            objSysFileIOMonitor.VHDReaderInstance = this;
 
             //
             //Check attribute to retrieve data
@@ -1474,7 +1474,7 @@ namespace PrinoVex.VHDStorage
 
             objSysFileIOMonitor.CurrentSysFile = (currentFileSystemReader as FAT16Reader).GetFile(p_objFileID);
 
-            objSysFileIOMonitor.VHDXReaderInstance = this;
+            objSysFileIOMonitor.VHDReaderInstance = this;
 
             //
             //Check attribute to retrieve data
@@ -1637,7 +1637,7 @@ namespace PrinoVex.VHDStorage
 
         public TORTEZA.FileSystemItems.PartitionInfo[] GetPartitions()
         {
-            return _patitionTable;
+            return _partitionTable;
         }
 
         public TORTEZA.FileSystemItems.SysFile[] GetFiles(TORTEZA.FileSystemItems.FileID[] p_objFileIDs)
@@ -1760,7 +1760,7 @@ namespace PrinoVex.VHDStorage
 
             CreateTemporaryStoragePath(GetTemporaryStoragePath());
 
-            RaisePartitionFoundEvents(this._patitionTable);
+            RaisePartitionFoundEvents(this._partitionTable);
 
             if (_fileSystemReaders != null && _fileSystemReaders.Count > 0)
             {

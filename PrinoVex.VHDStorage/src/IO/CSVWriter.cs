@@ -20,7 +20,7 @@ namespace PrinoVex.VHDStorage.IO
         #region Constants
 
         private const string CommaSeperator = ",";
-        private const string DefultColumnHeader = "Name, Node Number, Parent Node Number, Path";
+        private const string DefaultColumnHeader = "Name, Node Number, Parent Node Number, Path";
         #endregion
 
         #region Private Data Members
@@ -39,7 +39,7 @@ namespace PrinoVex.VHDStorage.IO
             _file = file;
             // The header is appended, not written over, so an existing file with the same path
             // gets another header line after its old contents.
-            AddRow(DefultColumnHeader + Environment.NewLine);
+            AddRow(DefaultColumnHeader + Environment.NewLine);
         }
 
         #endregion
