@@ -65,13 +65,9 @@ namespace PrinoVex.VHDStorage
 
         private long _nodeIterator = 1;
 
-        #region Injects From VHDFAT16Storage Reader
-
         private BootSectorOrVBR? _bootSector = null;
 
         private byte[] _fileAllocationTable;
-
-        #endregion Injects From VHDFAT16Storage Reader
 
         private string PartialName;
 
@@ -820,7 +816,7 @@ namespace PrinoVex.VHDStorage
                     }
                     if (buffer[index] == 46 && buffer[index + 32] == 46 && buffer[index + 32 + 1] == 46)
                     {
-                        // Not traw 2 file entries.
+                        // Skip the '.' and '..' entries.
                         index += 2 * 32;
                     }
                     else
@@ -1332,33 +1328,13 @@ namespace PrinoVex.VHDStorage
             this._isStopScan = true;
         }
 
-        #endregion IFileSystemReader Members
-
-        #region IFileSystemReader Members
-
         public event DelFileFound eFileFoundEvent;
-
-        #endregion IFileSystemReader Members
-
-        #region IFileSystemReader Members
 
         public event DelFolderFound eFolderFoundEvent;
 
-        #endregion IFileSystemReader Members
-
-        #region IFileSystemReader Members
-
         public event DelGetActualOffset eGetActualOffset;
 
-        #endregion IFileSystemReader Members
-
-        #region IFileSystemReader Members
-
         public event DelGetBuffer eGetBufferEvent;
-
-        #endregion IFileSystemReader Members
-
-        #region IFileSystemReader Members
 
         public event UpdatePercent eUpdatePercent;
 
