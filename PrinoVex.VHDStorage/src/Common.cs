@@ -28,7 +28,7 @@ namespace PrinoVex.VHDStorage
         public const int BootSectorSize = 512;
 
         /// <summary>
-        /// SScetor Identifier of VHD.
+        /// Sector size of a VHD.
         /// </summary>
         public const int DiskSectorSize = 512;
 

@@ -118,9 +118,9 @@ namespace PrinoVex.IO
             return _fileName;
         }
 
-        ///[
+        /// <summary>
         /// This method returns the FileLength obtained from BinaryStream object
-        /// ]
+        /// </summary>
         public long GetLength()
         {
             if (_binaryReader != null)
