@@ -680,7 +680,10 @@ namespace PrinoVex.VHDStorage
                             else
                                 return true;
                         }
-                        else if (IsPartitionTypeExtended(pi.FileSystemType) || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32 || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT16)
+                        else if (IsPartitionTypeExtended(pi.FileSystemType) || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS
+                            || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32
+                            || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA
+                            || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT16)
                         {
                             if(_partitionOffsets.Contains(pi.Offset))
                             {
@@ -839,7 +842,10 @@ namespace PrinoVex.VHDStorage
                             }
                         }
 
-                        if (IsPartitionTypeExtended(pi.FileSystemType) || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32 || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT16)
+                        if (IsPartitionTypeExtended(pi.FileSystemType) || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.NTFS
+                            || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32
+                            || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT32_LBA
+                            || pi.FileSystemType == TORTEZA.FileSystemItems.FileSystemType.FAT16)
                         {
                             if (_partitionOffsets.Contains(pi.Offset))
                             {
